@@ -7,7 +7,7 @@ namespace Waterline
     public partial class GameDirector : MonoBehaviour
     {
         // ----- death -----
-        IEnumerator KillSequence(string who, bool breach, string title, string sub)
+        IEnumerator MonsterKill(string who, bool breach, string title, string sub)
         {
             InputBlocked = true;
             InDoorTalk = false;
@@ -103,7 +103,7 @@ namespace Waterline
 
             if (who == "Girl")
             {
-                yield return MawKill(monster, fx, toDoor, TopOf(monster), title, sub);
+                yield return FinalScene(toDoor, monster, TopOf(monster), fx, title, sub);
                 yield break;
             }
 

@@ -218,7 +218,7 @@ namespace Waterline
             pc.Teleport(feet, y, p);
         }
 
-        static IEnumerator Say(string who, string text, string voice, float pitch, Vector3? pos, bool corridor = false) { Hud.I.StartCoroutine(Hud.I.Say(who, text, voice, pitch, pos, corridor)); yield break; }
+        static IEnumerator Say(string who, string text, string voice = null, float pitch = 1f, Vector3? pos = null, bool corridor = false) { Hud.I.StartCoroutine(Hud.I.Say(who, text, voice, pitch, pos, corridor)); yield break; }
 
         // Inside at the door on Night 5 with the girl on the landing, lit from behind by a cool rim light.
         void PoseDoor()

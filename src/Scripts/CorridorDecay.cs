@@ -52,8 +52,8 @@ namespace Waterline
         static void PrepareHistory(GameState s)
         {
             if (s.Has(History)) return;
-            if (s.night > 2 && s.walt != Fate.Denied) s.Set(Walt);
-            if (s.night > 3 && s.dez != Fate.Denied) s.Set(Dez);
+            if (s.night > 2 && s.walt != Fate.Refused) s.Set(Walt);
+            if (s.night > 3 && s.dez != Fate.Refused) s.Set(Dez);
             if (s.night > 4) s.Set(Maren);
             if (s.night > 5) s.Set(Caller);
             if (s.night > 6) { s.Set(Returned); s.Set(Lens); }

@@ -123,7 +123,7 @@ namespace Waterline
 
         void BathBodySync(Phase p)
         {
-            string dead = p == Phase.Morning ? BathBodyToday : null;
+            string dead = p == Phase.Day ? BathBodyToday : null;
             BathWaterUp(dead != null);
             if (dead == null)
             {
@@ -306,7 +306,7 @@ namespace Waterline
         IEnumerator BathBodyWatch(int day)
         {
             float nextDrip = 0f;
-            while (phase == Phase.Morning && state.night == day && bathBody != null)
+            while (phase == Phase.Day && state.night == day && bathBody != null)
             {
                 if (Time.time > nextDrip)
                 {
@@ -451,6 +451,10 @@ namespace Waterline
                 " scale" + (bathBody ? bathBody.transform.localScale.x.ToString("F2") : "-");
         }
 
+        // The game's start: the scene held the root object with the director on it.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void Launch() => new GameObject("Game").AddComponent<GameDirector>();
+
         void Awake()
         {
             I = this;
@@ -522,7 +526,7 @@ namespace Waterline
                     ? Mathf.Lerp(0.72f, 0.82f, Mathf.InverseLerp(3f, 7f, state.night))
                     : 0f);
                 Sfx.I.SetFlow(0f);
-                Sfx.I.SetClock(p == Phase.Morning ? 0.12f : 0.05f);
+                Sfx.I.SetClock(p == Phase.Day ? 0.12f : 0.05f);
             }
             foreach (var m in WorldSetup.rainMats)
                 if (m) m.SetFloat("_Amount", p == Phase.Epilogue ? 0f : 1f);
@@ -577,7 +581,7 @@ namespace Waterline
                 Hud.I.SetObjective(null);
                 return;
             }
-            Hud.I.ObjectiveVisible = !InMenu && !InputBlocked && !InDoorTalk && (phase == Phase.Morning || phase == Phase.Night);
+            Hud.I.ObjectiveVisible = !InMenu && !InputBlocked && !InDoorTalk && (phase == Phase.Day || phase == Phase.Night);
             if (Time.frameCount % 5 == 0 || InputBlocked)
                 Hud.I.SetObjective(Objective(false));
         }

@@ -159,9 +159,9 @@ namespace Waterline
                         Peephole.I.OpenView();
                         yield break;
                     }
-                    Sfx.Play("deadbolt", 0.6f, TVBehind, oneShot: true);
+                    Sfx.Play("deadbolt", 0.6f, TVBehind, keep: true);
                     yield return new WaitForSeconds(0.3f);
-                    Sfx.Play("pipe_knock", 0.25f, 1.8f, oneShot: true);
+                    Sfx.Play("pipe_knock", 0.25f, 1.8f, keep: true);
                     yield return Hud.I.Say("THEO", (state.night <= 2 ? "Deadbolt, chain. Locked up tight." : "Deadbolt, chain. That's all that stands between us and the stairs.")
                         + (state.door > 0 ? " {" + state.door + " board" + (state.door > 1 ? "s" : "") + "} across it." : ""));
                     break;
@@ -169,7 +169,7 @@ namespace Waterline
                 case "Bucket":
                     if (!state.Has("leak") || state.Has("bucketTaken")) yield break;
                     state.Set("bucketTaken"); StateVisuals.I.Apply(state);
-                    Sfx.Play("plank_drop", 0.4f, 1.6f, oneShot: true);
+                    Sfx.Play("plank_drop", 0.4f, 1.6f, keep: true);
                     yield return Hud.I.Say("THEO", "Got it.");
                     break;
                 case "Leak":
@@ -269,7 +269,7 @@ namespace Waterline
             yield return Hud.I.Fade(0.85f, 0.4f);
             for (int i = 0; i < sounds.Length; i++)
             {
-                Sfx.Play(sounds[i], 0.8f, UnityEngine.Random.Range(0.92f, 1.06f), oneShot: true);
+                Sfx.Play(sounds[i], 0.8f, UnityEngine.Random.Range(0.92f, 1.06f), keep: true);
                 yield return new WaitForSeconds(dur / Mathf.Max(1, sounds.Length));
             }
             state.actionsLeft = Mathf.Max(0, state.actionsLeft - 1);
@@ -455,8 +455,8 @@ namespace Waterline
                 }
                 Atmos.I.SetPower(i % 2 == 1); // odd flashes are the lights coming back on
                 if (i == 0) state.Set("flashlightUnlocked");
-                Sfx.Play("flashlight_click", 0.25f, 0.5f, oneShot: true);
-                if (i == 3 && shown) Sfx.Play("scare_stab", 0.85f, 1f, oneShot: true);
+                Sfx.Play("flashlight_click", 0.25f, 0.5f, keep: true);
+                if (i == 3 && shown) Sfx.Play("scare_stab", 0.85f, 1f, keep: true);
                 yield return new WaitForSeconds((i == 3 && shown) ? 0.45f : 0.08f + 0.06f * i);
                 if (seen) { Destroy(seen); seen = null; }
             }

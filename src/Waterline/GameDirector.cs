@@ -419,7 +419,7 @@ namespace Waterline
       pc.Teleport(new Vector3(0f, 0.05f, -3.45f), 180f, 0f);
       pc.SetFlash(true);
       Visitor.I.Spawn("Char_Walt", "Walt", 0, 0.6f, Visitor.StandPos, 0f);
-      Mutation.Apply(Visitor.I.SpawnExtra("Char_Walt", "Walt", 1, WhoInside, 180f), "Walt", 1);
+      Mutation.Apply(Visitor.I.SpawnExtra("Char_Walt", "Walt", 1, WhoInside, 180f), "Walt", 1, 0f);
     }
     private void LookAtWho(out float yaw, out float pitch)
     {

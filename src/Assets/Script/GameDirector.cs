@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using bs = Waterline.GameDirector;
 
 namespace Waterline
 {
@@ -141,6 +142,26 @@ namespace Waterline
             public string outcome;
             public System.Func<bool> show;
         }
+
+        // The kill scenes' shared state: the sleeve kill (MonsterKill) hands its own on in a br; the maw kill
+        // (FinalScene) keeps it on the director, handed on as bs.
+        struct br { public Transform monster; public float top; public PlayerController pc; public Vector3 toDoor; }
+        Vector3 toDoor, right; Transform monster, sockL; float top; PlayerController pc; MawFx maw; Light faceLight; Sleeve sleeveL; Vector3[] aims;
+
+        static br B(Transform monster, float top, PlayerController pc, Vector3 toDoor) { return new br { monster = monster, top = top, pc = pc, toDoor = toDoor }; }
+        static Vector3 SleeveMouth(Sleeve sl, Transform s, float side, Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = B(monster, top, pc, toDoor); return ArmRoot(sl, s, side, ref a); }
+        static Vector3 LiftFrom(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = B(monster, top, pc, toDoor); return PlayerFeet(ref a); }
+        static Vector3 StabPoint(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = B(monster, top, pc, toDoor); return PlayerChest(ref a); }
+        static Vector3 GripPoint(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = B(monster, top, pc, toDoor); return PlayerHead(ref a); }
+        Vector3 P() { var a = this; return PlayerFeet(ref a); }
+        Vector3 PC() { var a = this; return PlayerChest(ref a); }
+        Vector3 AnchorL() { var a = this; return PlayerHead(ref a); }
+        Vector3 PB() { var a = this; return MonsterMouth(ref a); }
+        Vector3 Near() { var a = this; return MonsterThroat(ref a); }
+        Vector3 Ligament() { var a = this; return MonsterFace(ref a); }
+        Vector3 SockL() { var a = this; return LeftArmRoot(ref a); }
+        Vector3 MawRim(int i) { var a = this; return AimPoint(i, ref a); }
+        void BasisAt() { var a = this; PlaceFaceLight(ref a); }
 
         static Vector3 ArmRoot(Sleeve sl, Transform s, float side, ref br a) { if (sl != null) return sl.Root; return s ? s.position + s.up * 0.035f : a.monster.position + Vector3.up * (a.top * 0.62f) + a.monster.right * side * 0.22f; }
         static Vector3 PlayerFeet(ref br a) { return a.pc.transform.position; }

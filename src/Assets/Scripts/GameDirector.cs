@@ -103,10 +103,10 @@ namespace Waterline
             if (boat) boat.Steady = true;
             pc.SetFlash(false);
             pc.EyeHeight = 1.30f;
-            yield return pc.MoveTo(new Vector3(-1.75f, 0.05f, 3.50f), 0, 30f, 0.5f, instant: true);
+            yield return pc.MoveTo(new Vector3(-1.75f, 0.05f, 3.50f), 0, 30f, 0.5f, keepDisabled: true);
             Sfx.Play("wood_creak", 0.45f, 1.2f);
             pc.EyeHeight = 0.95f;
-            yield return pc.MoveTo(new Vector3(-1.75f, 0.93f, 4.08f), 0, 40f, WatchEye, instant: true);
+            yield return pc.MoveTo(new Vector3(-1.75f, 0.93f, 4.08f), 0, 40f, WatchEye, keepDisabled: true);
             StartCoroutine(DoorBreaksBehind());
             pc.frozen = true;
             pc.lookFrozen = false;
@@ -144,7 +144,7 @@ namespace Waterline
             pc.EyeHeight = 0.80f;
             var seat = boat.Seat;
             yield return pc.MoveTo(seat ? seat.position : boat.Position,
-                seat ? seat.eulerAngles.y : 0f, 8f, 0.45f, instant: true);
+                seat ? seat.eulerAngles.y : 0f, 8f, 0.45f, keepDisabled: true);
             pc.lookFrozen = false;
             onRope = false;
         }
@@ -163,7 +163,7 @@ namespace Waterline
 
             var v = Visitor.I;
             v.Spawn("Char_Drowned", "Drowned", 2, 1f, new Vector3(0, 0, -3.6f), 0);
-            yield return v.Walk(new Vector3(0, 0, -3.6f), new Vector3(-1.75f, 0, 3.40f), advance: true, 1.2f, 1.3f);
+            yield return v.Walk(new Vector3(0, 0, -3.6f), new Vector3(-1.75f, 0, 3.40f), wet: true, 1.2f, 1.3f);
             Sfx.At("groan", v.VoicePos, TVEye, 0.8f, true);
         }
 
@@ -194,7 +194,7 @@ namespace Waterline
             pc.frozen = true;
             StartCoroutine(FollowSeat());
             boat.FixLine(false);
-            Sfx.At("rope_throw", boat.BowPoint, WatchEye, 0.8f, far: 20f);
+            Sfx.At("rope_throw", boat.BowPoint, WatchEye, 0.8f, maxDist: 20f);
 
             Vector3 crew = boat.Deckhand ? boat.Deckhand.position + Vector3.up * 1.6f : boat.Position + Vector3.up * 1.6f;
             yield return Hud.I.Say("RESCUER",
@@ -348,7 +348,7 @@ namespace Waterline
             var pc = PlayerController.I;
             pc.EyeHeight = 0.80f;
             yield return pc.MoveTo(boat.Seat ? boat.Seat.position : boat.Position,
-                boat.Seat ? boat.Seat.eulerAngles.y : 0f, 8f, 0.1f, instant: true);
+                boat.Seat ? boat.Seat.eulerAngles.y : 0f, 8f, 0.1f, keepDisabled: true);
             yield return Hud.I.Fade(0, 1);
             yield return BoatEpilogue();
         }
@@ -444,7 +444,7 @@ namespace Waterline
                     yield return Quiet(1.4f);
                     Sfx.At("wood_creak", new Vector3(-1.6f, 0.4f, -0.95f), 0.6f, WatchEye, false, 10f);
                     yield return Quiet(1.0f);
-                    yield return pc.MoveTo(feet, 64f, -14f, 1.1f, instant: true);
+                    yield return pc.MoveTo(feet, 64f, -14f, 1.1f, keepDisabled: true);
                     {
                         Vector3 at = new Vector3(-2.35f, 0, -1.25f);
                         var fig = Apparition(at, YawTo(at, pc.cam.transform.position), "Drowned", 2);
@@ -465,10 +465,10 @@ namespace Waterline
                     yield return Quiet(1.6f);
                     Sfx.At("wood_creak", new Vector3(-1.6f, 0.4f, -0.95f), 0.5f, 0.75f, false, 10f);
                     yield return Quiet(1.2f);
-                    yield return pc.MoveTo(feet, 66f, -8f, 1.2f, instant: true);
+                    yield return pc.MoveTo(feet, 66f, -8f, 1.2f, keepDisabled: true);
                     yield return Quiet(2.2f);
                     yield return Hud.I.Say("THEO", "Nothing. ...Nothing. Go to sleep, Theo.");
-                    yield return pc.MoveTo(feet, 90, -70, 1, instant: true);
+                    yield return pc.MoveTo(feet, 90, -70, 1, keepDisabled: true);
                     yield return Quiet(1.0f);
                     break;
                 case 4:
@@ -501,7 +501,7 @@ namespace Waterline
                 case 6:
                     Sfx.At("wood_creak", feet + new Vector3(1.4f, 0.4f, 0), TVBehindClose, 0.6f, false, 8f);
                     yield return Quiet(1.4f);
-                    yield return pc.MoveTo(feet, 90f, -14f, 1.2f, instant: true);
+                    yield return pc.MoveTo(feet, 90f, -14f, 1.2f, keepDisabled: true);
                     {
                         string who = "Drowned"; int stage = 2;
                         foreach (var q in state.guests) if (q.stage >= 1) { who = q.id; stage = Mathf.Max(2, q.stage); break; }

@@ -19,7 +19,7 @@ namespace Waterline
             // The cat hisses at it first.
             if (state.Has("biscuit")) yield return NightLife.I.CatHiss();
             yield return AmbientStairs(2, true);
-            Visitor.I.Spawn("Char_" + id, id, 0, 1f, Visitor.Stairs).AddComponent<EyeShine>().atDoor = true;
+            Visitor.I.Spawn("Char_" + id, id, 0, 1f, Visitor.Stairs, 0f).AddComponent<EyeShine>().atDoor = true;
             yield return Visitor.I.Walk(Visitor.Stairs, Visitor.StandPos, true, id == "Edith" ? 0.6f : 0.8f);
             yield return Visitor.I.TurnTo(0f);
 

@@ -115,7 +115,7 @@ namespace Waterline
             }
 
             if (holdListen) return requestText;
-            if (!Done("look") && gd.state != null && gd.state.night == 1 && gd.phase == Phase.Explore)
+            if (!Done("look") && gd.state != null && gd.state.night == 1 && gd.phase == Phase.Day)
             {
                 if (lookSince < 0f) lookSince = Time.time;
                 if (Time.time - lookSince > 25f) Mark("look");

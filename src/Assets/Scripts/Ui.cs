@@ -385,7 +385,7 @@ public class Hud : MonoBehaviour
     void UpdateDayActions()
     {
         var gd = GameDirector.I;
-        bool want = gd && gd.InGame && !gd.InMenu && gd.state != null && gd.phase == GameDirector.Phase.Day
+        bool want = gd && gd.InGame && !gd.InMenu && gd.state != null && gd.phase == Phase.Day
             && gd.state.night >= 2 && gd.state.night <= 7;
         if (dayActionsRoot.gameObject.activeSelf != want) dayActionsRoot.gameObject.SetActive(want);
         float hintY = want ? 94f : 12f;

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Waterline
 {
     public enum Phase { Day, Dusk, Night, Epilogue }
-    public enum Fate { Unknown, Safe, Dead, Shelter, Guest, Alive }
+    public enum Fate { Unknown, Safe, Dead, Shelter, Guest, Alive, Helped, Refused, Expelled, Gone, Drowned }
 
     [Serializable]
     public class Guest

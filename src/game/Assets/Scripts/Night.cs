@@ -69,7 +69,7 @@ namespace Waterline
                     if (unseen > 18f && Vector3.Distance(pos, new Vector3(-2.6f, 0f, 3.4f)) > 3f)
                     {
                         movedDone = true;
-                        StateVisuals.I.PoseGuest(mover, "Char_" + mover, new Vector3(-2.6f, 0f, 3.45f));
+                        StateVisuals.I.PoseGuest(mover, "Char_" + mover, new Vector3(-2.6f, 0f, 3.45f), 0f);
                         StartCoroutine(MovedGuestNoticed(mover));
                     }
                 }

@@ -81,7 +81,7 @@ namespace Waterline
                     Visitor.I.SpawnExtra("Char_Drowned", "Drowned", 2, new Vector3(-1.1f, 0, -5.6f), 30);
                     var turned2 = TurnedCandidate();
                     if (turned2 != "Drowned") Visitor.I.SpawnExtra("Char_" + turned2, turned2, 3, new Vector3(1.0f, 0, -5.4f), -30);
-                    if (!state.IsGuest("Edith") && state.edith != Fate.Normal && state.edith != Fate.Drowned)
+                    if (!state.IsGuest("Edith") && state.edith != Fate.Alive && state.edith != Fate.Drowned)
                         Visitor.I.SpawnExtra("Char_Edith", "Edith", 3, new Vector3(-2.2f, 0, -5.3f), 60);
                 }
                 bool pounding = t > 14f;

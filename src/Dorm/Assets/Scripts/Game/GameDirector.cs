@@ -445,6 +445,9 @@ namespace Waterline
             StartCoroutine(KillRun(k));
         }
 
+        // What the door is left at for a death: opened to it, or boarded shut until it gives way.
+        static class DoorDirection { public const int Open = 0, Closed = GameState.DoorMax; }
+
         IEnumerator KillRun(int k)
         {
             int ni = k == 1 ? 5 : k == 2 ? 6 : k == 3 ? 4 : 7;

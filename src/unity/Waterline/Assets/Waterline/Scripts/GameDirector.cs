@@ -207,7 +207,7 @@ namespace Waterline
             yield return Quiet(1.5f);
             if (visitorWaiting)
                 yield return Hud.I.Say("THEO", "Someone's knocking. At this hour? {(the front door)}",
-                    until: () => visitorWaiting && !doorEngaged);
+                    still: () => visitorWaiting && !doorEngaged);
         }
 
         static IEnumerator Seq(params IEnumerator[] parts) { foreach (var p in parts) yield return p; }

@@ -1,0 +1,62 @@
+// A plain stand-in for the Unity player: starts the game through the stand-in engine's player loop and takes
+// one command a line from standard input: wait S, key NAME, screen, quit, or an automation handler and its
+// argument. Between lines the game's time stands still; at the end of input the player quits.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Waterline;
+
+var handlers = new Dictionary<string, Func<string, string>>();
+void Add(Type type, string prefix, params string[] only)
+{
+    foreach (var m in type.GetMethods(BindingFlags.Public | BindingFlags.Static))
+        if (m.ReturnType == typeof(string) && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(string) }) && (only.Length == 0 || only.Contains(m.Name)))
+            handlers[prefix + m.Name.ToLowerInvariant().TrimEnd('_')] = a => (string)m.Invoke(null, new object[] { a });
+}
+Add(typeof(DebugHooks), "");
+Add(typeof(EndingTester), "");
+Add(typeof(ReelCapture), "reel");
+Add(typeof(KillFx), "", "DoorCheck", "Stains");
+Add(typeof(Loc), "", "Debug_");
+handlers["reelstart"] = a => ReelCapture.I ? ReelCapture.I.Begin(a) : "no reel capture";
+
+PlayerLoop.Boot(typeof(GameDirector).Assembly);
+string line;
+while (!PlayerLoop.Quit && (line = Console.ReadLine()) != null)
+{
+    line = line.Trim();
+    if (line.Length == 0) continue;
+    int sp = line.IndexOf(' ');
+    string name = (sp < 0 ? line : line.Substring(0, sp)).ToLowerInvariant(), arg = sp < 0 ? "" : line.Substring(sp + 1);
+    try
+    {
+        if (name == "quit") break;
+        else if (name == "wait") PlayerLoop.Run(float.Parse(arg, CultureInfo.InvariantCulture));
+        else if (name == "key") { if (Keyboard.TryPress(arg.Trim())) PlayerLoop.Frame(); else Console.WriteLine("unknown key: " + arg); }
+        else if (name == "screen") Console.WriteLine(ScreenText());
+        else if (handlers.TryGetValue(name, out var h)) Console.WriteLine(h(arg));
+        else Console.WriteLine("unknown command: " + name);
+    }
+    catch (Exception e) { Console.WriteLine("error: " + (e is TargetInvocationException t ? t.InnerException : e).Message); }
+}
+Application.Quit();
+PlayerPrefs.Save();
+
+// What the screen would show: the text of every active, enabled UI Text and TextMesh, in hierarchy order.
+static string ScreenText()
+{
+    var lines = new List<string>();
+    foreach (var c in UnityEngine.Object.FindObjectsByType<Component>(FindObjectsSortMode.None))
+    {
+        string text = c is Text t && t.enabled ? t.text : c is TextMesh m && (!m.GetComponent<Renderer>() || m.GetComponent<Renderer>().enabled) ? m.text : null;
+        text = Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
+        if (text.Length > 0) lines.Add(text);
+    }
+    return string.Join("\n", lines);
+}
