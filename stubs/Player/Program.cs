@@ -12,51 +12,73 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Waterline;
 
-var handlers = new Dictionary<string, Func<string, string>>();
-void Add(Type type, string prefix, params string[] only)
+public static class Player
 {
-    foreach (var m in type.GetMethods(BindingFlags.Public | BindingFlags.Static))
-        if (m.ReturnType == typeof(string) && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(string) }) && (only.Length == 0 || only.Contains(m.Name)))
-            handlers[prefix + m.Name.ToLowerInvariant().TrimEnd('_')] = a => (string)m.Invoke(null, new object[] { a });
-}
-Add(typeof(DebugHooks), "");
-Add(typeof(EndingTester), "");
-Add(typeof(ReelCapture), "reel");
-Add(typeof(KillFx), "", "DoorCheck", "Stains");
-Add(typeof(Loc), "", "Debug_");
-handlers["reelstart"] = a => ReelCapture.I ? ReelCapture.I.Begin(a) : "no reel capture";
+    static readonly Dictionary<string, Func<string, string>> handlers = new Dictionary<string, Func<string, string>>();
 
-PlayerLoop.Boot(typeof(GameDirector).Assembly);
-string line;
-while (!PlayerLoop.Quit && (line = Console.ReadLine()) != null)
-{
-    line = line.Trim();
-    if (line.Length == 0) continue;
-    int sp = line.IndexOf(' ');
-    string name = (sp < 0 ? line : line.Substring(0, sp)).ToLowerInvariant(), arg = sp < 0 ? "" : line.Substring(sp + 1);
-    try
+    static Player()
     {
-        if (name == "quit") break;
-        else if (name == "wait") PlayerLoop.Run(float.Parse(arg, CultureInfo.InvariantCulture));
-        else if (name == "key") { if (Keyboard.TryPress(arg.Trim())) PlayerLoop.Frame(); else Console.WriteLine("unknown key: " + arg); }
-        else if (name == "screen") Console.WriteLine(ScreenText());
-        else if (handlers.TryGetValue(name, out var h)) Console.WriteLine(h(arg));
-        else Console.WriteLine("unknown command: " + name);
+        Add(typeof(DebugHooks), "");
+        Add(typeof(EndingTester), "");
+        Add(typeof(ReelCapture), "reel");
+        Add(typeof(KillFx), "", "DoorCheck", "Stains");
+        Add(typeof(Loc), "", "Debug_");
+        handlers["reelstart"] = a => ReelCapture.I ? ReelCapture.I.Begin(a) : "no reel capture";
     }
-    catch (Exception e) { Console.WriteLine("error: " + (e is TargetInvocationException t ? t.InnerException : e).Message); }
-}
-Application.Quit();
-PlayerPrefs.Save();
 
-// What the screen would show: the text of every active, enabled UI Text and TextMesh, in hierarchy order.
-static string ScreenText()
-{
-    var lines = new List<string>();
-    foreach (var c in UnityEngine.Object.FindObjectsByType<Component>(FindObjectsSortMode.None))
+    // The automation handlers: public static string X(string), by their lower-case name less a trailing '_'.
+    static void Add(Type type, string prefix, params string[] only)
     {
-        string text = c is Text t && t.enabled ? t.text : c is TextMesh m && (!m.GetComponent<Renderer>() || m.GetComponent<Renderer>().enabled) ? m.text : null;
-        text = Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
-        if (text.Length > 0) lines.Add(text);
+        foreach (var m in type.GetMethods(BindingFlags.Public | BindingFlags.Static))
+            if (m.ReturnType == typeof(string) && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(string) }) && (only.Length == 0 || only.Contains(m.Name)))
+                handlers[prefix + m.Name.ToLowerInvariant().TrimEnd('_')] = a => (string)m.Invoke(null, new object[] { a });
     }
-    return string.Join("\n", lines);
+
+    public static void Main()
+    {
+        Start();
+        string line;
+        while (!PlayerLoop.Quit && (line = Console.ReadLine()) != null)
+        {
+            if (line.Trim() == "quit") break;
+            string said = Do(line);
+            if (said != null) Console.WriteLine(said);
+        }
+        Application.Quit();
+        PlayerPrefs.Save();
+    }
+
+    public static void Start() => PlayerLoop.Boot(typeof(GameDirector).Assembly);
+
+    // Runs one typed command and gives back what it prints, or null for none.
+    public static string Do(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0) return null;
+        int sp = line.IndexOf(' ');
+        string name = (sp < 0 ? line : line.Substring(0, sp)).ToLowerInvariant(), arg = sp < 0 ? "" : line.Substring(sp + 1);
+        try
+        {
+            if (name == "wait") PlayerLoop.Run(float.Parse(arg, CultureInfo.InvariantCulture));
+            else if (name == "key") { if (!Keyboard.TryPress(arg.Trim())) return "unknown key: " + arg; PlayerLoop.Frame(); }
+            else if (name == "screen") return ScreenText();
+            else if (handlers.TryGetValue(name, out var h)) return h(arg);
+            else return "unknown command: " + name;
+            return null;
+        }
+        catch (Exception e) { return "error: " + (e is TargetInvocationException t ? t.InnerException : e).Message; }
+    }
+
+    // What the screen would show: the text of every active, enabled UI Text and TextMesh, in hierarchy order.
+    static string ScreenText()
+    {
+        var lines = new List<string>();
+        foreach (var c in UnityEngine.Object.FindObjectsByType<Component>(FindObjectsSortMode.None))
+        {
+            string text = c is Text t && t.enabled ? t.text : c is TextMesh m && (!m.GetComponent<Renderer>() || m.GetComponent<Renderer>().enabled) ? m.text : null;
+            text = Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
+            if (text.Length > 0) lines.Add(text);
+        }
+        return string.Join("\n", lines);
+    }
 }

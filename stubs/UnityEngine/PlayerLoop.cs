@@ -37,10 +37,14 @@ namespace UnityEngine
 
         public static bool Quit => Application.quit;
 
-        // Calls the [RuntimeInitializeOnLoadMethod] methods of the game's assembly: SubsystemRegistration,
-        // BeforeSceneLoad, then AfterSceneLoad (the default).
+        // Starts the game afresh: unloads what runs, then calls the [RuntimeInitializeOnLoadMethod] methods of
+        // the game's assembly: SubsystemRegistration, BeforeSceneLoad, then AfterSceneLoad (the default).
         public static void Boot(Assembly game)
         {
+            foreach (var g in GameObject.roots.ToArray()) if (g.inWorld) g.Kill();
+            scripts.Clear(); running.Clear(); doomed.Clear(); timers.Clear();
+            Application.quit = false;
+            Time.timeScale = 1f;
             var calls = game.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>())).Where(x => x.a != null).ToList();
             foreach (var when in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad })

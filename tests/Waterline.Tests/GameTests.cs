@@ -1,0 +1,55 @@
+using Waterline;
+using Xunit;
+
+public class GameTests
+{
+    [Fact]
+    public void BootsToTheTitleAndNewGameStartsNightOne()
+    {
+        Game.Start();
+        Assert.Contains("NEW GAME", Player.Do("screen"));
+        Assert.Equal("NEW GAME | LANGUAGE: ENGLISH | QUIT", Player.Do("options"));
+        Player.Do("choose 1");
+        Player.Do("wait 5");
+        string info = Player.Do("info");
+        Assert.Contains("inGame=True", info);
+        Assert.Contains("\"night\":1", info);
+        Assert.Contains("IT HAS BEEN RAINING: 1 HOUR", Player.Do("screen"));
+    }
+
+    [Fact]
+    public void ADeathPlaysToItsEndCard()
+    {
+        Game.Start();
+        Assert.Equal("death 1", Player.Do("kill 1"));
+        Assert.True(Game.Shows("IT WASN'T HER.", 40));
+        Assert.Contains("NIGHT 5 BEGINS AGAIN.", Player.Do("screen"));
+    }
+
+    [Fact]
+    public void TheDoorGivingWayPlaysToItsEndCard()
+    {
+        Game.Start();
+        Player.Do("kill 3");
+        Assert.True(Game.Shows("THE DOOR GAVE WAY.", 40));
+        Assert.Equal(0, GameDirector.I.state.door);
+    }
+
+    [Fact]
+    public void AnEndingPlaysToItsEndCard()
+    {
+        Game.Start();
+        Assert.Equal("ending 5", Player.Do("play 5"));
+        Assert.True(Game.Shows("Thank you for playing.", 120));
+    }
+
+    [Fact]
+    public void TheHudIsBuiltAndShowsASoundsCaption()
+    {
+        Game.Start();
+        Assert.NotNull(Hud.I.pixel);
+        Player.Do("night 2");
+        Assert.True(Game.Shows("[THE PHONE IS RINGING]", 40));
+        Assert.Contains("IT HAS BEEN RAINING: 1 DAY   POWER: ON   FLOOR 10", Player.Do("screen"));
+    }
+}
