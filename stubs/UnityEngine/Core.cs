@@ -8,13 +8,13 @@ using System.Linq;
 using System.Reflection;
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
     public enum Space { World, Self }
-    public enum CursorLockMode { None, Locked, Confined }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
-    public enum SystemLanguage { English, Russian, Ukrainian, Unknown }
+    public enum CursorLockMode { None, Locked }
+    public enum PrimitiveType { Capsule, Cylinder, Cube, Plane, Quad }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, SubsystemRegistration }
+    public enum SystemLanguage { English, Russian, Ukrainian }
 
     public partial class Object
     {
@@ -22,7 +22,6 @@ namespace UnityEngine
         readonly int id = ++nextId;
         internal bool destroyed;
         public virtual string name { get; set; } = "";
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object o) => o is Object x ? this == x : o == null && destroyed;
         public override int GetHashCode() => id;
@@ -53,13 +52,11 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, false, null);
+        public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Copy(original, parent, worldPositionStays, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Copy(original, null, false, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Copy(original, parent, false, (position, rotation));
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Copy(original, parent, worldPositionStays);
 
-        static Object Copy(Object original, Transform parent, bool stays, (Vector3, Quaternion)? pose)
+        static Object Copy(Object original, Transform parent, bool stays)
         {
             if (original is GameObject || original is Component)
             {
@@ -68,8 +65,7 @@ namespace UnityEngine
                 GameObject copy = GameObject.CloneTree(src, map);
                 copy.name = src.name + "(Clone)";
                 copy.transform.SetParentQuiet(parent, stays);
-                if (pose is (Vector3 p, Quaternion r)) { copy.transform.position = p; copy.transform.rotation = r; }
-                else if (parent && !stays) { copy.transform.localPosition = src.transform.localPosition; copy.transform.localRotation = src.transform.localRotation; }
+                if (parent && !stays) { copy.transform.localPosition = src.transform.localPosition; copy.transform.localRotation = src.transform.localRotation; }
                 foreach (var pair in map) if (pair.Value is Component c) CopyFields(pair.Key, c, map);
                 copy.SetWorld(true);
                 return map[original];
@@ -114,9 +110,7 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") {}
         public GameObject(string name) : this(name, true) {}
         public GameObject(string name, params Type[] components) : this(name, true) { foreach (var t in components) AddComponent(t); }
         internal GameObject(string name, bool world)
@@ -138,7 +132,6 @@ namespace UnityEngine
 
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null ? inWorld : transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
         public void SetActive(bool on) { if (active == on) return; active = on; Refresh(); }
         internal void Refresh() { foreach (var t in transform.Tree()) foreach (var c in t.gameObject.comps.ToArray()) if (c is Behaviour b) b.Refresh(); }
         internal void SetWorld(bool world) { foreach (var t in transform.Tree()) t.gameObject.inWorld = world; Refresh(); }
@@ -242,7 +235,6 @@ namespace UnityEngine
         public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -326,7 +318,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine c) { if (c != null) PlayerLoop.Stop(c); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in PlayerLoop.running.ToArray()) if (c.routine == routine && c.owner == this) PlayerLoop.Stop(c); }
         public void StopAllCoroutines() { foreach (var c in PlayerLoop.running.ToArray()) if (c.owner == this) PlayerLoop.Stop(c); }
-        public void Invoke(string method, float time) => PlayerLoop.Later(time, () => { if (this) Call(method); });
     }
 
     public partial class ScriptableObject : Object
@@ -359,7 +350,6 @@ namespace UnityEngine
         }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.up_) if (t == p) return true; return false; }
         public void SetAsLastSibling() { if (up_ != null) { up_.children.Remove(this); up_.children.Add(this); } }
-        public int GetSiblingIndex() => up_ != null ? up_.children.IndexOf(this) : 0;
 
         // A child by name, or a path of names ("Furniture/9C_Armchair"), inactive ones included.
         public Transform Find(string path)
@@ -373,7 +363,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             SetParentQuiet(p, worldPositionStays);
@@ -429,18 +418,14 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
 
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 p) => LookAt(p, Vector3.up);
         public void LookAt(Vector3 p, Vector3 worldUp) { if ((p - position).sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(p - position, worldUp); }
         public void Rotate(Vector3 eulers, Space space = Space.Self) => Rotate(Quaternion.Euler(eulers), space);
-        public void Rotate(float x, float y, float z, Space space = Space.Self) => Rotate(new Vector3(x, y, z), space);
-        public void Rotate(Vector3 axis, float angle, Space space = Space.Self) => Rotate(Quaternion.AngleAxis(angle, axis), space);
         void Rotate(Quaternion q, Space space) { if (space == Space.Self) localRotation = lr * q; else rotation = q * rotation; }
         public void RotateAround(Vector3 point, Vector3 axis, float angle)
         {
@@ -469,10 +454,10 @@ namespace UnityEngine
     public static partial class Debug
     {
         public static bool isDebugBuild => true;
-        public static void Log(object m) => Console.Error.WriteLine(m);
+        internal static void Log(object m) => Console.Error.WriteLine(m);
         public static void LogWarning(object m) => Console.Error.WriteLine("Warning: " + m);
         public static void LogError(object m) => Console.Error.WriteLine("Error: " + m);
-        public static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
+        internal static void LogException(Exception e) => Console.Error.WriteLine("Exception: " + e);
     }
 
     public static partial class Application
@@ -550,10 +535,11 @@ namespace UnityEngine
         }
     }
 }
+// Only so that the namespace that src/ names in its using directives is there.
 namespace UnityEngine.SceneManagement { public static partial class SceneManager {} }
 namespace UnityEngine
 {
-    [AttributeUsage(AttributeTargets.Method)] public class RuntimeInitializeOnLoadMethodAttribute : Attribute { public RuntimeInitializeOnLoadMethodAttribute() {} public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType t) { loadType = t; } public RuntimeInitializeLoadType loadType; }
+    [AttributeUsage(AttributeTargets.Method)] public class RuntimeInitializeOnLoadMethodAttribute : Attribute { public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType t) { loadType = t; } public RuntimeInitializeLoadType loadType; }
     [AttributeUsage(AttributeTargets.Class)] public class DefaultExecutionOrderAttribute : Attribute { public DefaultExecutionOrderAttribute(int order) { this.order = order; } public int order; }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public class RequireComponentAttribute : Attribute { public RequireComponentAttribute(Type t) { type = t; } public Type type; }
     [AttributeUsage(AttributeTargets.Field)] public class RangeAttribute : Attribute { public RangeAttribute(float min, float max) {} }

@@ -121,8 +121,7 @@ namespace Unity.Collections
         public NativeArray(int length, Allocator allocator) { a = new T[length]; }
         public int Length => a.Length;
         public bool IsCreated => a != null;
-        public T this[int i] { get => a[i]; set => a[i] = value; }
         public void Dispose() => a = null;
     }
-    public enum Allocator { Temp, TempJob, Persistent }
+    public enum Allocator { Persistent }
 }

@@ -5,11 +5,10 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Digit0, Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
-        Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
-        Enter, NumpadEnter, Escape, Space, Tab, Backspace, LeftShift, UpArrow, DownArrow, LeftArrow, RightArrow,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
+        A, D, E, F, Q, R, S, W,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
+        Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
+        Enter, NumpadEnter, Escape, Space, Tab, LeftShift, UpArrow, DownArrow, LeftArrow, RightArrow, F11
     }
 
     public partial class Keyboard
@@ -78,10 +77,9 @@ namespace UnityEngine.InputSystem.Controls
         bool queued;
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
-        public bool wasReleasedThisFrame { get; private set; }
         // Stand-in: held down for the next frame the loop runs, released on the frame after.
         public void Press() => queued = true;
-        internal void Set(bool down) { wasPressedThisFrame = down && !isPressed; wasReleasedThisFrame = isPressed && !down; isPressed = down; }
+        internal void Set(bool down) { wasPressedThisFrame = down && !isPressed; isPressed = down; }
         internal void Step() { bool down = queued && !isPressed; if (down) queued = false; Set(down); }
     }
     public partial class KeyControl : ButtonControl {}

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore, Collide }
 
     public partial struct RaycastHit
     {

@@ -13,8 +13,6 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float s; public WaitForSeconds(float seconds) { s = seconds; } }
     public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float s; public WaitForSecondsRealtime(float time) { s = time; } }
     public sealed class WaitForEndOfFrame : YieldInstruction {}
-    public sealed class WaitUntil : YieldInstruction { internal readonly Func<bool> f; public WaitUntil(Func<bool> predicate) { f = predicate; } }
-    public sealed class WaitWhile : YieldInstruction { internal readonly Func<bool> f; public WaitWhile(Func<bool> predicate) { f = predicate; } }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -29,7 +27,7 @@ namespace UnityEngine
 
     public static class PlayerLoop
     {
-        public const float FrameTime = 1f / 60f;
+        const float FrameTime = 1f / 60f;
         static readonly List<MonoBehaviour> scripts = new List<MonoBehaviour>();
         internal static readonly List<Coroutine> running = new List<Coroutine>();
         internal static readonly List<Object> doomed = new List<Object>();
@@ -96,8 +94,6 @@ namespace UnityEngine
                 case Coroutine _: return false;
                 case WaitForSeconds _: return Time.time >= c.until;
                 case WaitForSecondsRealtime _: return Time.unscaledTime >= c.until;
-                case WaitUntil w: return w.f();
-                case WaitWhile w: return !w.f();
                 default: return true;
             }
         }
@@ -128,7 +124,6 @@ namespace UnityEngine
                 if (y is Coroutine child) { if (child.done) continue; child.waiters.Add(c); return; }
                 if (y is WaitForSeconds ws) c.until = Time.time + ws.s;
                 if (y is WaitForSecondsRealtime wr) c.until = Time.unscaledTime + wr.s;
-                if ((y is WaitUntil || y is WaitWhile) && Ready(c)) continue;
                 return;
             }
         }

@@ -5,11 +5,11 @@ using System.Text.RegularExpressions;
 using UnityEngine.UI;
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal }
 
     public partial class Canvas : Behaviour
     {
@@ -151,5 +151,6 @@ namespace UnityEngine.UI
         public float matchWidthOrHeight, scaleFactor = 1;
     }
 }
+// Only so that the namespaces that src/ names in its using directives are there.
 namespace UnityEngine.EventSystems { public partial class EventSystem : Behaviour {} }
 namespace UnityEngine.InputSystem.UI { public partial class InputSystemUIInputModule : Behaviour {} }
