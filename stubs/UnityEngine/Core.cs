@@ -64,8 +64,14 @@ namespace UnityEngine
                 var map = new Dictionary<Object, Object>();
                 GameObject copy = GameObject.CloneTree(src, map);
                 copy.name = src.name + "(Clone)";
+                // Without a parent, or keeping its world pose, the copy stands where the original stands.
+                if (stays || parent == null)
+                {
+                    copy.transform.localPosition = src.transform.position;
+                    copy.transform.localRotation = src.transform.rotation;
+                    copy.transform.localScale = src.transform.lossyScale;
+                }
                 copy.transform.SetParentQuiet(parent, stays);
-                if (parent && !stays) { copy.transform.localPosition = src.transform.localPosition; copy.transform.localRotation = src.transform.localRotation; }
                 foreach (var pair in map) if (pair.Value is Component c) CopyFields(pair.Key, c, map);
                 copy.SetWorld(true);
                 return map[original];
@@ -493,8 +499,8 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
     }
 
-    // Reads the Resources folder that ships beside the game: each file there is an asset named after it.
-    // A text or JSON file loads as a TextAsset; any other file is a blank asset of the type asked for.
+    // Reads the Resources folder that ships beside the game: each file there is an asset named after it, of the
+    // type asked for. A TextAsset holds the file's text; any other asset is blank.
     public static partial class Resources
     {
         static readonly Dictionary<(string, Type), Object> loaded = new Dictionary<(string, Type), Object>();
@@ -512,24 +518,20 @@ namespace UnityEngine
             string dir = Path.Combine(Root, path);
             if (!Directory.Exists(dir)) return new T[0];
             return Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal)
-                .Select(f => Asset(f, typeof(T)) as T).Where(a => a != null).ToArray();
+                .Select(f => (T)Asset(f, typeof(T))).ToArray();
         }
         public static void UnloadAsset(Object asset) {}
 
         static Object Asset(string file, Type type)
         {
             if (loaded.TryGetValue((file, type), out var o)) return o;
-            string ext = Path.GetExtension(file).ToLowerInvariant(), name = Path.GetFileNameWithoutExtension(file);
-            Type kind = ext == ".json" || ext == ".txt" ? typeof(TextAsset) : ext == ".prefab" ? typeof(GameObject) : ext == ".mat" ? typeof(Material)
-                : ext == ".ttf" || ext == ".fontsettings" ? typeof(Font) : ext == ".shader" ? typeof(Shader) : ext == ".png" ? typeof(Texture2D)
-                : ext == ".wav" || ext == ".ogg" ? typeof(AudioClip) : ext == ".mixer" ? typeof(Audio.AudioMixer) : typeof(Object);
-            if (!type.IsAssignableFrom(kind)) return null;
-            o = kind == typeof(TextAsset) ? new TextAsset { text = File.ReadAllText(file) }
-                : kind == typeof(GameObject) ? new GameObject(name, false)
-                : kind == typeof(Material) ? new Material(Shader.Find(name))
-                : kind == typeof(Texture2D) ? new Texture2D(1, 1)
-                : kind == typeof(AudioClip) ? AudioClip.Create(name, 1, 1, 44100, false)
-                : (Object)Activator.CreateInstance(kind, true);
+            string name = Path.GetFileNameWithoutExtension(file);
+            o = type == typeof(TextAsset) ? new TextAsset { text = File.ReadAllText(file) }
+                : type == typeof(GameObject) ? new GameObject(name, false)
+                : type == typeof(Material) ? new Material(Shader.Find(name))
+                : type == typeof(Texture2D) ? new Texture2D(1, 1)
+                : type == typeof(AudioClip) ? AudioClip.Create(name, 1, 1, 44100, false)
+                : (Object)Activator.CreateInstance(type, true);
             o.name = name;
             return loaded[(file, type)] = o;
         }

@@ -51,11 +51,12 @@ namespace UnityEngine
                         try { m.Invoke(null, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        // Runs the frames of the given seconds of game time (at least one frame); false once the game quit.
+        // Runs the frames of the given seconds of game time (at least one frame), or of real time while the
+        // game's time is stopped (time scale 0); false once the game quit.
         public static bool Run(float seconds)
         {
-            float end = Time.time + seconds;
-            do Frame(); while (!Quit && Time.time < end - 1e-4f && (Time.timeScale > 0f || Time.unscaledTime < end));
+            float end = Time.time + seconds - 1e-4f, endReal = Time.unscaledTime + seconds - 1e-4f;
+            do Frame(); while (!Quit && Time.time < end && (Time.timeScale > 0f || Time.unscaledTime < endReal));
             return !Quit;
         }
 

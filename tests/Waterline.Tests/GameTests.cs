@@ -18,6 +18,22 @@ public class GameTests
     }
 
     [Fact]
+    public void EscapePausesTheGameAndEnterResumesIt()
+    {
+        Game.Start();
+        Player.Do("choose 1");
+        Player.Do("wait 5");
+        Player.Do("key escape");
+        Player.Do("wait 1");
+        Assert.Equal("RESUME | CONTROLS | LANGUAGE: ENGLISH | RESTART NIGHT | QUIT TO TITLE | QUIT GAME", Player.Do("options"));
+        Assert.Equal(0f, UnityEngine.Time.timeScale);
+        Player.Do("key enter");
+        Player.Do("wait 1");
+        Assert.Equal(1f, UnityEngine.Time.timeScale);
+        Assert.Contains("inGame=True menu=False", Player.Do("info"));
+    }
+
+    [Fact]
     public void ADeathPlaysToItsEndCard()
     {
         Game.Start();
