@@ -349,7 +349,7 @@ public class Hud : MonoBehaviour
 
     public void SetSubtitle(string s) { subtitle.text = Rich(Loc.T(s)); }
     public string SubtitleText { get { return subtitle ? subtitle.text : ""; } }
-    public void Toast(string s, float dur = 2.5f) { }
+    public void Toast(string s, float dur = 2.5f) { toast.text = Loc.T(s); toastUntil = Time.time + dur; }
 
     // Persistent control help; clears itself after `dur` seconds, or holds forever at 0.
     public void Hint(string s, float dur = 8f) { hint.text = Loc.T(s); hintUntil = dur > 0f ? Time.time + dur : 0f; }
