@@ -19,7 +19,7 @@ namespace UnityEngine
     public partial class Object
     {
         static int nextId;
-        readonly int id = ++nextId;
+        int id = ++nextId;
         internal bool destroyed;
         public virtual string name { get; set; } = "";
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -77,7 +77,7 @@ namespace UnityEngine
                 return map[original];
             }
             var o = (Object)original.MemberwiseClone();
-            typeof(Object).GetField("id", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, ++nextId);
+            o.id = ++nextId;
             o.name = original.name + "(Clone)";
             foreach (var f in Fields(o.GetType(), true)) f.SetValue(o, Duplicate(f.GetValue(o), null));
             return o;

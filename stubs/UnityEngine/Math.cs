@@ -304,6 +304,13 @@ namespace UnityEngine
         }
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
         public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+        // The box around this one's eight corners taken through the matrix (local to world).
+        internal Bounds Through(Matrix4x4 m)
+        {
+            var b = new Bounds(m.MultiplyPoint3x4(center), Vector3.zero);
+            for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(center + Vector3.Scale(extents, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
+            return b;
+        }
         public override string ToString() => $"Center: {center}, Extents: {extents}";
     }
 

@@ -20,14 +20,7 @@ namespace UnityEngine
         public bool enabled = true;
         public bool isTrigger;
         // The world bounds of the local box (center, size) through the transform.
-        protected Bounds World(Vector3 center, Vector3 size)
-        {
-            var m = transform.localToWorldMatrix;
-            var b = new Bounds(m.MultiplyPoint3x4(center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-                b.Encapsulate(m.MultiplyPoint3x4(center + Vector3.Scale(size * 0.5f, new Vector3((i & 1) * 2 - 1, (i & 2) - 1, (i & 4) / 2 - 1))));
-            return b;
-        }
+        protected Bounds World(Vector3 center, Vector3 size) => new Bounds(center, size).Through(transform.localToWorldMatrix);
         public virtual Bounds bounds => World(Vector3.zero, Vector3.zero);
     }
 

@@ -272,10 +272,7 @@ namespace UnityEngine
                     if (f == null || f.sharedMesh == null) return new Bounds(t.position, Vector3.zero);
                     lb = f.sharedMesh.bounds;
                 }
-                var m = t.localToWorldMatrix; var c = lb.center; var e = lb.extents;
-                var r = new Bounds(m.MultiplyPoint3x4(c - e), Vector3.zero);
-                for (int i = 1; i < 8; i++) r.Encapsulate(m.MultiplyPoint3x4(c + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-                return r;
+                return lb.Through(t.localToWorldMatrix);
             }
         }
     }
