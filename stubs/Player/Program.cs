@@ -44,8 +44,7 @@ public static class Player
             string said = Do(line);
             if (said != null) Console.WriteLine(said);
         }
-        Application.Quit();
-        PlayerPrefs.Save();
+        PlayerPrefs.Save();   // saved prefs outlive the run, whether the game quit or the input ended
     }
 
     public static void Start() => PlayerLoop.Boot(typeof(GameDirector).Assembly);

@@ -393,11 +393,9 @@ namespace UnityEngine
             var r = new RectTransform { lp = lp, lr = lr, ls = ls, up_ = up_ };
             r.Attach(gameObject);
             if (up_ != null) up_.children[up_.children.IndexOf(this)] = r;
-            else GameObject.roots.Remove(gameObject);
             foreach (var c in children) { c.up_ = r; r.children.Add(c); }
             children.Clear();
             gameObject.SwapTransform(r);
-            if (up_ == null) GameObject.roots.Add(gameObject);
         }
 
         public Vector3 localPosition { get => lp; set => lp = value; }

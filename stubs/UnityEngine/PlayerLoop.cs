@@ -52,12 +52,11 @@ namespace UnityEngine
         }
 
         // Runs the frames of the given seconds of game time (at least one frame), or of real time while the
-        // game's time is stopped (time scale 0); false once the game quit.
-        public static bool Run(float seconds)
+        // game's time is stopped (time scale 0), or until the game quits.
+        public static void Run(float seconds)
         {
             float end = Time.time + seconds - 1e-4f, endReal = Time.unscaledTime + seconds - 1e-4f;
             do Frame(); while (!Quit && Time.time < end && (Time.timeScale > 0f || Time.unscaledTime < endReal));
-            return !Quit;
         }
 
         public static void Frame()
@@ -80,7 +79,6 @@ namespace UnityEngine
             foreach (var c in running.ToList()) if (!c.done && c.wait is WaitForEndOfFrame) Step(c);
             foreach (var o in doomed.ToList()) { doomed.Remove(o); Try(() => o.Kill()); }
             scripts.RemoveAll(s => s.destroyed);
-            if (Quit) PlayerPrefs.Save();
         }
 
         static void Try(Action a) { try { a(); } catch (Exception e) { Debug.LogException(e); } }
