@@ -451,9 +451,14 @@ namespace Waterline
                 " scale" + (bathBody ? bathBody.transform.localScale.x.ToString("F2") : "-");
         }
 
-        // The game's start: the scene held the root object with the director on it.
+        // The game's start: the scene held the root object with the Library and the director on it.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
-        static void Launch() => new GameObject("Game").AddComponent<GameDirector>();
+        static void Launch()
+        {
+            var game = new GameObject("Game");
+            game.AddComponent<Library>().prefabs = Resources.LoadAll<GameObject>("Library");
+            game.AddComponent<GameDirector>();
+        }
 
         void Awake()
         {

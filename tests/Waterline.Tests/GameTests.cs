@@ -60,6 +60,16 @@ public class GameTests
     }
 
     [Fact]
+    public void EndingTwoRunsThroughTheBoatEpilogue()
+    {
+        Game.Start();
+        Player.Do("play 2");
+        Assert.True(Game.Shows("2. \"No. Nobody.\"", 90));
+        Player.Do("choose 1");
+        Assert.True(Game.Shows("Thank you for playing.", 90));
+    }
+
+    [Fact]
     public void TheHudIsBuiltAndShowsASoundsCaption()
     {
         Game.Start();
