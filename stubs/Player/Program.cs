@@ -1,6 +1,6 @@
 // A plain stand-in for the Unity player: starts the game through the stand-in engine's player loop and takes
-// one command a line from standard input: wait S, key NAME, screen, quit, or an automation handler and its
-// argument. Between lines the game's time stands still; at the end of input the player quits.
+// one command a line from standard input: wait S, key NAME, hold NAME S, mouse DX DY, screen, quit, or an
+// automation handler and its argument. Between lines the game's time stands still; at the end of input the player quits.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -59,7 +59,20 @@ public static class Player
         try
         {
             if (name == "wait") PlayerLoop.Run(float.Parse(arg, CultureInfo.InvariantCulture));
-            else if (name == "key") { if (!Keyboard.TryPress(arg.Trim())) return "unknown key: " + arg; PlayerLoop.Frame(); }
+            else if (name == "key" || name == "hold")
+            {
+                string[] a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var key = a.Length > 0 ? Keyboard.Named(a[0]) : null;
+                if (key == null) return "unknown key: " + arg;
+                if (name == "key") { key.Press(); PlayerLoop.Frame(); }
+                else { key.Hold(true); PlayerLoop.Run(float.Parse(a[1], CultureInfo.InvariantCulture)); key.Hold(false); }
+            }
+            else if (name == "mouse")
+            {
+                string[] a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                Mouse.current.delta.Move(new Vector2(float.Parse(a[0], CultureInfo.InvariantCulture), float.Parse(a[1], CultureInfo.InvariantCulture)));
+                PlayerLoop.Frame();
+            }
             else if (name == "screen") return ScreenText();
             else if (handlers.TryGetValue(name, out var h)) return h(arg);
             else return "unknown command: " + name;
@@ -68,7 +81,8 @@ public static class Player
         catch (Exception e) { return "error: " + (e is TargetInvocationException t ? t.InnerException : e).Message; }
     }
 
-    // What the screen would show: the text of every active, enabled UI Text and TextMesh, in hierarchy order.
+    // What the screen would show: the text of every active, enabled UI Text and TextMesh, in hierarchy order, then
+    // the labels that the last frame's OnGUI pass drew.
     static string ScreenText()
     {
         var lines = new List<string>();
@@ -78,6 +92,7 @@ public static class Player
             text = Regex.Replace(text ?? "", "<[^>]*>", "").Trim();
             if (text.Length > 0) lines.Add(text);
         }
+        lines.AddRange(GUI.Labels);
         return string.Join("\n", lines);
     }
 }

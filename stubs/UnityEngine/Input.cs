@@ -1,4 +1,4 @@
-// A plain stand-in for the Unity engine: the Input System's keyboard and mouse, which a caller presses.
+// A plain stand-in for the Unity engine: the Input System's keyboard and mouse, which a caller presses, holds and moves.
 using System;
 using UnityEngine.InputSystem.Controls;
 namespace UnityEngine.InputSystem
@@ -38,14 +38,13 @@ namespace UnityEngine.InputSystem
         public KeyControl rightArrowKey => this[Key.RightArrow];
         public KeyControl f11Key => this[Key.F11];
 
-        // Stand-in: presses the key named like the Input System's Key ("e", "digit1", "escape"; "shift" is LeftShift)
-        // for the next frame; false if no key has that name.
-        public static bool TryPress(string name)
+        // Stand-in: the key named like the Input System's Key ("e", "digit1", "escape"; "shift" is LeftShift), or null.
+        public static KeyControl Named(string name)
         {
             if (string.Equals(name, "shift", StringComparison.OrdinalIgnoreCase)) name = "LeftShift";
             foreach (var key in Enum.GetValues<Key>())
-                if (key.ToString().Equals(name, StringComparison.OrdinalIgnoreCase)) { current[key].Press(); return true; }
-            return false;
+                if (key.ToString().Equals(name, StringComparison.OrdinalIgnoreCase)) return current[key];
+            return null;
         }
 
         internal void Step()
@@ -61,7 +60,7 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; } = new Mouse();
         public readonly ButtonControl leftButton = new ButtonControl(), rightButton = new ButtonControl();
         public readonly Vector2Control position = new Vector2Control(), delta = new Vector2Control(), scroll = new Vector2Control();
-        internal void Step() { leftButton.Step(); rightButton.Step(); }
+        internal void Step() { leftButton.Step(); rightButton.Step(); delta.Step(); }
     }
 
     // Frame stepping, called by the loop once at the start of every frame.
@@ -74,19 +73,24 @@ namespace UnityEngine.InputSystem.Controls
 {
     public partial class ButtonControl
     {
-        bool queued;
+        bool queued, held;
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
         // Stand-in: held down for the next frame the loop runs, released on the frame after.
         public void Press() => queued = true;
+        // Stand-in: held down from the next frame the loop runs until it is let go, which it is at once.
+        public void Hold(bool down) { held = down; if (!down) Set(false); }
         internal void Set(bool down) { wasPressedThisFrame = down && !isPressed; isPressed = down; }
-        internal void Step() { bool down = queued && !isPressed; if (down) queued = false; Set(down); }
+        internal void Step() { bool down = held || queued && !isPressed; if (down) queued = false; Set(down); }
     }
     public partial class KeyControl : ButtonControl {}
 
-    // Nothing moves the stand-in's mouse: its values read zero.
+    // The stand-in's mouse moves only when a caller moves it: the move reads for the next frame, then zero.
     public partial class Vector2Control
     {
-        public Vector2 ReadValue() => default;
+        Vector2 queued, value;
+        public Vector2 ReadValue() => value;
+        public void Move(Vector2 by) => queued += by;
+        internal void Step() { value = queued; queued = default; }
     }
 }

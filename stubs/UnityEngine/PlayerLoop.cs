@@ -75,7 +75,9 @@ namespace UnityEngine
             foreach (var t in timers.Where(t => t.at <= Time.time).ToList()) { timers.Remove(t); Try(t.act); }
             foreach (var c in running.ToList()) if (!c.done && c.frame != Time.frameCount && !(c.wait is WaitForEndOfFrame) && Ready(c)) Step(c);
             foreach (var s in now) if (s.live && s.started && !s.destroyed) s.Call("LateUpdate");
+            GUI.drawn.Clear();
             foreach (var s in now) if (s.live && s.started && !s.destroyed) s.Call("OnGUI");
+            GUI.Labels = GUI.drawn.ToArray();
             foreach (var c in running.ToList()) if (!c.done && c.wait is WaitForEndOfFrame) Step(c);
             foreach (var o in doomed.ToList()) { doomed.Remove(o); Try(() => o.Kill()); }
             scripts.RemoveAll(s => s.destroyed);

@@ -1,6 +1,7 @@
 // A plain stand-in for the Unity engine: the UI types, fonts and immediate-mode GUI. Nothing is drawn;
 // each keeps what is set on it.
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine.UI;
 namespace UnityEngine
@@ -92,7 +93,10 @@ namespace UnityEngine
     public static partial class GUI
     {
         public static GUISkin skin = new GUISkin();
-        public static void Label(Rect position, string text, GUIStyle style) {}
+        // Stand-in: the texts that the last frame's OnGUI pass drew as labels, in order.
+        public static string[] Labels { get; internal set; } = new string[0];
+        internal static readonly List<string> drawn = new List<string>();
+        public static void Label(Rect position, string text, GUIStyle style) => drawn.Add(text);
     }
     public partial class GUISkin { public GUIStyle label = new GUIStyle(); }
     public partial class GUIStyleState { public Color textColor; }

@@ -34,6 +34,29 @@ public class GameTests
     }
 
     [Fact]
+    public void HeldKeysWalkThePlayerAndTheMouseTurnsIt()
+    {
+        Game.Start();
+        Player.Do("choose 1");
+        Player.Do("wait 5");
+        var pc = PlayerController.I;
+        float z = pc.transform.position.z;
+        Player.Do("hold w 1");
+        Assert.Equal(pc.walkSpeed, pc.transform.position.z - z, 1);
+        Player.Do("mouse 100 0");
+        Assert.Equal(100 * pc.sensitivity, pc.Yaw, 3);
+    }
+
+    [Fact]
+    public void TheCharacterViewersStatusIsOnScreen()
+    {
+        Game.Start();
+        Player.Do("charview 1");
+        Player.Do("wait 0.1");
+        Assert.Contains("DEBUG Edith", Player.Do("screen"));
+    }
+
+    [Fact]
     public void ADeathPlaysToItsEndCard()
     {
         Game.Start();
