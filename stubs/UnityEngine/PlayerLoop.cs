@@ -1,7 +1,8 @@
-// A plain stand-in for the Unity engine: the player loop and coroutines. Boot calls the game's
-// [RuntimeInitializeOnLoadMethod] methods in Unity's order; each Frame then runs 1/60 s: Start, Update,
-// coroutines, LateUpdate, OnGUI, end of frame, destroys. An exception in any of them is logged to
-// standard error and the frame goes on; a coroutine that threw ends there. Application.Quit ends the run.
+// A plain stand-in for the Unity engine: the player loop and coroutines. Boot calls the game's editor
+// [InitializeOnLoadMethod] methods, then its [RuntimeInitializeOnLoadMethod] ones in Unity's order; each Frame then
+// runs 1/Time.captureFramerate s while that is set, else 1/60 s: Start, Update, coroutines, LateUpdate, OnGUI, end
+// of frame, destroys. An exception in any of them is logged to standard error and the frame goes on; a coroutine
+// that threw ends there. Application.Quit ends the run.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -35,16 +36,20 @@ namespace UnityEngine
 
         public static bool Quit => Application.quit;
 
-        // Starts the game afresh: unloads what runs, then calls the [RuntimeInitializeOnLoadMethod] methods of
-        // the game's assembly: SubsystemRegistration, BeforeSceneLoad, then AfterSceneLoad (the default).
+        // Starts the game afresh: unloads what runs, then calls the methods of the game's assembly that the editor
+        // calls as it loads ([InitializeOnLoadMethod]), then those that play calls ([RuntimeInitializeOnLoadMethod]):
+        // SubsystemRegistration, BeforeSceneLoad, then AfterSceneLoad (the default).
         public static void Boot(Assembly game)
         {
             foreach (var g in GameObject.roots.ToArray()) if (g.inWorld) g.Kill();
             scripts.Clear(); running.Clear(); doomed.Clear(); timers.Clear();
             Application.quit = false;
             Time.timeScale = 1f;
-            var calls = game.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                .Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>())).Where(x => x.a != null).ToList();
+            Time.captureFramerate = 0;
+            var methods = game.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)).ToList();
+            foreach (var m in methods.Where(m => m.IsDefined(typeof(UnityEditor.InitializeOnLoadMethodAttribute))))
+                try { m.Invoke(null, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            var calls = methods.Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>())).Where(x => x.a != null).ToList();
             foreach (var when in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad })
                 foreach (var (m, a) in calls)
                     if (a.loadType == when)
@@ -63,9 +68,9 @@ namespace UnityEngine
         {
             if (Quit) return;
             Time.frameCount++;
-            Time.unscaledDeltaTime = FrameTime;
-            Time.deltaTime = FrameTime * Time.timeScale;
-            Time.unscaledTime += FrameTime;
+            Time.unscaledDeltaTime = Time.captureFramerate > 0 ? 1f / Time.captureFramerate : FrameTime;
+            Time.deltaTime = Time.unscaledDeltaTime * Time.timeScale;
+            Time.unscaledTime += Time.unscaledDeltaTime;
             Time.time += Time.deltaTime;
             InputSystem.InputFrame.Next();
 

@@ -176,7 +176,7 @@ namespace UnityEngine
         public void ReadPixels(Rect r, int dx, int dy, bool recalculateMipMaps = true)
         {
             for (int y = dy; y < dy + (int)r.height && y < height; y++)
-                for (int x = dx; x < dx + (int)r.width && x < width; x++) px[y * width + x] = (Color32)Color.black;
+                Array.Fill(px, (Color32)Color.black, y * width + dx, Math.Max(0, Math.Min((int)r.width, width - dx)));
         }
         public byte[] EncodeToPNG()
         {

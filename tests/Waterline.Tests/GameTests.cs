@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
 using Waterline;
 using Xunit;
 
@@ -90,6 +93,29 @@ public class GameTests
         Assert.True(Game.Shows("2. \"No. Nobody.\"", 90));
         Player.Do("choose 1");
         Assert.True(Game.Shows("Thank you for playing.", 90));
+    }
+
+    [Fact]
+    public void AReelSceneRecordsItsTakeAndWritesItsCues()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ReelCapture.FlagPath));
+        File.WriteAllText(ReelCapture.FlagPath, "1");
+        try
+        {
+            Game.Start();
+            Assert.Equal("started door", Player.Do("reelscene door"));
+            Player.Do("wait 5");
+            Assert.Matches(@"^rec \d+ \| door running .* dt 0\.0333$", Player.Do("reelstatus"));
+            Player.Do("wait 30");
+            Assert.Equal("door done", ReelCapture.SceneState);
+            Assert.True(File.Exists(ReelCapture.I.LastPath));
+            string cues = File.ReadAllText(Path.ChangeExtension(ReelCapture.I.LastPath, ".json"));
+            int frames = int.Parse(Regex.Match(cues, "\"frames\":(\\d+)").Groups[1].Value);
+            Assert.Contains("{\"f\":" + frames + ",\"t\":" + (frames / 30f).ToString("0.000", CultureInfo.InvariantCulture) + ",\"k\":\"mark\",\"v\":\"end\"}", cues);
+            Assert.Contains("\"k\":\"mark\",\"v\":\"knock\"", cues);
+            Assert.Contains("Daddy, please. It's cold out here.\"}", cues);
+        }
+        finally { File.Delete(ReelCapture.FlagPath); }
     }
 
     [Fact]
