@@ -56,23 +56,19 @@ public static class Player
         if (line.Length == 0) return null;
         int sp = line.IndexOf(' ');
         string name = (sp < 0 ? line : line.Substring(0, sp)).ToLowerInvariant(), arg = sp < 0 ? "" : line.Substring(sp + 1);
+        string[] words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        float Number(int i) => float.Parse(words[i], CultureInfo.InvariantCulture);
         try
         {
             if (name == "wait") PlayerLoop.Run(float.Parse(arg, CultureInfo.InvariantCulture));
             else if (name == "key" || name == "hold")
             {
-                string[] a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                var key = a.Length > 0 ? Keyboard.Named(a[0]) : null;
+                var key = words.Length > 0 ? Keyboard.Named(words[0]) : null;
                 if (key == null) return "unknown key: " + arg;
                 if (name == "key") { key.Press(); PlayerLoop.Frame(); }
-                else { key.Hold(true); PlayerLoop.Run(float.Parse(a[1], CultureInfo.InvariantCulture)); key.Hold(false); }
+                else { key.Hold(true); PlayerLoop.Run(Number(1)); key.Hold(false); }
             }
-            else if (name == "mouse")
-            {
-                string[] a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                Mouse.current.delta.Move(new Vector2(float.Parse(a[0], CultureInfo.InvariantCulture), float.Parse(a[1], CultureInfo.InvariantCulture)));
-                PlayerLoop.Frame();
-            }
+            else if (name == "mouse") { Mouse.current.delta.Move(new Vector2(Number(0), Number(1))); PlayerLoop.Frame(); }
             else if (name == "screen") return ScreenText();
             else if (handlers.TryGetValue(name, out var h)) return h(arg);
             else return "unknown command: " + name;

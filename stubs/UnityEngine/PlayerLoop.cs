@@ -82,7 +82,6 @@ namespace UnityEngine
             foreach (var s in now) if (s.live && s.started && !s.destroyed) s.Call("LateUpdate");
             GUI.drawn.Clear();
             foreach (var s in now) if (s.live && s.started && !s.destroyed) s.Call("OnGUI");
-            GUI.Labels = GUI.drawn.ToArray();
             foreach (var c in running.ToList()) if (!c.done && c.wait is WaitForEndOfFrame) Step(c);
             foreach (var o in doomed.ToList()) { doomed.Remove(o); Try(() => o.Kill()); }
             scripts.RemoveAll(s => s.destroyed);

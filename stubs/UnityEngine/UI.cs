@@ -93,9 +93,10 @@ namespace UnityEngine
     public static partial class GUI
     {
         public static GUISkin skin = new GUISkin();
-        // Stand-in: the texts that the last frame's OnGUI pass drew as labels, in order.
-        public static string[] Labels { get; internal set; } = new string[0];
+        // Stand-in: the texts that the last frame's OnGUI pass drew as labels, in order; the loop empties it as a
+        // pass begins.
         internal static readonly List<string> drawn = new List<string>();
+        public static IReadOnlyList<string> Labels => drawn;
         public static void Label(Rect position, string text, GUIStyle style) => drawn.Add(text);
     }
     public partial class GUISkin { public GUIStyle label = new GUIStyle(); }
