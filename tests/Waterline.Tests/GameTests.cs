@@ -82,7 +82,20 @@ public class GameTests
     {
         Game.Start();
         Assert.Equal("ending 5", Player.Do("play 5"));
+        Player.Do("wait 3");
+        var fog = UnityEngine.RenderSettings.fogColor;
+        int skyId = UnityEngine.Shader.PropertyToID("_WL_AmbientSky");
+        var sky = UnityEngine.Shader.GetGlobalColor(skyId);
+        // Under the water, then out of it: the room's fog is its own again.
+        Player.Do("wait 53");
+        Assert.NotEqual(fog, UnityEngine.RenderSettings.fogColor);
+        Player.Do("teleport 10,0.05,0");
+        Player.Do("wait 1");
+        Assert.Equal(fog, UnityEngine.RenderSettings.fogColor);
+        // A tide begun over the glowing one still leaves the room's ambient as it was.
+        TideFx.Begin(false);
         Assert.True(Game.Shows("Thank you for playing.", 120));
+        Assert.Equal(sky, UnityEngine.Shader.GetGlobalColor(skyId));
     }
 
     [Fact]

@@ -48,7 +48,7 @@ namespace Waterline
 
         void Build()
         {
-            if (mat != null) return;
+            if (eyes[0] != null) return;
             face = Mutation.Find(transform, "_SockFace");
             var g = Library.Mat("WL_Glow");
             mat = g ? new Material(g) { name = "EyeShine" } : null;

@@ -91,7 +91,7 @@ namespace Waterline
 
         public static void End()
         {
-            if (I) Destroy(I.gameObject);
+            if (I) DestroyImmediate(I.gameObject);
             I = null;
         }
 
@@ -780,6 +780,7 @@ namespace Waterline
             float t = Time.time;
             // Eyes below the surface = you are in it. Not the level at your feet.
             bool inWater = head && head.position.y < level - 0.02f && LevelAt(head.position) > 0f;
+            float was = under;
             under = Mathf.MoveTowards(under, inWater ? 1f : 0f, dt * 2.5f);
 
             ca.colorFilter.value = Color.Lerp(Color.white, new Color(0.78f, 0.96f, 1f), Mathf.Clamp01(glowShown * 0.55f + under * 0.45f));
@@ -794,10 +795,10 @@ namespace Waterline
             overlay.color = new Color(0.02f, 0.14f, 0.16f, 0.38f * under);
             if (muffle) muffle.cutoffFrequency = Mathf.Lerp(22000f, 520f, under);
 
-            // Head under the surface: close the fog in to a dark teal.
-            if (under > 0.001f)
+            // Head under the surface: close the fog in to a dark teal; back out, the room's own fog.
+            if (under > 0.001f || was > 0f)
             {
-                RenderSettings.fog = true;
+                RenderSettings.fog = fogOn0 || under > 0f;
                 RenderSettings.fogColor = Color.Lerp(fog0, new Color(0.03f, 0.15f, 0.17f), under);
                 RenderSettings.fogStartDistance = Mathf.Lerp(fogStart0, 0f, under);
                 RenderSettings.fogEndDistance = Mathf.Lerp(fogEnd0, 4.5f, under);
