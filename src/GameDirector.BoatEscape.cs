@@ -51,7 +51,7 @@ namespace Waterline
             {
                 Sfx.At("wood_creak", sill, 0.8f, 1.1f);
                 yield return Quiet(1.0f);
-                Sfx.At("wood_crack", sill, TVEye, 1.2f);
+                Sfx.At("wood_crack", sill, 0.9f, 1.2f);
                 yield return Quiet(0.5f);
                 state.window--;
                 Sfx.Play("plank_drop", 0.6f, 1.1f);
@@ -74,7 +74,7 @@ namespace Waterline
                 ropeThrown = true;
                 yield return Hud.I.Say("THEO", "Hollis's bucket rope. {Catch!}");
                 yield return boat.CatchBucketLine();
-                StartCoroutine(Hud.I.Say("RESCUER", "Got it! Haul in, we're bending our line on!", "voice_man", TVEye, boat.BowPoint + Vector3.up));
+                StartCoroutine(Hud.I.Say("RESCUER", "Got it! Haul in, we're bending our line on!", "voice_man", 0.9f, boat.BowPoint + Vector3.up));
             }
             else if (!lineTied)
             {
@@ -106,7 +106,7 @@ namespace Waterline
             yield return pc.MoveTo(new Vector3(-1.75f, 0.05f, 3.50f), 0, 30f, 0.5f, keepDisabled: true);
             Sfx.Play("wood_creak", 0.45f, 1.2f);
             pc.EyeHeight = 0.95f;
-            yield return pc.MoveTo(new Vector3(-1.75f, 0.93f, 4.08f), 0, 40f, WatchEye, keepDisabled: true);
+            yield return pc.MoveTo(new Vector3(-1.75f, 0.93f, 4.08f), 0, 40f, 0.7f, keepDisabled: true);
             StartCoroutine(DoorBreaksBehind());
             pc.frozen = true;
             pc.lookFrozen = false;
@@ -130,17 +130,17 @@ namespace Waterline
             const float Wait = 0.45f;
             float d = 0;
             float eye0 = pc.EyeHeight;
-            while (d < TVBehindClose)
+            while (d < 0.55f)
             {
                 d += Time.deltaTime;
-                float k = Mathf.Clamp01(d / TVBehindClose);
+                float k = Mathf.Clamp01(d / 0.55f);
                 pc.EyeHeight = Mathf.Lerp(eye0, 0.80f, k);
                 pc.transform.position = Vector3.Lerp(dive0, boat.LandingPoint, k) + Vector3.up * (Wait * 4 * k * (1 - k));
                 yield return null;
             }
-            Sfx.Play("plank_drop", TVEye, WatchEye);
+            Sfx.Play("plank_drop", 0.9f, 0.7f);
             Sfx.Play("water_splash", 0.35f, 1.2f);
-            pc.Shake(TVEye, 0.3f);
+            pc.Shake(0.9f, 0.3f);
             pc.EyeHeight = 0.80f;
             var seat = boat.Seat;
             yield return pc.MoveTo(seat ? seat.position : boat.Position,
@@ -152,19 +152,19 @@ namespace Waterline
         IEnumerator DoorBreaksBehind()
         {
             Sfx.Play("wood_crack", 1f, 1f);
-            Sfx.Play("door_slam", 1f, WatchEye);
+            Sfx.Play("door_slam", 1f, 0.7f);
             var panel = World.T("FrontDoor");
             if (panel) panel.localRotation = Quaternion.Euler(0, -78f, 0);
             state.door = 0;
             StateVisuals.I.Apply(state);
             PlayerController.I.Shake(0.6f, 0.4f);
-            Sfx.I.SetSong(WatchEye);
+            Sfx.I.SetSong(0.7f);
             StartCoroutine(Hud.I.Say("THEO", "The door. {They're in.} Don't look back. Don't look back."));
 
             var v = Visitor.I;
             v.Spawn("Char_Drowned", "Drowned", 2, 1f, new Vector3(0, 0, -3.6f), 0);
             yield return v.Walk(new Vector3(0, 0, -3.6f), new Vector3(-1.75f, 0, 3.40f), wet: true, 1.2f, 1.3f);
-            Sfx.At("groan", v.VoicePos, TVEye, 0.8f, true);
+            Sfx.At("groan", v.VoicePos, 0.9f, 0.8f, true);
         }
 
         IEnumerator FollowSeat()
@@ -194,12 +194,12 @@ namespace Waterline
             pc.frozen = true;
             StartCoroutine(FollowSeat());
             boat.FixLine(false);
-            Sfx.At("rope_throw", boat.BowPoint, WatchEye, 0.8f, maxDist: 20f);
+            Sfx.At("rope_throw", boat.BowPoint, 0.7f, 0.8f, maxDist: 20f);
 
             Vector3 crew = boat.Deckhand ? boat.Deckhand.position + Vector3.up * 1.6f : boat.Position + Vector3.up * 1.6f;
             yield return Hud.I.Say("RESCUER",
                 evacuated.Count > 0 ? "Got him! That's all of them. {Go!}" : "Got him! {Go, go!}",
-                "voice_man", TVEye, crew);
+                "voice_man", 0.9f, crew);
             boat.Steady = false;
             boat.SetMode(RescueBoat.Mode.Away);
             float awayAt = Time.time;
@@ -223,7 +223,7 @@ namespace Waterline
                 if (at != Vector3.zero)
                 {
                     InputBlocked = true;
-                    yield return pc.LookAt(at, TVEye);
+                    yield return pc.LookAt(at, 0.9f);
                     InputBlocked = false;
                 }
                 string line = id == "Edith" ? "I left my good coat in there. Fifty years in that flat, and I'm thinking about a coat."
@@ -239,7 +239,7 @@ namespace Waterline
             yield return Quiet(2f);
             while (Time.time - awayAt < 15f) yield return null;
 
-            yield return Hud.I.Say("RESCUER", "You held that door a long time. ...Anyone in the city? {Someone waiting for you?}", "voice_man", TVEye, crew);
+            yield return Hud.I.Say("RESCUER", "You held that door a long time. ...Anyone in the city? {Someone waiting for you?}", "voice_man", 0.9f, crew);
 
             var opts = new List<string>();
             var keys = new List<string>();
@@ -271,24 +271,24 @@ namespace Waterline
             string key = keys[pick];
             string resp = SpokenPart(opts[pick]);
             if (resp != null) yield return Hud.I.Say("THEO", resp);
-            yield return Quiet(key == "none" ? 1.4f : TVEye);
+            yield return Quiet(key == "none" ? 1.4f : 0.9f);
 
             switch (key)
             {
                 case "promise":
-                    yield return Hud.I.Say("RESCUER", "Across? ...There's a boat going over at first light. No promises about what's on the other side.", "voice_man", TVEye, crew);
+                    yield return Hud.I.Say("RESCUER", "Across? ...There's a boat going over at first light. No promises about what's on the other side.", "voice_man", 0.9f, crew);
                     break;
                 case "stay":
-                    yield return Hud.I.Say("RESCUER", "Then she did what you told her. That's something. There's a boat going over at first light.", "voice_man", TVEye, crew);
+                    yield return Hud.I.Say("RESCUER", "Then she did what you told her. That's something. There's a boat going over at first light.", "voice_man", 0.9f, crew);
                     break;
                 case "dead":
-                    yield return Hud.I.Say("RESCUER", "Lines are down all over. Doesn't mean anything. There's a boat going over at first light.", "voice_man", TVEye, crew);
+                    yield return Hud.I.Say("RESCUER", "Lines are down all over. Doesn't mean anything. There's a boat going over at first light.", "voice_man", 0.9f, crew);
                     break;
                 case "missed":
-                    yield return Hud.I.Say("RESCUER", "Then you've got something to tell her. There's a boat going over at first light.", "voice_man", TVEye, crew);
+                    yield return Hud.I.Say("RESCUER", "Then you've got something to tell her. There's a boat going over at first light.", "voice_man", 0.9f, crew);
                     break;
                 default:
-                    yield return Hud.I.Say("RESCUER", "...Alright. Keep your head down. It's a long way to dry ground.", "voice_man", TVEye, crew);
+                    yield return Hud.I.Say("RESCUER", "...Alright. Keep your head down. It's a long way to dry ground.", "voice_man", 0.9f, crew);
                     break;
             }
             InputBlocked = true;
@@ -409,7 +409,7 @@ namespace Waterline
             // worth looking at.
             float far = 4.5f;
             if (Physics.Raycast(from, fwd, out var hit, 6f, int.MaxValue, QueryTriggerInteraction.Ignore))
-                far = hit.distance - WatchEye;
+                far = hit.distance - 0.7f;
             if (far < (relaxed ? 1.6f : 2.4f)) return false;
             spot = new Vector3(from.x, 0, from.z) + fwd * far;
             return true;
@@ -442,21 +442,21 @@ namespace Waterline
             {
                 case 2:
                     yield return Quiet(1.4f);
-                    Sfx.At("wood_creak", new Vector3(-1.6f, 0.4f, -0.95f), 0.6f, WatchEye, false, 10f);
+                    Sfx.At("wood_creak", new Vector3(-1.6f, 0.4f, -0.95f), 0.6f, 0.7f, false, 10f);
                     yield return Quiet(1.0f);
                     yield return pc.MoveTo(feet, 64f, -14f, 1.1f, keepDisabled: true);
                     {
                         Vector3 at = new Vector3(-2.35f, 0, -1.25f);
                         var fig = Apparition(at, YawTo(at, pc.cam.transform.position), "Drowned", 2);
                         Vector3 eye = at + new Vector3(-0.45f, 1.50f, -0.2f);
-                        var l = FaintLight(eye, new Color(TVBehindClose, 0.75f, WatchEye), 1.6f, 0);
+                        var l = FaintLight(eye, new Color(0.55f, 0.75f, 0.7f), 1.6f, 0);
                         const float Keep = 2.2f;
                         for (float k = 0; k < Keep; k += Time.deltaTime)
                         {
-                            l.intensity = Mathf.Lerp(0, WatchEye, k / Keep);
+                            l.intensity = Mathf.Lerp(0, 0.7f, k / Keep);
                             yield return null;
                         }
-                        Sfx.At("breath_wet", at + Vector3.up * 1.5f, WatchEye, TVEye, false, 8f);
+                        Sfx.At("breath_wet", at + Vector3.up * 1.5f, 0.7f, 0.9f, false, 8f);
                         yield return Quiet(1.0f);
                         yield return Lunge(fig, l, 0.55f);
                     }
@@ -472,7 +472,7 @@ namespace Waterline
                     yield return Quiet(1.0f);
                     break;
                 case 4:
-                    Sfx.At("water_drip", pc.cam.transform.position + Vector3.up * 0.3f, WatchEye, 1.0f, false, 6f);
+                    Sfx.At("water_drip", pc.cam.transform.position + Vector3.up * 0.3f, 0.7f, 1.0f, false, 6f);
                     yield return Quiet(1.3f);
                     Sfx.At("water_drip", pc.cam.transform.position + Vector3.up * 0.3f, 0.8f, 0.95f, false, 6f);
                     {
@@ -487,11 +487,11 @@ namespace Waterline
                             fig.transform.rotation = Quaternion.Euler(90, YawTo(spot, new Vector3(-4.5f,0,-2.3f)), 0);
                             fig.transform.position = spot - fig.transform.rotation * (Vector3.up * 1.55f);
                         }
-                        var l = FaintLight(spot + Vector3.down * 0.45f, new Color(0.5f, WatchEye, 0.68f), 1.4f, 0);
+                        var l = FaintLight(spot + Vector3.down * 0.45f, new Color(0.5f, 0.7f, 0.68f), 1.4f, 0);
                         const float Keep = 3.2f;
                         for (float k = 0; k < Keep; k += Time.deltaTime)
                         {
-                            l.intensity = Mathf.Lerp(0, TVBehindClose, k / Keep);
+                            l.intensity = Mathf.Lerp(0, 0.55f, k / Keep);
                             yield return null;
                         }
                         yield return Quiet(0.6f);
@@ -499,7 +499,7 @@ namespace Waterline
                     }
                     break;
                 case 6:
-                    Sfx.At("wood_creak", feet + new Vector3(1.4f, 0.4f, 0), TVBehindClose, 0.6f, false, 8f);
+                    Sfx.At("wood_creak", feet + new Vector3(1.4f, 0.4f, 0), 0.55f, 0.6f, false, 8f);
                     yield return Quiet(1.4f);
                     yield return pc.MoveTo(feet, 90f, -14f, 1.2f, keepDisabled: true);
                     {
@@ -508,12 +508,12 @@ namespace Waterline
                         Vector3 at = new Vector3(-2.75f, 0, -2.3f);
                         var fig = Apparition(at, YawTo(at, pc.cam.transform.position), who, stage);
                         Vector3 eye = at + new Vector3(-0.5f, 1.4f, 0);
-                        var l = FaintLight(eye, new Color(TVBehindClose, 0.72f, WatchEye), 1.5f, 0);
+                        var l = FaintLight(eye, new Color(0.55f, 0.72f, 0.7f), 1.5f, 0);
                         for (float k = 0; k < 2f; k += Time.deltaTime) { l.intensity = Mathf.Lerp(0, 0.65f, k / 2f); yield return null; }
                         if (who != "Drowned")
                             yield return Hud.I.Say(who.ToUpper(), "...Theo. Come and see the water.", GuestVoice(who), 0.82f, at + Vector3.up * 1.5f);
                         else
-                            Sfx.At("breath_wet", at + Vector3.up * 1.5f, WatchEye, 0.85f, false, 8f);
+                            Sfx.At("breath_wet", at + Vector3.up * 1.5f, 0.7f, 0.85f, false, 8f);
                         yield return Quiet(0.8f);
                         yield return Lunge(fig, l, 0.5f);
                     }

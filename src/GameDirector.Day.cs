@@ -21,7 +21,7 @@ namespace Waterline
                 yield return MirrorIntro();
             else if (n == 4 && state.Has("mirrorN3"))
             {
-                Sfx.At("pipe_knock_33", RadiatorPos, TVEye, 1f, false, 14f);
+                Sfx.At("pipe_knock_33", RadiatorPos, 0.9f, 1f, false, 14f);
                 yield return Pause(3.4f);
                 yield return Muse("THEO", "Three and three. Hollis is up. The {mirror} is still taped to the broom handle.");
             }
@@ -87,7 +87,7 @@ namespace Waterline
             Quaternion rest = phone ? phone.localRotation : Quaternion.identity;
             while (phoneRinging && t < limit && phase == Phase.Day)
             {
-                ringing = Sfx.At("phone_ring", pos, TVEye, 1f, false, 16f);
+                ringing = Sfx.At("phone_ring", pos, 0.9f, 1f, false, 16f);
                 float w = 0f;
                 while (w < 3.4f && phoneRinging)    // ring-ring-pause
                 {
@@ -138,7 +138,7 @@ namespace Waterline
                     yield return pc.MoveTo(sp, yaw, 6f, Mathf.Clamp(0.25f + d.magnitude * 0.35f, 0.3f, 0.8f));
             }
             Sfx.Play("phone_pickup", vol);
-            if (p != null) yield return p.Lift(WatchEye);
+            if (p != null) yield return p.Lift(0.7f);
             else yield return new WaitForSeconds(0.5f);
         }
 
@@ -434,7 +434,7 @@ namespace Waterline
                 return;
             var talking = TalkingGuests();
             if (talking.Count == 0 || Time.time - lastGuestRemark < 20f) return;
-            if (Random.value > WatchEye) return;
+            if (Random.value > 0.7f) return;
             var g = talking[Random.Range(0, talking.Count)];
             string line = ReactionLine(g, action);
             if (line == null) return;

@@ -211,16 +211,16 @@ namespace Waterline
 
         IEnumerator ThrowComment(int n, bool reaches, bool clear)
         {
-            yield return Quiet(TVEye);
+            yield return Quiet(0.9f);
             if (reaches)
                 yield return Hud.I.Say("RESCUER", "Line's on your sill! {Make it fast} and we'll hold her against the wall!",
-                    "voice_man", TVEye, RescueBoat.I.BowPoint + Vector3.up);
+                    "voice_man", 0.9f, RescueBoat.I.BowPoint + Vector3.up);
             else if (n == 1)
                 yield return Hud.I.Say("THEO", "Short! The current's pushing them off.");
             else if (!clear)
                 yield return Hud.I.Say("THEO", "It hit the window - {the window has to be clear!}");
             else
-                yield return Hud.I.Say("RESCUER", "Again! Stand by!", "voice_man", TVEye, RescueBoat.I.BowPoint + Vector3.up);
+                yield return Hud.I.Say("RESCUER", "Again! Stand by!", "voice_man", 0.9f, RescueBoat.I.BowPoint + Vector3.up);
         }
 
         // ---------- helpers ----------
@@ -370,7 +370,7 @@ namespace Waterline
             var boat = RescueBoat.I;
             if (state.window > 0 && !state.windowBroken)
             {
-                Sfx.At("wood_crack", new Vector3(-1.75f, 1.5f, 3.75f), WatchEye, 1.2f, false, 18);
+                Sfx.At("wood_crack", new Vector3(-1.75f, 1.5f, 3.75f), 0.7f, 1.2f, false, 18);
                 yield return Quiet(0.4f);
                 state.window--;
                 Sfx.At("plank_drop", new Vector3(-2.2f, 0.2f, 3.5f), 0.6f, 1.1f, false, 18);
@@ -405,7 +405,7 @@ namespace Waterline
         {
             if (lineTied) return;
             lineTied = true;
-            Sfx.At("rope_bucket", RescueBoat.Radiator, WatchEye, 0.9f, false, 18);
+            Sfx.At("rope_bucket", RescueBoat.Radiator, 0.7f, 0.9f, false, 18);
             if (RescueBoat.I) RescueBoat.I.FixLine(true);
         }
 
@@ -440,7 +440,7 @@ namespace Waterline
             }
             guestDescending = false;
             if (evacuated.Count > 0)
-                StartCoroutine(Hud.I.Say("RESCUER", "Got them! {You're last - come on!}", "voice_man", TVEye, RescueBoat.I.BowPoint + Vector3.up));
+                StartCoroutine(Hud.I.Say("RESCUER", "Got them! {You're last - come on!}", "voice_man", 0.9f, RescueBoat.I.BowPoint + Vector3.up));
         }
 
         IEnumerator GuestJump(string id)
@@ -451,7 +451,7 @@ namespace Waterline
             if (go == null || boat == null) { SeatInBoat(id); yield break; }
             ArmsUp(go, -55f);
 
-            Vector3 a = go.transform.position, b = new Vector3(-1.75f, TVEye, 4.08f);
+            Vector3 a = go.transform.position, b = new Vector3(-1.75f, 0.9f, 4.08f);
             Sfx.At("wood_creak", b, 0.45f, 1.2f, false, 8);
             float t = 0;
             while (t < 0.8f)
@@ -474,7 +474,7 @@ namespace Waterline
                 if (go) go.transform.position = Vector3.Lerp(c, boat.LandingPoint, q) + Vector3.up * (0.5f * 4 * q * (1 - q));
                 yield return null;
             }
-            Sfx.At("plank_drop", boat.LandingPoint, 0.8f, WatchEye, false, 16);
+            Sfx.At("plank_drop", boat.LandingPoint, 0.8f, 0.7f, false, 16);
             Sfx.At("water_splash", boat.LandingPoint + Vector3.forward * 0.8f, 0.35f, 1.2f, false, 16);
             if (go == null) yield break;
             ArmsUp(go, 0f);

@@ -200,7 +200,7 @@ namespace Waterline
             for (float s = 0f; s < len; s += speed * Time.deltaTime)
             {
                 f.position = Vector3.Lerp(from, to, s / len);
-                if ((acc += speed * Time.deltaTime) > 0.6f) { acc = 0f; Sfx.At("step_wet_" + (step++ % 4), f.position, TVEye, 0.75f); }
+                if ((acc += speed * Time.deltaTime) > 0.6f) { acc = 0f; Sfx.At("step_wet_" + (step++ % 4), f.position, 0.9f, 0.75f); }
                 LookAtPoint(f.position + Vector3.up * (TopOf(f) - 0.15f));
                 yield return null;
             }
@@ -484,7 +484,7 @@ namespace Waterline
             if (k <= 2)
             {
                 yield return OpenDoor(-70f, 0.6f);
-                Sfx.Play(k == 1 ? "voice_wrong_girl" : "groan", 1f, TVEye, true);
+                Sfx.Play(k == 1 ? "voice_wrong_girl" : "groan", 1f, 0.9f, true);
                 yield return Quiet(0.35f);
                 yield return MonsterKill(who, false,
                     k == 1 ? "IT WASN'T HER." : "IT WASN'T WALT ANYMORE.",
@@ -497,7 +497,7 @@ namespace Waterline
                 {
                     v.Knock(i % 2 == 0 ? "door_slam" : "door_slam_2", 1f, Random.Range(0.85f, 1f));
                     pc.Shake(0.6f, 0.4f);
-                    yield return Quiet(TVEye);
+                    yield return Quiet(0.9f);
                 }
                 yield return MonsterKill(who, true, "THE DOOR GAVE WAY.",
                     k == 3 ? "THE BARRICADE BROKE. THERE IS STILL WOOD IN THE FURNITURE."
@@ -565,7 +565,7 @@ namespace Waterline
         {
             PlayerController p = PlayerController.I;
             bool was = p.flashOn;
-            if (was) { p.SetFlash(false); Sfx.Play("flashlight_click", 0.4f, TVEye, true); }
+            if (was) { p.SetFlash(false); Sfx.Play("flashlight_click", 0.4f, 0.9f, true); }
             return was;
         }
     }

@@ -20,7 +20,7 @@ namespace Waterline
 			// A red pool lit from below, out by the mask: the wet red held close to the child's face in the dark.
 			faceLight = new GameObject("MawLight").AddComponent<Light>();
 			faceLight.type = LightType.Point; faceLight.shadows = LightShadows.None;
-			faceLight.color = new Color(1f, TVEye, 0.72f); faceLight.range = 1.1f; faceLight.intensity = 1.25f;
+			faceLight.color = new Color(1f, 0.9f, 0.72f); faceLight.range = 1.1f; faceLight.intensity = 1.25f;
 			faceLight.transform.SetParent(fx.transform, true);
 			BasisAt();
 			sleeveL = OpenSleeve(monster, "L");
@@ -43,7 +43,7 @@ namespace Waterline
 			}
 			// The jerk.
 			pc.Shake(1.2f, 0.35f);
-			Sfx.Play("theo_gasp", TVEye, 1.15f);
+			Sfx.Play("theo_gasp", 0.9f, 1.15f);
 			fx.RedFlash(0.5f, 0f);
 			fx.Torso(pc.transform, pc.EyeHeight);
 			pc.SetFlash(false);
@@ -67,14 +67,14 @@ namespace Waterline
 				if (!said && t > 0.8f)
 				{
 					said = true;
-					StartCoroutine(Hud.I.Say("AVA?", "Daddy. {Hold still.}", "voice_wrong_girl", TVEye, monster.position + Vector3.up * top));
+					StartCoroutine(Hud.I.Say("AVA?", "Daddy. {Hold still.}", "voice_wrong_girl", 0.9f, monster.position + Vector3.up * top));
 				}
 				yield return null;
 			}
 			// ---------------------------------------------------------- the jaw opens and it throws
-			Sfx.At("wood_crack", PB(), TVEye, 0.6f); Sfx.At("flesh_tear", PB(), WatchEye, 0.75f, false, 8f);
-			Sfx.Play("scare_scream", TVEye, TVBehindClose);
-			pc.Shake(WatchEye, 0.5f);
+			Sfx.At("wood_crack", PB(), 0.9f, 0.6f); Sfx.At("flesh_tear", PB(), 0.7f, 0.75f, false, 8f);
+			Sfx.Play("scare_scream", 0.9f, 0.55f);
+			pc.Shake(0.7f, 0.5f);
 			fx.RedFlash(0.3f, 0f);
 			if (maw) maw.tremble = 1f;
 			for (float t = 0f; t < 1.25f; t += Time.deltaTime)
@@ -84,9 +84,9 @@ namespace Waterline
 					float tri = Mathf.Clamp01(t / 1.0f);
 					float step = Mathf.Floor(tri * 3f) / 3f + Mathf.SmoothStep(0f, 1f, tri * 3f % 1f) / 3f;
 					maw.open = Mathf.Min(1.08f, step * 1.08f);                    // snaps open in three jumps, never quite settles
-					maw.teeth = Mathf.Clamp01((t - 0.3f) / TVEye);
+					maw.teeth = Mathf.Clamp01((t - 0.3f) / 0.9f);
 				}
-				if (t > 0.45f && t - Time.deltaTime <= 0.45f) { Sfx.At("wood_crack", PB(), WatchEye, 0.5f); pc.Shake(0.4f, 0.25f); }
+				if (t > 0.45f && t - Time.deltaTime <= 0.45f) { Sfx.At("wood_crack", PB(), 0.7f, 0.5f); pc.Shake(0.4f, 0.25f); }
 				if (fx.arms) fx.arms.raise = Mathf.Lerp(1f, 0.3f, Mathf.Clamp01(t / 0.6f));
 				FaceUp(monster, walk, pc.head.position, top);
 				CoilRound(tGrab, SockL(), AnchorL(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
@@ -96,7 +96,7 @@ namespace Waterline
 				yield return null;
 			}
 			// --------------------------- the hold, briefly, with his head at the rim - then the breach
-			Sfx.At("breath_wet", PB(), 1f, 0.6f, false, 10f); Sfx.At("flesh_squelch", PB(), 0.6f, WatchEye, false, 8f);
+			Sfx.At("breath_wet", PB(), 1f, 0.6f, false, 10f); Sfx.At("flesh_squelch", PB(), 0.6f, 0.7f, false, 8f);
 			for (float t = 0f; t < 0.8f; t += Time.deltaTime)
 			{
 				if (maw)
@@ -132,11 +132,11 @@ namespace Waterline
 						if (i == 0)
 						{
 							Sfx.Play("flesh_tear", 1f, 1f);
-							Sfx.Play("theo_scream", TVEye, 1f);
+							Sfx.Play("theo_scream", 0.9f, 1f);
 							Atmos.I.Flash(0.8f);
 							if (faceLight) faceLight.intensity = 0.8f;
 						}
-						else Sfx.Play("flesh_tear", WatchEye, 1.1f + i * 0.08f);
+						else Sfx.Play("flesh_tear", 0.7f, 1.1f + i * 0.08f);
 						pc.Shake(i == 0 ? 2.4f : 1.2f, 0.5f);
 						tHeave += i == 0 ? 16f : 6f;
 						fx.RedFlash(i == 0 ? 1f : 0.6f, 0.3f);
@@ -165,7 +165,7 @@ namespace Waterline
 				pc.transform.position = Vector3.Lerp(downStart, downEnd, w)
 					+ (w > 0f && w < 1f ? Random.insideUnitSphere * 0.008f : Vector3.zero);
 				CoilRound(tGrab, SockL(), AnchorL(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
-				fx.Soak(tGrab, AnchorL() + Vector3.up * 0.08f, 0.1f + t * 0.06f, TVEye);
+				fx.Soak(tGrab, AnchorL() + Vector3.up * 0.08f, 0.1f + t * 0.06f, 0.9f);
 				// Each entry shortens into the drown at slightly different times, so the three don't lock into one arc.
 				for (int i = 0; i < 3; i++)
 				{
@@ -184,7 +184,7 @@ namespace Waterline
 				var spine = tang[0].pts; float pal = 0.6f + 0.4f * Mathf.Max(0f, Mathf.Sin(t * 7.5f));
 				fx.Bleed(PC() + toDoor * 0.08f, toDoor * 0.6f + Vector3.down,
 					Mathf.Lerp(260f, 90f, t / 4.2f) * pal, spine[Mathf.Max(0, spine.Count - 9)] + Vector3.down * 0.05f, 45f);
-				fx.RedHold(Mathf.Lerp(0.3f, TVBehindClose, t / 4.2f));
+				fx.RedHold(Mathf.Lerp(0.3f, 0.55f, t / 4.2f));
 				// The glance down his own body, then away from it through the mouth.
 				if (t > 0.35f && t < 2.3f) { tEase = 2.4f; tPitch = 74f; tRoll = 8f; }
 				if (t >= 2.3f) { tEase = 3.2f; tRoll = Mathf.Lerp(8f, -4f, w); LookAtPoint(PB()); }
@@ -195,14 +195,14 @@ namespace Waterline
 				}
 				wNext -= Time.deltaTime;
 				if (wNext <= 0f) { wNext = 0.65f + t * 0.25f; fx.Spurt(PC() + toDoor * 0.1f, toDoor + Vector3.up * 0.2f, 60, 2f, 45f); }
-				if (t > 0.8f && t - Time.deltaTime <= 0.8f) Sfx.Play("heartbeat", 0.8f, TVEye);
-				if (t > 2.4f && t - Time.deltaTime <= 2.4f) { Sfx.At("flesh_squelch", PB(), TVEye, 0.6f, false, 8f); Sfx.Play("theo_gasp", WatchEye, TVEye); }
+				if (t > 0.8f && t - Time.deltaTime <= 0.8f) Sfx.Play("heartbeat", 0.8f, 0.9f);
+				if (t > 2.4f && t - Time.deltaTime <= 2.4f) { Sfx.At("flesh_squelch", PB(), 0.9f, 0.6f, false, 8f); Sfx.Play("theo_gasp", 0.7f, 0.9f); }
 				if (t > 3.3f && t - Time.deltaTime <= 3.3f) Sfx.Play("heartbeat", 0.6f, 0.75f);
 				yield return null;
 			}
 			// ---------------------------------------------------------------- fade out and hand over
 			Sfx.I.SetTinnitus(0.4f);
-			yield return Hud.I.Fade(1f, TVEye);
+			yield return Hud.I.Fade(1f, 0.9f);
 			DieCinematic(title, sub);
 		}
 	}

@@ -26,7 +26,7 @@ namespace Waterline
             var p = PlayerController.I;
             bool flashWas = PocketFlash();
             p.EyeHeight = 1.5f;
-            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.62f), 0f, 38f, TVEye, true);
+            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.62f), 0f, 38f, 0.9f, true);
 
             // Bring the mirror out into view
             StateVisuals.I.MirrorRigOut(true);
@@ -52,7 +52,7 @@ namespace Waterline
             StateVisuals.I.Apply(state);
 
             p.EyeHeight = 1.58f;
-            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.2f), 0f, 8f, WatchEye);   // a step back, and it's mine again
+            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.2f), 0f, 8f, 0.7f);   // a step back, and it's mine again
 
             UnpocketFlash(flashWas);
             UpdateHud();
@@ -191,7 +191,7 @@ namespace Waterline
             yield return Hud.I.Say("THEO", "And his sign. Face up, by the window.");
             int c = 0;
             yield return Hud.I.Choose(new[] { "Knock three and three.", "Keep watching." }, r => c = r);
-            if (c == 0) { Sfx.At("pipe_knock_33", RadiatorPos, TVEye); yield return Pause(4.2f); }
+            if (c == 0) { Sfx.At("pipe_knock_33", RadiatorPos, 0.9f); yield return Pause(4.2f); }
             else yield return Pause(2.5f);
             // and it answers from lower down the pipe
             Sfx.At("pipe_knock_33", RadiatorPos + Vector3.down * 0.6f, 0.75f, 0.92f);
@@ -203,8 +203,8 @@ namespace Waterline
             StartCoroutine(m.Zoom(40f, 2.5f));
             Sfx.Play("breath_wet", 0.4f, 0.8f);
             yield return m.ThingRises();
-            Sfx.Play("sting_mirror", TVEye);
-            Hud.I.MirrorShake(TVEye);
+            Sfx.Play("sting_mirror", 0.9f);
+            Hud.I.MirrorShake(0.9f);
             yield return Pause(0.6f);
             StartCoroutine(Hud.I.Say("THEO", "...Hollis?"));
             StartCoroutine(m.Zoom(34f, 2.2f));
@@ -213,7 +213,7 @@ namespace Waterline
             yield return m.ThingLunge();
             Sfx.Play("glass_thud");
             Hud.I.MirrorShake(3f);
-            PlayerController.I.Shake(TVEye, WatchEye);
+            PlayerController.I.Shake(0.9f, 0.7f);
             yield return Pause(0.18f);
             Sfx.Play("wood_crack", 0.5f, 1.4f);
             state.Set("hollisTurned");
@@ -266,7 +266,7 @@ namespace Waterline
 
             bool flashWas = PocketFlash();
             p.EyeHeight = 1.5f;
-            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.62f), 0f, 38f, TVEye, true);
+            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.62f), 0f, 38f, 0.9f, true);
             StateVisuals.I.MirrorRigOut(true);
             Sfx.Play("wood_creak", 0.35f, 1.4f);
             Sfx.Play("rain_glass", 0.5f);
@@ -288,7 +288,7 @@ namespace Waterline
             StateVisuals.I.MirrorRigOut(false);
             StateVisuals.I.Apply(state);
             p.EyeHeight = 1.58f;
-            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.2f), 0f, 8f, WatchEye);   // a step back, and it's mine again
+            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.2f), 0f, 8f, 0.7f);   // a step back, and it's mine again
             UnpocketFlash(flashWas);
             UpdateHud();
             InputBlocked = false;
@@ -334,7 +334,7 @@ namespace Waterline
             Learn("hollis33");
             yield return Sign("KNOCK IF YOU NEED ME. THREE AND THREE.");
             yield return Hud.I.Say("THEO", "Three and three. Goodnight, Hollis.");
-            Sfx.At("pipe_knock_33", RadiatorPos, TVEye);
+            Sfx.At("pipe_knock_33", RadiatorPos, 0.9f);
             yield return Pause(3.6f);
         }
 
@@ -354,7 +354,7 @@ namespace Waterline
                 : "He hears it too? Down there?");
             yield return m.NextSign("GOODNIGHT\n10C");
             yield return Sign("GOODNIGHT, 10C.");
-            Sfx.At("pipe_knock_33", RadiatorPos, TVEye);
+            Sfx.At("pipe_knock_33", RadiatorPos, 0.9f);
             yield return Pause(3.6f);
         }
 
@@ -372,7 +372,7 @@ namespace Waterline
             yield return Hud.I.Choose(new[] { "Knock three and three.", "Pull the mirror in." }, r => c = r);
             if (c == 0)
             {
-                Sfx.At("pipe_knock_33", RadiatorPos, TVEye);
+                Sfx.At("pipe_knock_33", RadiatorPos, 0.9f);
                 yield return Pause(3.8f);
                 yield return m.NextSign("SORRY\nGOODNIGHT");
                 yield return Sign("SORRY. GOODNIGHT.");
@@ -397,7 +397,7 @@ namespace Waterline
                 yield return Pause(22f);
                 while (InDoorTalk || InputBlocked || Hud.I.Choosing || visitorWaiting) yield return Pause(1f);
                 if (phase != Phase.Night || state.night != 6 || state.windowBroken) yield break;
-                Sfx.At("glass_thud", new Vector3(-2.3f, 1.4f, 4.1f), 1f, TVEye, false, 14f);
+                Sfx.At("glass_thud", new Vector3(-2.3f, 1.4f, 4.1f), 1f, 0.9f, false, 14f);
                 state.Set("handprint");
                 StateVisuals.I.Apply(state);
                 yield return Pause(1.2f);
@@ -406,7 +406,7 @@ namespace Waterline
             }
             else
             {
-                Sfx.At("pipe_knock_33", RadiatorPos, 0.8f, n == 5 ? TVEye : 1f, false, 14f);
+                Sfx.At("pipe_knock_33", RadiatorPos, 0.8f, n == 5 ? 0.9f : 1f, false, 14f);
                 yield return Pause(3.4f);
                 hollisKnocked = n <= 5;
                 if (n == 3) yield return Hud.I.Say("THEO", "Someone's knocking on the radiator pipe. Three, " +
@@ -487,7 +487,7 @@ namespace Waterline
         void PeepCommentary(VisitSpec v)
         {
             if (!Peephole.I || !Peephole.I.Active) return;
-            if (!v.lightSeen && Peephole.I.lookedTime > WatchEye
+            if (!v.lightSeen && Peephole.I.lookedTime > 0.7f
                 && PlayerController.I.flashOn && state.HasLight && Visitor.I.model != null)
             {
                 v.lightSeen = true;

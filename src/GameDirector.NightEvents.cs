@@ -78,12 +78,12 @@ namespace Waterline
             yield return V(v, outcome == "reject"
                 ? "...Then I'll wait with the others, dear. {Down where it's warm.}"
                 : "...I'll come back for you. For both of us.", 0.85f, false);
-            yield return Visitor.I.Leave(Visitor.Stairs, true, WatchEye);
+            yield return Visitor.I.Leave(Visitor.Stairs, true, 0.7f);
             InputBlocked = false;
             yield return Quiet(2f);
             yield return Hud.I.Say(id.ToUpper(), id == "Edith"
                 ? "It had my voice, Theo. My {voice}."
-                : "It had my voice. My face. Theo, what is that?", voice, TVEye, StateVisuals.I.GuestHead(id));
+                : "It had my voice. My face. Theo, what is that?", voice, 0.9f, StateVisuals.I.GuestHead(id));
             yield return Quiet(4f);
         }
 
@@ -102,7 +102,7 @@ namespace Waterline
                         wall + Vector3.forward * (i * 0.3f), 0.45f, i % 2 == 0 ? 0.82f : 1.3f);
                     yield return Quiet(1.6f);
                 }
-                Sfx.At("door_slam", wall, 0.3f, TVEye);
+                Sfx.At("door_slam", wall, 0.3f, 0.9f);
                 if (phase == Phase.Night)
                     yield return Muse("THEO", "The couple in 10B. {Arguing} again. About leaving, it sounds like.");
             }
@@ -170,7 +170,7 @@ namespace Waterline
             {
                 yield return Hud.I.Say(id.ToUpper(), id == "Edith"
                     ? "...I see. I'll get my coat." : "...Right. Sure. I'll go.",
-                    GuestVoice(id), TVEye, StateVisuals.I.GuestHead(id));
+                    GuestVoice(id), 0.9f, StateVisuals.I.GuestHead(id));
                 state.RemoveGuest(id, Fate.Expelled);
                 StateVisuals.I.Apply(state);
             }
@@ -244,7 +244,7 @@ namespace Waterline
             }
             if (!state.power)
             {
-                Sfx.Play("flashlight_click", 0.35f, WatchEye);
+                Sfx.Play("flashlight_click", 0.35f, 0.7f);
                 yield return Hud.I.Say("THEO", (state.Has("tvWakes") || state.night >= 3 && phase == Phase.Night)
                     ? "No power. ...It doesn't need power, does it." : "No power.");
                 yield break;
@@ -322,9 +322,9 @@ namespace Waterline
 
             InputBlocked = true;
             yield return Hud.I.Fade(1f, 0.6f);
-            Sfx.At("cat_meow", at, 0.5f, TVEye, false, 8f);
+            Sfx.At("cat_meow", at, 0.5f, 0.9f, false, 8f);
             yield return Quiet(1.4f);
-            Sfx.At("cat_hiss", at, TVBehindClose, 1.1f, false, 8f);
+            Sfx.At("cat_hiss", at, 0.55f, 1.1f, false, 8f);
             yield return Quiet(2.2f);
             Sfx.Play("search", 0.5f, 0.8f);
             yield return Quiet(1.6f);
@@ -517,9 +517,9 @@ namespace Waterline
             InputBlocked = true;
             if (Journal.I) Journal.I.SetOpen(false);
             if (Peephole.I) Peephole.I.Close();
-            yield return pc.MoveTo(new Vector3(-2.65f, 0.05f, -2.35f), 270f, 25f, WatchEye); // standing by it
-            if (pc.flashOn) { Sfx.Play("flashlight_click", 0.4f, TVEye); pc.SetFlash(false); }
-            Sfx.Play(floor ? "search" : "wood_creak", 0.35f, floor ? WatchEye : 0.8f);
+            yield return pc.MoveTo(new Vector3(-2.65f, 0.05f, -2.35f), 270f, 25f, 0.7f); // standing by it
+            if (pc.flashOn) { Sfx.Play("flashlight_click", 0.4f, 0.9f); pc.SetFlash(false); }
+            Sfx.Play(floor ? "search" : "wood_creak", 0.35f, floor ? 0.7f : 0.8f);
             pc.EyeHeight = floor ? 0.32f : 0.72f;
             yield return pc.MoveTo(new Vector3(-4.5f, 0.05f, -2.3f), 90f, -70f, 1.3f, true);
             string line = n == 1 ? "Rain on the glass. Ava's fine. Her mom's there. ...Sleep."

@@ -128,7 +128,7 @@ namespace Waterline
             if (TV.I == null) yield break;
             TV.I.Show(TV.Channel.Static, true, 4.5f);
             yield return Quiet(1.6f);
-            Sfx.At("whisper_theo", TV.ScreenPos, WatchEye, 1f, false, 12f);
+            Sfx.At("whisper_theo", TV.ScreenPos, 0.7f, 1f, false, 12f);
             yield return Quiet(3.4f);
             yield return Hud.I.Say("THEO", "...The TV just came on. By itself. {And said my name.}");
             yield return Quiet(2f);
@@ -236,7 +236,7 @@ namespace Waterline
                 if (!breathed && t > 5f)
                 {
                     breathed = true;
-                    Sfx.At("breath_wet", new Vector3(0, 1.5f, -4.4f), 0.45f, TVEye, true, 10f);
+                    Sfx.At("breath_wet", new Vector3(0, 1.5f, -4.4f), 0.45f, 0.9f, true, 10f);
                     Hud.I.Caption("BREATHING, RIGHT OUTSIDE THE DOOR", 2.6f);
                 }
                 look = Peephole.I.Active ? look + Time.deltaTime : 0f;
@@ -255,9 +255,9 @@ namespace Waterline
             lamp.type = LightType.Point; lamp.range = 2.2f; lamp.intensity = 1.4f;
             lamp.color = new Color(0.75f, 0.85f, 0.8f);
             lamp.transform.position = new Vector3(0.1f, 2f, -4.9f);
-            Sfx.Play("sting_mirror", TVEye, 0.8f, true);
+            Sfx.Play("sting_mirror", 0.9f, 0.8f, true);
             PlayerController.I.Shake(0.4f, 0.3f);
-            yield return Quiet(TVEye);
+            yield return Quiet(0.9f);
             Object.Destroy(g); Object.Destroy(lamp.gameObject);
             Peephole.I.Close();
             yield return Hud.I.Say("THEO", "She was {right there}. Pressed against the door. ...Waiting for me to look.");
@@ -338,7 +338,7 @@ namespace Waterline
                         behind.y = 0f;
                         TV.I.Phantom(true, behind, pc.Yaw, "Char_Drowned", "Drowned", 2);
                         yield return Quiet(1.4f);
-                        Sfx.Play("sting_mirror", 0.8f, WatchEye, true);
+                        Sfx.Play("sting_mirror", 0.8f, 0.7f, true);
                         yield return Quiet(0.5f);
                         TV.I.Phantom(false);
                         yield return Hud.I.Say("THEO", "In the screen. {Behind me.} ...There's nobody behind me.");
@@ -364,7 +364,7 @@ namespace Waterline
         IEnumerator FalseAlarm()
         {
             yield return Quiet(9f);
-            Sfx.At("knock_polite", Visitor.DoorPoint, 0.55f, TVEye, true, 14f);
+            Sfx.At("knock_polite", Visitor.DoorPoint, 0.55f, 0.9f, true, 14f);
             yield return Quiet(7f);
             bool bathDoor = !state.IsUsed("dis:BathroomDoor");
             Sfx.At(bathDoor ? "door_slam" : "wood_creak",
@@ -467,7 +467,7 @@ namespace Waterline
             else
             {
                 yield return Quiet(2f);
-                Sfx.At("cat_scratch", new Vector3(0, 0.3f, -4.2f), 0.6f, TVEye, true, 14f);
+                Sfx.At("cat_scratch", new Vector3(0, 0.3f, -4.2f), 0.6f, 0.9f, true, 14f);
                 yield return Quiet(2.5f);
                 Sfx.At("breath_wet", new Vector3(-2f, 1f, -5.2f), 0.5f, 0.8f, true, 14f);
                 yield return Quiet(1.5f);

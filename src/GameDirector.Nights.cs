@@ -27,7 +27,7 @@ namespace Waterline
                 {
                     Vector3 nd = d.sqrMagnitude > 1e-4f ? d.normalized : Vector3.forward;
                     Vector3 spot = door.position + nd * 1.4f; spot.y = pc.transform.position.y;
-                    StartCoroutine(pc.MoveTo(spot, pc.Yaw, pc.Pitch, Mathf.Min(0.6f, dur * WatchEye), pc.frozen));
+                    StartCoroutine(pc.MoveTo(spot, pc.Yaw, pc.Pitch, Mathf.Min(0.6f, dur * .7f), pc.frozen));
                 }
             }
             var cols = door.GetComponentsInChildren<Collider>();
@@ -218,7 +218,7 @@ namespace Waterline
         {
             StartCoroutine(AmbientStairs(2, false));
             yield return Quiet(12);
-            yield return Visitor.I.Arrive("Char_Walt", "Walt", 0, .5f, Visitor.Stairs, true, TVEye, 1.2f);
+            yield return Visitor.I.Arrive("Char_Walt", "Walt", 0, .5f, Visitor.Stairs, true, .9f, 1.2f);
 
             var v = new VisitSpec { speaker = "WALT", voice = "voice_man", recognizeOnSight = true,
                 knock = "knock_insist", knockEvery = 8f,
@@ -265,7 +265,7 @@ namespace Waterline
             {
                 yield return V(v, outcome == "refuse" ? "Fine. Enjoy your crackers, Brennan." : "...Suit yourself.");
                 state.walt = Fate.Refused;
-                yield return Visitor.I.Leave(Visitor.Stairs, true, TVEye);
+                yield return Visitor.I.Leave(Visitor.Stairs, true, .9f);
             }
             InputBlocked = false;
 
@@ -326,7 +326,7 @@ namespace Waterline
                 yield return V(v, "You're a lifesaver. Keep your door shut, okay? Whatever they say.");
                 yield return CloseDoor();
                 state.dez = Fate.Helped;
-                yield return Visitor.I.Leave(Visitor.Stairs, true, TVEye);
+                yield return Visitor.I.Leave(Visitor.Stairs, true, .9f);
             }
             else if (outcome == "in")
             {
@@ -343,7 +343,7 @@ namespace Waterline
             {
                 yield return V(v, outcome == "refuse" ? "Yeah. Okay. I get it." : "...okay. Okay.");
                 state.dez = Fate.Refused;
-                yield return Visitor.I.Leave(Visitor.Stairs, true, TVEye);
+                yield return Visitor.I.Leave(Visitor.Stairs, true, .9f);
             }
             InputBlocked = false;
             yield return Quiet(6);
@@ -417,17 +417,17 @@ namespace Waterline
             if (Visitor.I.model == null)
             {
                 yield return Hud.I.Say("THEO", "Something heavy is coming up the stairs. {Listen}.");
-                yield return Visitor.I.Arrive("Char_Drowned", "Drowned", 2, 1f, Visitor.Stairs, true, TVBehindClose, 1.6f);
+                yield return Visitor.I.Arrive("Char_Drowned", "Drowned", 2, 1f, Visitor.Stairs, true, .55f, 1.6f);
             }
             Sfx.At("breath_wet", Visitor.I.VoicePos, 1f, .8f, true, 18f);
             yield return Quiet(2);
             for (int i = 0; i < 8; i++)
             {
-                Visitor.I.Knock(i % 2 == 0 ? "door_slam" : "door_slam_2", 1f, UnityEngine.Random.Range(.85f, TVBehind));
+                Visitor.I.Knock(i % 2 == 0 ? "door_slam" : "door_slam_2", 1f, UnityEngine.Random.Range(.85f, 1.05f));
                 PlayerController.I.Shake(.5f, .4f);
-                if (i % 3 == 2) Sfx.At("wood_creak", Visitor.DoorPoint, TVEye, 1f, false, 18f);
+                if (i % 3 == 2) Sfx.At("wood_creak", Visitor.DoorPoint, .9f, 1f, false, 18f);
                 if (i == 4 && state.door < requiredBase) break;
-                yield return Quiet(UnityEngine.Random.Range(TVEye, 1.5f));
+                yield return Quiet(UnityEngine.Random.Range(.9f, 1.5f));
             }
             if (state.door < requiredBase)
             {
@@ -438,7 +438,7 @@ namespace Waterline
             state.door = Mathf.Max(0, state.door - 1);
             StateVisuals.I.Apply(state);
             yield return Quiet(1.5f);
-            Sfx.At("groan", Visitor.I.VoicePos, .8f, WatchEye, true, 18f);
+            Sfx.At("groan", Visitor.I.VoicePos, .8f, .7f, true, 18f);
             if (state.night == 4)
             {
                 Visitor.I.StartCoroutine(Visitor.I.Pace(true));

@@ -71,9 +71,9 @@ namespace Waterline
       if (TV.I.IsOn) { TV.I.Off(); TVGlass(); }
       rc.Mark("glass"); yield return Quiet(1.4f);
 
-      Atmos.I.Flash(TVEye); rc.Mark("flash"); yield return Quiet(1f);
+      Atmos.I.Flash(0.9f); rc.Mark("flash"); yield return Quiet(1f);
       TV.I.Phantom(true, TVNear + Vector3.back * TVBehindClose, 0, "Char_Drowned", "Drowned", 2);
-      Atmos.I.Flash(1f); Sfx.Play("sting_mirror", TVEye, 0.7f); rc.Mark("sting");
+      Atmos.I.Flash(1f); Sfx.Play("sting_mirror", 0.9f, 0.7f); rc.Mark("sting");
       yield return Quiet(0.55f);
       rc.view = ReelCapture.View.Black; rc.Mark("black");
       TV.I.Phantom(false);

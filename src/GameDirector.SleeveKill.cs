@@ -54,7 +54,7 @@ namespace Waterline
                 StateVisuals.I.Apply(state);
                 Sfx.Play("wood_crack", 1f, 0.85f, true);
                 Sfx.Play("door_slam", 1f, 0.75f, true);
-                Sfx.Play("scare_scream", 0.8f, TVEye, true);
+                Sfx.Play("scare_scream", 0.8f, 0.9f, true);
                 Atmos.I.Flash(1f);
                 pc.Shake(2.2f, 0.5f);
                 if (door) StartCoroutine(SwingDoor(door, DoorFlung, 0.16f));
@@ -76,7 +76,7 @@ namespace Waterline
             Vector3 toDoor = new Vector3(0f, 0f, -4.3f) - stand;
             toDoor.y = 0f;
             toDoor = toDoor.sqrMagnitude > 0.001f ? toDoor.normalized : Vector3.back;
-            float reach = who == "Girl" ? TVEye : TVBehind;
+            float reach = who == "Girl" ? 0.9f : 1.05f;
             Vector3 lungeTo = stand + toDoor * reach;
             lungeTo.y = 0f;
             if (lungeTo.z < -3f && lungeTo.x < -0.12f)
@@ -88,12 +88,12 @@ namespace Waterline
                 lungeTo = stand + toDoor * reach;
                 lungeTo.y = 0f;
             }
-            if (!breach) Sfx.Play("scare_scream", 0.75f, TVBehind, true);
+            if (!breach) Sfx.Play("scare_scream", 0.75f, 1.05f, true);
             Sfx.At("groan", monster.position + Vector3.up * 1.4f, 1f, 0.8f, false, 12f, null);
             if (!breach && door)
             {
                 StartCoroutine(SwingDoor(door, DoorFlung, 0.22f));
-                Sfx.At("door_slam", door.position + Vector3.up * 1.1f, TVBehindClose, 1.2f, false, 12f, null);
+                Sfx.At("door_slam", door.position + Vector3.up * 1.1f, 0.55f, 1.2f, false, 12f, null);
             }
             if (monster.position.z < -4.2f)
                 yield return Lunge(monster, new Vector3(Mathf.Clamp(monster.position.x, -0.2f, 0.2f), 0f, -4.25f), 3.4f);
@@ -117,7 +117,7 @@ namespace Waterline
             CharacterWalk walk = monster.GetComponent<CharacterWalk>();
             float thick = Mathf.Clamp(top * 0.026f, 0.037f, 0.052f);
             KillFx.Tentacle coil = fx.NewTentacle(thick, 0.015f);
-            KillFx.Tentacle stab = fx.NewTentacle(thick * TVEye, 0.008f);
+            KillFx.Tentacle stab = fx.NewTentacle(thick * 0.9f, 0.008f);
             if (sleeveL != null) coil.r0 = Mathf.Min(coil.r0, sleeveL.radius * 0.85f);
             if (sleeveR != null) stab.r0 = Mathf.Min(stab.r0, sleeveR.radius * 0.85f);
             Sfx.Play("flesh_squelch", 1f, 1.1f, true);
@@ -136,7 +136,7 @@ namespace Waterline
             }
 
             pc.Shake(1.2f, 0.35f);
-            Sfx.Play("theo_gasp", TVEye, 1.15f, true);
+            Sfx.Play("theo_gasp", 0.9f, 1.15f, true);
             fx.RedFlash(0.5f, 0f);
             fx.Torso(pc.transform, pc.EyeHeight);
             pc.SetFlash(false);
@@ -171,10 +171,10 @@ namespace Waterline
                 if (fx.arms) fx.arms.raise = Mathf.Clamp01(t / 0.4f);
                 LookAtPoint(monster.position + Vector3.up * (top - 0.12f));
                 tRoll = Mathf.Sin(t * 7f) * 3f;
-                if (!spoke && t > TVEye && line != null)
+                if (!spoke && t > 0.9f && line != null)
                 {
                     spoke = true;
-                    StartCoroutine(Hud.I.Say(who == "Girl" ? "AVA?" : who.ToUpper(), line, voice, TVEye, monster.position + Vector3.up * top, false, -1f, false, null));
+                    StartCoroutine(Hud.I.Say(who == "Girl" ? "AVA?" : who.ToUpper(), line, voice, 0.9f, monster.position + Vector3.up * top, false, -1f, false, null));
                 }
                 Vector3 rootR = SleeveMouth(sleeveR, sockR, 1f, monster, top, pc, toDoor);
                 Vector3 dirR = Out(sleeveR, sockR);
@@ -187,7 +187,7 @@ namespace Waterline
                 yield return null;
             }
 
-            Sfx.At("breath_wet", monster.position + Vector3.up * top, 1f, WatchEye, false, 10f, null);
+            Sfx.At("breath_wet", monster.position + Vector3.up * top, 1f, 0.7f, false, 10f, null);
             yield return Quiet(0.15f);
 
             // the stab
@@ -203,7 +203,7 @@ namespace Waterline
             }
 
             Sfx.Play("flesh_tear", 1f, 1f, true);
-            Sfx.Play("theo_scream", TVEye, 1f, true);
+            Sfx.Play("theo_scream", 0.9f, 1f, true);
             Atmos.I.Flash(0.8f);
             pc.Shake(2.4f, 0.6f);
             tHeave += 16f;
@@ -224,7 +224,7 @@ namespace Waterline
                     StabPoint(monster, top, pc, toDoor), StabPoint(monster, top, pc, toDoor), -toDoor, pierce);
                 FaceUp(monster, walk, pc.head.position, top);
                 fx.Soak(stab, StabPoint(monster, top, pc, toDoor), 0.12f + t * 0.1f, 3f);
-                fx.Soak(coil, GripPoint(monster, top, pc, toDoor) + Vector3.up * 0.08f, 0.1f + t * 0.06f, TVEye);
+                fx.Soak(coil, GripPoint(monster, top, pc, toDoor) + Vector3.up * 0.08f, 0.1f + t * 0.06f, 0.9f);
                 List<Vector3> pts = stab.pts;
                 float pulse = 0.6f + 0.4f * Mathf.Max(0f, Mathf.Sin(t * 7.5f));
                 fx.Bleed(StabPoint(monster, top, pc, toDoor) + toDoor * 0.08f, toDoor * 0.6f + Vector3.down,
@@ -247,7 +247,7 @@ namespace Waterline
                     nextSpurt = 0.65f + t * 0.25f;
                     fx.Spurt(StabPoint(monster, top, pc, toDoor) + toDoor * 0.1f, toDoor + Vector3.up * 0.2f, 60, 2f, 45f);
                 }
-                if (t > 0.8f && t - Time.deltaTime <= 0.8f) Sfx.Play("heartbeat", 0.8f, TVEye, true);
+                if (t > 0.8f && t - Time.deltaTime <= 0.8f) Sfx.Play("heartbeat", 0.8f, 0.9f, true);
                 if (t > 2.2f && t - Time.deltaTime <= 2.2f) Sfx.Play("heartbeat", 0.6f, 0.75f, true);
                 yield return null;
             }

@@ -466,8 +466,8 @@ namespace Waterline
             watchingTV = true;
             InputBlocked = true;
             float eyeWas = pc.EyeHeight;
-            StartCoroutine(EyeTo(eyeWas, WatchEye, TVBehindClose));
-            yield return pc.MoveTo(WatchSpot, 0, 2f, TVBehindClose);
+            StartCoroutine(EyeTo(eyeWas, WatchEye, 0.55f));
+            yield return pc.MoveTo(WatchSpot, 0, 2f, 0.55f);
             pc.frozen = true;
             InputBlocked = false;
 

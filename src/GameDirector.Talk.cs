@@ -402,7 +402,7 @@ namespace Waterline
             TideCrowdInCorridor();
             if (WindowView.I) WindowView.I.SetFinalRise(1f);
 
-            yield return pc.MoveTo(new Vector3(0f, 0.05f, -3.42f), 180f, 4f, WatchEye, true);
+            yield return pc.MoveTo(new Vector3(0f, 0.05f, -3.42f), 180f, 4f, 0.7f, true);
             StartTideCamera(180f, 4f);
             fx.glow = 0.3f;
             if (state.HasLight && pc.FlashlightAvailable && !pc.flashOn)

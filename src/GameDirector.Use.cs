@@ -159,7 +159,7 @@ namespace Waterline
                         Peephole.I.OpenView();
                         yield break;
                     }
-                    Sfx.Play("deadbolt", 0.6f, TVBehind, keep: true);
+                    Sfx.Play("deadbolt", 0.6f, 1.05f, keep: true);
                     yield return new WaitForSeconds(0.3f);
                     Sfx.Play("pipe_knock", 0.25f, 1.8f, keep: true);
                     yield return Hud.I.Say("THEO", (state.night <= 2 ? "Deadbolt, chain. Locked up tight." : "Deadbolt, chain. That's all that stands between us and the stairs.")

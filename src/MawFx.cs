@@ -440,7 +440,7 @@ namespace Waterline
             }
             // Rings of smaller fangs deeper in the throat, appearing as teeth rises.
             var depth = new[] { 0.17f, 0.34f, 0.52f };
-            var per = new[] { 14, 12, Rings };
+            var per = new[] { 14, 12, 10 };
             for (int c = 0; c < depth.Length; c++)
             {
                 float sink = Mathf.Clamp01(teeth * 1.6f - 0.25f * (c + 1));

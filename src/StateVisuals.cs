@@ -561,7 +561,7 @@ namespace Waterline
                 lastDropImpact = impact;
                 SetDripAge(0f);
                 Sfx.At("water_drip", LeakPos + Vector3.up * (bottom + 0.05f),
-                    bucketUnder ? 0.45f : DropFallSeconds,
+                    bucketUnder ? 0.45f : 0.55f,
                     bucketUnder ? 1.55f : 1f, false, 9f, null);
             }
             else
