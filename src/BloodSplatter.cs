@@ -371,7 +371,7 @@ namespace Waterline
             var w2l = target.worldToLocalMatrix;
             var bounds = new Bounds(w2l.MultiplyPoint3x4(centre), Vector3.zero);
             for (int c = 0; c < 8; c++)
-                bounds.Encapsulate(w2l.MultiplyPoint3x4(centre + right * (((c & 1) == 0 ? -.5f : .5f) * frame.w) + up * (((c & 2) == 0 ? -.5f : .5f) * frame.h) + normal * ((c & 4) == 0 ? -.02f : Depth)));
+                bounds.Encapsulate(w2l.MultiplyPoint3x4(centre + right * (((c & 1) == 0 ? -.5f : .5f) * frame.w) + up * (((c & 2) == 0 ? -.5f : .5f) * frame.h) + normal * ((c & 4) == 0 ? -Depth : Depth)));
             near.Clear(); s.tree.Overlap(bounds, near);
             if (near.Count == 0) return;
 

@@ -322,8 +322,8 @@ namespace Waterline
 
             // The forearms swing on top of their own pose: last frame's offset is
             // taken out before the new one goes in.
-            if (foreL) { var o = Quaternion.Euler( 12f * s * a - 6f * a, 0, 0); foreL.localRotation = foreL.localRotation * Quaternion.Inverse(foreOffL) * o; foreOffL = o; }
-            if (foreR) { var o = Quaternion.Euler(-12f * s * a - 6f * a, 0, 0); foreR.localRotation = foreR.localRotation * Quaternion.Inverse(foreOffR) * o; foreOffR = o; }
+            if (foreL) { var o = Quaternion.Euler( ForeSwing * s * a - 6f * a, 0, 0); foreL.localRotation = foreL.localRotation * Quaternion.Inverse(foreOffL) * o; foreOffL = o; }
+            if (foreR) { var o = Quaternion.Euler(-ForeSwing * s * a - 6f * a, 0, 0); foreR.localRotation = foreR.localRotation * Quaternion.Inverse(foreOffR) * o; foreOffR = o; }
 
             pelvis.localPosition = pelvisRest + new Vector3(Sway * s * a,
                 Bob * (Mathf.Abs(c) - 0.5f) * a, 0);

@@ -348,7 +348,7 @@ namespace Waterline
 
         public void DebugEnding(int k)
         {
-            if (k < 1 || k > 7) return;
+            if (k < 1 || k > EndingTests) return;
             StopEverything();
             InMenu = false; paused = false;
             AudioListener.pause = false; Time.timeScale = 1f;

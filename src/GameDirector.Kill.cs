@@ -431,7 +431,7 @@ namespace Waterline
         // FOR PLAYTESTING ONLY.
         public void DebugKill(int k)
         {
-            if (k < 1 || k > 4) return;
+            if (k < 1 || k > KillTests) return;
 
             StopEverything();
             InMenu = false;

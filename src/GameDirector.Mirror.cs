@@ -26,7 +26,7 @@ namespace Waterline
             var p = PlayerController.I;
             bool flashWas = PocketFlash();
             p.EyeHeight = 1.5f;
-            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.62f), 0f, 38f, 0.9f, true);
+            yield return p.MoveTo(MirrorFeet, 0f, 38f, 0.9f, true);
 
             // Bring the mirror out into view
             StateVisuals.I.MirrorRigOut(true);
@@ -266,7 +266,7 @@ namespace Waterline
 
             bool flashWas = PocketFlash();
             p.EyeHeight = 1.5f;
-            yield return p.MoveTo(new Vector3(-2.3f, 0.05f, 3.62f), 0f, 38f, 0.9f, true);
+            yield return p.MoveTo(MirrorFeet, 0f, 38f, 0.9f, true);
             StateVisuals.I.MirrorRigOut(true);
             Sfx.Play("wood_creak", 0.35f, 1.4f);
             Sfx.Play("rain_glass", 0.5f);

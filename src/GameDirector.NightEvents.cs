@@ -259,7 +259,7 @@ namespace Waterline
             if (tv == null) return false;
             if (tv.IsOn && tv.Current == TV.Channel.News) return true;
             if (!state.power || Atmos.I != null && !Atmos.I.PowerOn) return false;
-            tvChannel = 2;
+            tvChannel = ChannelNews;
             tv.Show(TV.Channel.News, false, -1f, NewsText(state.night));
             Sfx.At("flashlight_click", TV.ScreenPos, 0.4f, 0.65f, false, 8f);
             return true;

@@ -31,7 +31,7 @@ namespace Waterline
 
                 // From N4 something is out there. It hates people's windows when they're lit up.
                 if (n >= 4 && n <= 6 && !sawLight && aimed && !CanSignal && !evacActive && !InNightMirror
-                    && !evacTask && state.window < 4
+                    && !evacTask && state.window < GameState.WindowMax
                     && pos.z > 2.2f && pos.x > -3.8f && pos.x < 0.3f
                     && Mathf.Abs(Mathf.DeltaAngle(pc.Yaw, 0f)) < 60f && pc.Pitch < 45f)
                     exposed += Time.deltaTime;

@@ -13,8 +13,8 @@ namespace Waterline
     {
         float tEye = 1.58f, tEase = 2.5f;
         readonly List<Transform> tideFigures = new List<Transform>();
-        int radioStation = 2;
-        int tvChannel = 2;
+        int radioStation = StationWGHV;
+        int tvChannel = ChannelNews;
 
         float lastShineLine = -99f;
         float lastGuestRemark = -999f;
@@ -431,7 +431,7 @@ namespace Waterline
         {
             int n = state.night;
             string freq = RadioFreqs[radioStation] + " FM";
-            if (radioStation != 2)
+            if (radioStation != StationWGHV)
             {
                 bool song = SongOn(radioStation, n);
                 Hud.I.Caption(freq + (song ? ": SINGING, UNDER THE STATIC" : ": STATIC"), 2.2f);
@@ -535,7 +535,7 @@ namespace Waterline
             var tv = TV.I;
             int n = state.night;
             int ch = TVChannels[tvChannel];
-            if (tvChannel == 2)
+            if (tvChannel == ChannelNews)
             {
                 tv.Show(TV.Channel.News, false, -1f, NewsText(n));
                 Hud.I.Caption("CHANNEL " + ch, 2f);
@@ -548,7 +548,7 @@ namespace Waterline
                 }
                 yield break;
             }
-            if (tvChannel == 4)
+            if (tvChannel == ChannelAlert)
             {
                 tv.Show(TV.Channel.TestCard, false, -1f, "EMERGENCY ALERT\nSTAY INDOORS");
                 Hud.I.Caption("CHANNEL " + ch + ": A LONG TONE", 2.2f);

@@ -360,8 +360,8 @@ namespace Waterline
             var opts = new List<string>();
             if (MirrorAvailable) opts.Add("Lower the mirror and look into 9C");
             opts.Add(state.night == 1 ? "Look outside" : "Watch the city (ends the day)");
-            if (state.night >= 3 && state.planks > 0 && state.window < 4 && !state.windowBroken && state.actionsLeft > 0)
-                opts.Add("Board up the window (" + state.window + "/" + 4 + ", uses up to 2 planks)");
+            if (state.night >= 3 && state.planks > 0 && state.window < GameState.WindowMax && !state.windowBroken && state.actionsLeft > 0)
+                opts.Add("Board up the window (" + state.window + "/" + GameState.WindowMax + ", uses up to 2 planks)");
             opts.Add("Not yet");
             int s = 0;
             yield return Hud.I.Choose(opts, r => s = r);

@@ -600,7 +600,7 @@ public class Hud : MonoBehaviour
         if (GameDirector.I != null) GameDirector.I.NoteFacts(text);
         if (!bark)
         {
-            if (Time.unscaledTime - lastConvAt > 6f) Tutorial.CountDialogue();
+            if (Time.unscaledTime - lastConvAt > ConvGap) Tutorial.CountDialogue();
             lastConvAt = Time.unscaledTime;
         }
         line.visible = line.plain.Length; // voice plays the whole line; nothing is masked

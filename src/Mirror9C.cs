@@ -16,7 +16,7 @@ namespace Waterline
         static readonly Vector3 O = new Vector3(0, -600, 0);
 
         // Floor height of the room, in true metres.
-        const float F = -3f;
+        const float FloorY = -3f;
 
         // The camera sits outside the front window, looking in.
         static readonly Vector3 CamPos = new Vector3(-2.35f, -0.6f, 4.95f);
@@ -113,11 +113,11 @@ namespace Waterline
 
             // The room, in true metres.
             // x runs -5.0 to +1.5, z from the back wall (0.5) to the window (4.0), y is up; the floor is at -3.
-            Box("Floor",   new Vector3(-5.0f, -3.1f, 0.5f), new Vector3(1.5f, -3f, 4f),       "WL_FloorWood", 1.6f);
+            Box("Floor",   new Vector3(-5.0f, -3.1f, 0.5f), new Vector3(1.5f, FloorY, 4f),       "WL_FloorWood", 1.6f);
             Box("Ceiling", new Vector3(-5.0f, -0.3f, 0.5f), new Vector3(1.5f, -0.2f, 4f), "WL_Ceiling", 2f);
-            Box("BackWall", new Vector3(-5.0f, -3f, 0.4f), new Vector3(1.5f, -0.3f, 0.5f), "WL_Wallpaper", 1.25f);
-            Box("WallL",    new Vector3(-5.1f, -3f, 0.5f), new Vector3(-5f, -0.3f, 4f),   "WL_Wallpaper", 1.25f);
-            Box("WallR",    new Vector3(1.5f, -3f, 0.5f),  new Vector3(1.6f, -0.3f, 4f),  "WL_Wallpaper", 1.25f);
+            Box("BackWall", new Vector3(-5.0f, FloorY, 0.4f), new Vector3(1.5f, -0.3f, 0.5f), "WL_Wallpaper", 1.25f);
+            Box("WallL",    new Vector3(-5.1f, FloorY, 0.5f), new Vector3(-5f, -0.3f, 4f),   "WL_Wallpaper", 1.25f);
+            Box("WallR",    new Vector3(1.5f, FloorY, 0.5f),  new Vector3(1.6f, -0.3f, 4f),  "WL_Wallpaper", 1.25f);
 
             // The front wall, with the window in it. z 4.0 is the plane of the window panes.
             Box("FacadeL",     new Vector3(-5.2f, -3.6f, 4.0f), new Vector3(-3.35f, 0.4f, 4.2f), "WL_Exterior", 4f);
@@ -155,11 +155,11 @@ namespace Waterline
             // Furniture, cloned from the real room.
             var furn = new GameObject("Furniture").transform;
             furn.SetParent(root, false);
-            CloneFurniture("Armchair",    new Vector3(-3.0f, -3, 2.4f), 35, furn);
-            CloneFurniture("FloorLamp",   new Vector3(-0.5f, -3, 3.55f), 0, furn);
-            CloneFurniture("Bookshelf",   new Vector3(-4.83f, -3, 2.0f), 0, furn);
+            CloneFurniture("Armchair",    new Vector3(-3.0f, FloorY, 2.4f), 35, furn);
+            CloneFurniture("FloorLamp",   new Vector3(-0.5f, FloorY, 3.55f), 0, furn);
+            CloneFurniture("Bookshelf",   new Vector3(-4.83f, FloorY, 2.0f), 0, furn);
             CloneFurniture("Rug",         new Vector3(-2.2f, -2.994f, 2.3f), 0, furn);
-            CloneFurniture("CoffeeTable", new Vector3(-2.4f, -3, 2.9f), 10, furn);
+            CloneFurniture("CoffeeTable", new Vector3(-2.4f, FloorY, 2.9f), 10, furn);
 
             outside = MakeLight("Daylight", new Vector3(-2.4f, -0.3f, 5.3f), 5.5f, new Color(0.74f, 0.80f, 0.88f), 2.2f);
             inside  = MakeLight("Inside",   new Vector3(-2.2f, -1f, 2.8f),   5f,   new Color(1f, 0.82f, 0.62f), 1.4f);
@@ -352,7 +352,7 @@ namespace Waterline
                     SetCam(CamPos, CamLook, 55);
                     inside.intensity = 1.4f;
                     inside.color = new Color(1f, 0.82f, 0.62f);
-                    hollis = Hollis(0, null, new Vector3(PaneX, -3, 3.55f), 0, -10);   // he stands behind the left pane
+                    hollis = Hollis(0, null, new Vector3(PaneX, FloorY, 3.55f), 0, -10);   // he stands behind the left pane
                     HoldSign(hollis, "");
                     break;
 
@@ -360,7 +360,7 @@ namespace Waterline
                     SetCam(CamPos, CamLook, 55);
                     inside.intensity = 0.9f;
                     inside.color = new Color(0.9f, 0.8f, 0.66f);
-                    hollis = Hollis(1, null, new Vector3(PaneX, -3, 3.55f), 0, -10);
+                    hollis = Hollis(1, null, new Vector3(PaneX, FloorY, 3.55f), 0, -10);
                     HoldSign(hollis, "");
                     Puddle(new Vector3(-2.6f, -2.988f, 2.4f), 1.6f);
                     break;

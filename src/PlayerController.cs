@@ -117,7 +117,7 @@ namespace Waterline
             {
                 // charge drains 1 -> 0 and a spare battery lights it again
                 var state = gd.state;
-                state.charge -= Time.deltaTime / 95f;
+                state.charge -= Time.deltaTime / GameState.BatterySeconds;
                 if (state.charge <= 0f && state.batteries > 0)
                 {
                     state.batteries--;

@@ -236,7 +236,7 @@ namespace Waterline
                 mat.SetFloat("_Distort", .5f);
                 mat.SetFloat("_Grain", .1f);
                 Graphics.Blit(peep, t, mat, 0);
-                int top = Mathf.Clamp(Mathf.RoundToInt(peepY * 640f - (W / 2f)), 0, 280);
+                int top = Mathf.Clamp(Mathf.RoundToInt(peepY * H - (W / 2f)), 0, 280);
                 Graphics.CopyTexture(t, 0, 0, 0, 0, W, W, small, 0, 0, 0, top);
                 RenderTexture.ReleaseTemporary(t);
             }

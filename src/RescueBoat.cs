@@ -290,7 +290,7 @@ namespace Waterline {
             // With the line fixed the boat is moored: it swells and rolls, but does not wander.
             float amp = lineFixed ? 0.06f : (Steady ? 0.25f : 1f);
             float bob = Mathf.Max(0f, Mathf.Sin(modeT * 0.21f)) * 2.4f * amp;
-            return new Vector3(-0.5f + Mathf.Sin(modeT * 0.37f) * 0.9f * amp, wy, MoorZ + 0.3f * amp + bob);
+            return new Vector3(MoorX + Mathf.Sin(modeT * 0.37f) * 0.9f * amp, wy, MoorZ + 0.3f * amp + bob);
         }
 
         // Holds the lamp on a given point; null lets it sweep on its own again.

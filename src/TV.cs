@@ -225,7 +225,7 @@ public class TV : MonoBehaviour
                 cam.transform.position = new Vector3(-6.45f, 2.6f, -4.45f);
                 cam.transform.LookAt(new Vector3(0.2f, 0.8f, -5.3f));
                 cam.fieldOfView = 62;
-                cam.cullingMask |= 1 << 29;
+                cam.cullingMask |= 1 << Layer;
                 screenMat.SetFloat("_Gray", 1); screenMat.SetFloat("_Bright", 1.6f);
                 overlay.text = Loc.T(text ?? "CAM 2   STAIRS   10F");
                 glowCol = new Color(.7f, .72f, .75f);
@@ -236,7 +236,7 @@ public class TV : MonoBehaviour
                 cam.transform.position = new Vector3(1.3f, 2.5f, 0.75f);
                 cam.transform.LookAt(new Vector3(-3.4f, 0.6f, 1.8f));
                 cam.fieldOfView = 70;
-                cam.cullingMask |= 1 << 29;
+                cam.cullingMask |= 1 << Layer;
                 screenMat.SetFloat("_Gray", 0.85f); screenMat.SetFloat("_Bright", 1.9f);
                 overlay.text = Loc.T(text ?? "CAM 4   10C");
                 glowCol = new Color(.7f, .72f, .75f);
@@ -247,7 +247,7 @@ public class TV : MonoBehaviour
             case Channel.Choir:
                 cam.transform.position = studio.position;
                 cam.transform.rotation = Quaternion.identity;
-                cam.cullingMask = 1 << 29;
+                cam.cullingMask = 1 << Layer;
                 cardText.text = Loc.T(text ?? (c == Channel.Choir ? "PLEASE STAND BY" : "THE TIDE IS KIND"));
                 glowCol = new Color(.8f, .75f, .7f);
                 loop = Sfx.Clip(c == Channel.Choir ? "song_hum" : "tv_tone");

@@ -132,7 +132,7 @@ namespace Waterline
         {
             if (undertowSurface == null) yield break;
             float shown = 0f;
-            while (shown < 21f)
+            while (shown < UndertowSurface.Duration)
             {
                 undertowSurface.Sample(shown, waterY, close);
                 shown += Time.deltaTime;
