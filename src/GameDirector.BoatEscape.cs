@@ -127,7 +127,7 @@ namespace Waterline
             InputBlocked = true;
             pc.lookFrozen = true;
             Vector3 dive0 = pc.transform.position;
-            const float Wait = 0.45f;
+            const float Hop = 0.45f;
             float d = 0;
             float eye0 = pc.EyeHeight;
             while (d < 0.55f)
@@ -135,7 +135,7 @@ namespace Waterline
                 d += Time.deltaTime;
                 float k = Mathf.Clamp01(d / 0.55f);
                 pc.EyeHeight = Mathf.Lerp(eye0, 0.80f, k);
-                pc.transform.position = Vector3.Lerp(dive0, boat.LandingPoint, k) + Vector3.up * (Wait * 4 * k * (1 - k));
+                pc.transform.position = Vector3.Lerp(dive0, boat.LandingPoint, k) + Vector3.up * (Hop * 4 * k * (1 - k));
                 yield return null;
             }
             Sfx.Play("plank_drop", 0.9f, 0.7f);

@@ -463,41 +463,41 @@ namespace Waterline
         {
             string Pick(string[] d) => d[Random.Range(0, d.Length)];
             bool sick = g.stage >= 1, sicker = g.stage >= 2;
-            string eye = g.id;
+            string id = g.id;
 
             switch (action)
             {
                 case "board-door":
                     if (sicker) return Pick(new[] { "You're nailing us in, Theo. They'll wait.", "Boards. As if the water ever knocked." });
-                    if (eye == "Edith") return Pick(new[] { "Mind your thumb, dear. My Frank lost a nail doing that in '57.", "That's better. I'll sleep tonight. Well. I'll lie down." });
-                    if (eye == "Walt") return Pick(new[] { "Stagger them. Two across, one diagonal. Learned that at the shop.",
+                    if (id == "Edith") return Pick(new[] { "Mind your thumb, dear. My Frank lost a nail doing that in '57.", "That's better. I'll sleep tonight. Well. I'll lie down." });
+                    if (id == "Walt") return Pick(new[] { "Stagger them. Two across, one diagonal. Learned that at the shop.",
                         state.night >= 5 ? "That'll hold a man. Not sure what it does against the other thing." : "That'll hold a man. Let's hope that's all that comes up those stairs." });
                     return sick ? Pick(new[] { "Good. Keep them out. Keep me... never mind.", "Hammering makes my teeth hurt. Weird." })
                          : Pick(new[] { "Nice. Now we're a fort.", "My uncle would've used screws. Just saying." });
                 case "board-window":
                     if (sicker) return "You'll miss the view. It's beautiful at night now.";
-                    if (eye == "Edith") return Pick(new[] { "I'll miss the view. But I won't miss what's in it.", "There. Now nothing can look in." });
-                    if (eye == "Walt") return state.night >= 6 ? "Good. Something was watching from the water last night. I'd swear it."
+                    if (id == "Edith") return Pick(new[] { "I'll miss the view. But I won't miss what's in it.", "There. Now nothing can look in." });
+                    if (id == "Walt") return state.night >= 6 ? "Good. Something was watching from the water last night. I'd swear it."
                         : "Good. One good gust and that glass is in your lap.";
                     return state.night >= 6 ? "Shame. The waterspouts were kind of epic." : "Shame. Best seat in the building for the end of the world.";
                 case "search":
-                    if (eye == "Edith") return Pick(new[] { "Anything with sugar in it, dear? My hands shake without it.", "Tea. If you find tea, I'll love you forever." });
-                    if (eye == "Walt") return Pick(new[] { "Check behind things. People hide the good stuff behind things.", "Count it. Twice. Then we ration." });
+                    if (id == "Edith") return Pick(new[] { "Anything with sugar in it, dear? My hands shake without it.", "Tea. If you find tea, I'll love you forever." });
+                    if (id == "Walt") return Pick(new[] { "Check behind things. People hide the good stuff behind things.", "Count it. Twice. Then we ration." });
                     return sick ? "Not hungry. Just thirsty. All the time." : "If there's batteries, I can get the radio rig going.";
                 case "break":
-                    if (eye == "Edith") return Pick(new[] { "Oh, that was a nice piece. Never mind. Never mind.", "My mother had one just like it." });
-                    if (eye == "Walt") return Pick(new[] { "Good wood. Shame. Better on the door than under a dead man.", "Pull the nails, don't bend them. We'll need them." });
+                    if (id == "Edith") return Pick(new[] { "Oh, that was a nice piece. Never mind. Never mind.", "My mother had one just like it." });
+                    if (id == "Walt") return Pick(new[] { "Good wood. Shame. Better on the door than under a dead man.", "Pull the nails, don't bend them. We'll need them." });
                     return "Smashing furniture at the end of the world. Honestly? Therapeutic.";
                 case "radio":
                     if (sicker) return Pick(new[] { "Turn it up. That's the Song. Listen.", "They're singing for us, Theo." });
-                    if (eye == "Edith") return state.night <= 2 ? "Turn it down a little, dear. I don't need to hear it twice." : "Turn it down a little, dear. Those voices give me the shivers.";
-                    if (eye == "Walt") return state.night == 3 ? "That's no station. That's some kid with a ham set. Still. Lock up tonight." : "Same tape, over and over. Nobody's at that station anymore.";
+                    if (id == "Edith") return state.night <= 2 ? "Turn it down a little, dear. I don't need to hear it twice." : "Turn it down a little, dear. Those voices give me the shivers.";
+                    if (id == "Walt") return state.night == 3 ? "That's no station. That's some kid with a ham set. Still. Lock up tonight." : "Same tape, over and over. Nobody's at that station anymore.";
                     return !sick ? "That's not a broadcast. That's a loop. I'd know." : "That hum under the music... you hear it too, right?";
                 case "phone":
                     return PhoneReactionLine(g, state.night);
                 case "mirror":
-                    if (eye == "Edith") return "Hollis? He fixed my radiator once. Wouldn't take a penny.";
-                    if (eye == "Walt") return "The old man in 9C? Tough bird. Navy, I think.";
+                    if (id == "Edith") return "Hollis? He fixed my radiator once. Wouldn't take a penny.";
+                    if (id == "Walt") return "The old man in 9C? Tough bird. Navy, I think.";
                     return "Dude has a better comms setup than me. Cardboard. Respect.";
             }
             return null;

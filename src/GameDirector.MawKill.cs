@@ -22,7 +22,7 @@ namespace Waterline
 			faceLight.type = LightType.Point; faceLight.shadows = LightShadows.None;
 			faceLight.color = new Color(1f, 0.9f, 0.72f); faceLight.range = 1.1f; faceLight.intensity = 1.25f;
 			faceLight.transform.SetParent(fx.transform, true);
-			BasisAt();
+			MoveFaceLight();
 			sleeveL = OpenSleeve(monster, "L");
 			sockL = Mutation.Find(monster, "_SockArmL");
 			float r = Mathf.Clamp(top * 0.026f, 0.037f, 0.052f);
@@ -33,12 +33,12 @@ namespace Waterline
 			for (float t = 0f; t < 0.3f; t += Time.deltaTime)
 			{
 				if (walk) walk.reachL = Mathf.Lerp(0f, 50f, Mathf.SmoothStep(0f, 1f, t / 0.3f));
-				Vector3 sk = SockL();
+				Vector3 sk = ArmRootL();
 				Vector3 elb = sk + Out(sleeveL, sockL) * (Lead(sleeveL) + 0.02f);
-				Vector3 wri = Vector3.Lerp(elb, AnchorL(), Mathf.SmoothStep(0f, 1f, t / 0.3f));
+				Vector3 wri = Vector3.Lerp(elb, HeadPoint(), Mathf.SmoothStep(0f, 1f, t / 0.3f));
 				FromSleeve(tGrab, sk, Out(sleeveL, sockL), Lead(sleeveL), (elb + wri) * 0.5f + Vector3.up * 0.15f, wri, 14, 0.4f, 1f);
 				KillFx.Rebuild(tGrab);
-				LookAtPoint(Ligament()); BasisAt();
+				LookAtPoint(FacePoint()); MoveFaceLight();
 				yield return null;
 			}
 			// The jerk.
@@ -50,7 +50,7 @@ namespace Waterline
 			fx.arms = TideArms.Create(pc.head);
 			fx.arms.twitch = 1f;
 			StartCoroutine(Hud.I.Bark("THEO", "No - {no-}"));
-			var tStart = P();
+			var tStart = FeetPoint();
 			var tEnd = tStart + Vector3.up * 0.6f + toDoor * 0.42f;
 			float ph = Random.Range(0f, 6.28f); bool said = false;
 			for (float t = 0f; t < 2f; t += Time.deltaTime)
@@ -59,11 +59,11 @@ namespace Waterline
 				FaceUp(monster, walk, pc.head.position, top);
 				pc.transform.position = Vector3.Lerp(tStart, tEnd, s)
 					+ (t < 1.1f ? Random.insideUnitSphere * 0.012f : Vector3.zero);
-				CoilRound(tGrab, SockL(), AnchorL(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
+				CoilRound(tGrab, ArmRootL(), HeadPoint(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
 				if (fx.arms) fx.arms.raise = Mathf.Clamp01(t / 0.4f);
-				LookAtPoint(Ligament());
+				LookAtPoint(FacePoint());
 				tRoll = Mathf.Sin(t * 7f) * 3f;
-				BasisAt();
+				MoveFaceLight();
 				if (!said && t > 0.8f)
 				{
 					said = true;
@@ -72,7 +72,7 @@ namespace Waterline
 				yield return null;
 			}
 			// ---------------------------------------------------------- the jaw opens and it throws
-			Sfx.At("wood_crack", PB(), 0.9f, 0.6f); Sfx.At("flesh_tear", PB(), 0.7f, 0.75f, false, 8f);
+			Sfx.At("wood_crack", MouthPoint(), 0.9f, 0.6f); Sfx.At("flesh_tear", MouthPoint(), 0.7f, 0.75f, false, 8f);
 			Sfx.Play("scare_scream", 0.9f, 0.55f);
 			pc.Shake(0.7f, 0.5f);
 			fx.RedFlash(0.3f, 0f);
@@ -86,17 +86,17 @@ namespace Waterline
 					maw.open = Mathf.Min(1.08f, step * 1.08f);                    // snaps open in three jumps, never quite settles
 					maw.teeth = Mathf.Clamp01((t - 0.3f) / 0.9f);
 				}
-				if (t > 0.45f && t - Time.deltaTime <= 0.45f) { Sfx.At("wood_crack", PB(), 0.7f, 0.5f); pc.Shake(0.4f, 0.25f); }
+				if (t > 0.45f && t - Time.deltaTime <= 0.45f) { Sfx.At("wood_crack", MouthPoint(), 0.7f, 0.5f); pc.Shake(0.4f, 0.25f); }
 				if (fx.arms) fx.arms.raise = Mathf.Lerp(1f, 0.3f, Mathf.Clamp01(t / 0.6f));
 				FaceUp(monster, walk, pc.head.position, top);
-				CoilRound(tGrab, SockL(), AnchorL(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
-				LookAtPoint(Vector3.Lerp(Ligament(), PB(), Mathf.Clamp01(t / 0.8f)));
+				CoilRound(tGrab, ArmRootL(), HeadPoint(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
+				LookAtPoint(Vector3.Lerp(FacePoint(), MouthPoint(), Mathf.Clamp01(t / 0.8f)));
 				tRoll = Mathf.Lerp(tRoll, 0f, Time.deltaTime * 4f);
-				BasisAt();
+				MoveFaceLight();
 				yield return null;
 			}
 			// --------------------------- the hold, briefly, with his head at the rim - then the breach
-			Sfx.At("breath_wet", PB(), 1f, 0.6f, false, 10f); Sfx.At("flesh_squelch", PB(), 0.6f, 0.7f, false, 8f);
+			Sfx.At("breath_wet", MouthPoint(), 1f, 0.6f, false, 10f); Sfx.At("flesh_squelch", MouthPoint(), 0.6f, 0.7f, false, 8f);
 			for (float t = 0f; t < 0.8f; t += Time.deltaTime)
 			{
 				if (maw)
@@ -105,9 +105,9 @@ namespace Waterline
 					maw.tremble = Mathf.Lerp(1f, 0.35f, t / 0.8f);                // down to a shudder
 				}
 				FaceUp(monster, walk, pc.head.position, top);
-				CoilRound(tGrab, SockL(), AnchorL(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
-				LookAtPoint(PB());
-				BasisAt();
+				CoilRound(tGrab, ArmRootL(), HeadPoint(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
+				LookAtPoint(MouthPoint());
+				MoveFaceLight();
 				yield return null;
 			}
 			// ---------------------------------------------------------------- the kill: chest-up
@@ -117,14 +117,14 @@ namespace Waterline
 			for (int a = 0; a < 3; a++) tang.Add(fx.NewTentacle(rr * (a == 0 ? 1f : 0.82f), 0.006f));
 			right = Vector3.Cross(Vector3.up, -toDoor).normalized;
 			bool[] onRim = new bool[3];
-			Sfx.At("flesh_squelch", PB(), 1f, 1.2f);
+			Sfx.At("flesh_squelch", MouthPoint(), 1f, 1.2f);
 			for (float t = 0f; t < 0.36f; t += Time.deltaTime)
 			{
 				for (int i = 0; i < 3; i++)
 				{
 					float fp = Mathf.Clamp01((t - i * 0.07f) / 0.16f);
-					var ip = PB();
-					MawPath(tang[i], Near(), ip, Vector3.Lerp(ip, MawRim(i), fp), MawRim(i), -toDoor, 0f, i);
+					var ip = MouthPoint();
+					MawPath(tang[i], ThroatPoint(), ip, Vector3.Lerp(ip, MawRim(i), fp), MawRim(i), -toDoor, 0f, i);
 					if (fp >= 1f && !onRim[i])
 					{
 						onRim[i] = true;
@@ -151,12 +151,12 @@ namespace Waterline
 				}
 				if (maw) maw.open = 1.1f;
 				FaceUp(monster, walk, pc.head.position, top);
-				CoilRound(tGrab, SockL(), AnchorL(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
+				CoilRound(tGrab, ArmRootL(), HeadPoint(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
 				yield return null;
 			}
 			if (fx.arms) fx.arms.twitch = 1f;
 			float wAmt = 0f, wNext = 0f;
-			var downStart = P();
+			var downStart = FeetPoint();
 			var downEnd = downStart + Vector3.down * 0.3f + toDoor * 0.08f;
 			for (float t = 0f; t < 4.2f; t += Time.deltaTime)
 			{
@@ -164,12 +164,12 @@ namespace Waterline
 				float w = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 2.4f) / 1.6f));
 				pc.transform.position = Vector3.Lerp(downStart, downEnd, w)
 					+ (w > 0f && w < 1f ? Random.insideUnitSphere * 0.008f : Vector3.zero);
-				CoilRound(tGrab, SockL(), AnchorL(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
-				fx.Soak(tGrab, AnchorL() + Vector3.up * 0.08f, 0.1f + t * 0.06f, 0.9f);
+				CoilRound(tGrab, ArmRootL(), HeadPoint(), -toDoor, ph, Out(sleeveL, sockL), Lead(sleeveL));
+				fx.Soak(tGrab, HeadPoint() + Vector3.up * 0.08f, 0.1f + t * 0.06f, 0.9f);
 				// Each entry shortens into the drown at slightly different times, so the three don't lock into one arc.
 				for (int i = 0; i < 3; i++)
 				{
-					MawPath(tang[i], Near(), PB(), MawRim(i), MawRim(i), -toDoor,
+					MawPath(tang[i], ThroatPoint(), MouthPoint(), MawRim(i), MawRim(i), -toDoor,
 						wAmt * (1f - 0.12f * i), i);
 					fx.Soak(tang[i], MawRim(i), 0.12f + t * 0.08f, 3f);
 				}
@@ -179,24 +179,24 @@ namespace Waterline
 					maw.tremble = 0.25f + 0.5f * w;
 				}
 				FaceUp(monster, walk, pc.head.position, top);
-				BasisAt();
+				MoveFaceLight();
 				if (faceLight) faceLight.intensity = Mathf.Lerp(0.8f, 0.6f, t / 4.2f);
 				var spine = tang[0].pts; float pal = 0.6f + 0.4f * Mathf.Max(0f, Mathf.Sin(t * 7.5f));
-				fx.Bleed(PC() + toDoor * 0.08f, toDoor * 0.6f + Vector3.down,
+				fx.Bleed(ChestPoint() + toDoor * 0.08f, toDoor * 0.6f + Vector3.down,
 					Mathf.Lerp(260f, 90f, t / 4.2f) * pal, spine[Mathf.Max(0, spine.Count - 9)] + Vector3.down * 0.05f, 45f);
 				fx.RedHold(Mathf.Lerp(0.3f, 0.55f, t / 4.2f));
 				// The glance down his own body, then away from it through the mouth.
 				if (t > 0.35f && t < 2.3f) { tEase = 2.4f; tPitch = 74f; tRoll = 8f; }
-				if (t >= 2.3f) { tEase = 3.2f; tRoll = Mathf.Lerp(8f, -4f, w); LookAtPoint(PB()); }
+				if (t >= 2.3f) { tEase = 3.2f; tRoll = Mathf.Lerp(8f, -4f, w); LookAtPoint(MouthPoint()); }
 				if (fx.arms)
 				{
 					fx.arms.raise = Mathf.Lerp(0.3f, 0f, Mathf.Clamp01((t - 0.6f) / 1.6f));
 					fx.arms.twitch = Mathf.Lerp(1f, 0.2f, t / 2f);
 				}
 				wNext -= Time.deltaTime;
-				if (wNext <= 0f) { wNext = 0.65f + t * 0.25f; fx.Spurt(PC() + toDoor * 0.1f, toDoor + Vector3.up * 0.2f, 60, 2f, 45f); }
+				if (wNext <= 0f) { wNext = 0.65f + t * 0.25f; fx.Spurt(ChestPoint() + toDoor * 0.1f, toDoor + Vector3.up * 0.2f, 60, 2f, 45f); }
 				if (t > 0.8f && t - Time.deltaTime <= 0.8f) Sfx.Play("heartbeat", 0.8f, 0.9f);
-				if (t > 2.4f && t - Time.deltaTime <= 2.4f) { Sfx.At("flesh_squelch", PB(), 0.9f, 0.6f, false, 8f); Sfx.Play("theo_gasp", 0.7f, 0.9f); }
+				if (t > 2.4f && t - Time.deltaTime <= 2.4f) { Sfx.At("flesh_squelch", MouthPoint(), 0.9f, 0.6f, false, 8f); Sfx.Play("theo_gasp", 0.7f, 0.9f); }
 				if (t > 3.3f && t - Time.deltaTime <= 3.3f) Sfx.Play("heartbeat", 0.6f, 0.75f);
 				yield return null;
 			}

@@ -8,36 +8,36 @@ namespace Waterline
     {
         public string ReelScene(string arg)
         {
-            var name = arg; var state = (string)null;
+            var name = arg; string take = null;
             var c = arg.IndexOf(':');
-            if (c >= 0) { name = arg.Substring(0, c); state = arg.Substring(c + 1); }
+            if (c >= 0) { name = arg.Substring(0, c); take = arg.Substring(c + 1); }
             System.Collections.IEnumerator r;
             switch (name)
             {
-                case "door": r = ReelDoor(state ?? "door"); break;
-                case "ask": r = ReelAsk(state ?? "ask"); break;
-                case "tv": r = ReelTV(state ?? "tv"); break;
-                case "edith": r = ReelEdith(state ?? "edith"); break;
-                case "window": r = ReelWindow(state ?? "window", 1, 7); break;
-                case "rules": r = ReelRules(state ?? "rules"); break;
-                case "who": r = ReelWho(state ?? "who"); break;
-                case "tide": r = ReelTide(state ?? "tide"); break;
-                case "lift": r = ReelLift(state ?? "lift"); break;
-                case "cat": r = ReelCat(state ?? "cat"); break;
-                case "phone": r = ReelPhone(state ?? "phone"); break;
-                case "eye": r = ReelEye(state ?? "eye"); break;
-                case "hands": r = ReelHands(state ?? "hands"); break;
-                case "bed": r = ReelBed(state ?? "bed"); break;
-                case "boat": r = ReelBoat(state ?? "boat"); break;
-                case "storm": r = ReelStorm(state ?? "storm"); break;
-                case "boards": r = ReelBoards(state ?? "boards"); break;
-                case "knock": r = ReelKnock(state ?? "knock"); break;
-                case "promise": r = ReelPromise(state ?? "promise"); break;
-                case "radio": r = ReelRadio(state ?? "radio"); break;
-                case "lights": r = ReelLights(state ?? "lights"); break;
+                case "door": r = ReelDoor(take ?? "door"); break;
+                case "ask": r = ReelAsk(take ?? "ask"); break;
+                case "tv": r = ReelTV(take ?? "tv"); break;
+                case "edith": r = ReelEdith(take ?? "edith"); break;
+                case "window": r = ReelWindow(take ?? "window", 1, 7); break;
+                case "rules": r = ReelRules(take ?? "rules"); break;
+                case "who": r = ReelWho(take ?? "who"); break;
+                case "tide": r = ReelTide(take ?? "tide"); break;
+                case "lift": r = ReelLift(take ?? "lift"); break;
+                case "cat": r = ReelCat(take ?? "cat"); break;
+                case "phone": r = ReelPhone(take ?? "phone"); break;
+                case "eye": r = ReelEye(take ?? "eye"); break;
+                case "hands": r = ReelHands(take ?? "hands"); break;
+                case "bed": r = ReelBed(take ?? "bed"); break;
+                case "boat": r = ReelBoat(take ?? "boat"); break;
+                case "storm": r = ReelStorm(take ?? "storm"); break;
+                case "boards": r = ReelBoards(take ?? "boards"); break;
+                case "knock": r = ReelKnock(take ?? "knock"); break;
+                case "promise": r = ReelPromise(take ?? "promise"); break;
+                case "radio": r = ReelRadio(take ?? "radio"); break;
+                case "lights": r = ReelLights(take ?? "lights"); break;
                 default:
-                    if (name.StartsWith("kill") && int.TryParse(name.Substring(4), out var k)) r = ReelKill(state ?? name, k);
-                    else if (name.StartsWith("window") && int.TryParse(name.Substring(6), out var wn)) r = ReelWindow(state ?? "window", wn, wn);
+                    if (name.StartsWith("kill") && int.TryParse(name.Substring(4), out var k)) r = ReelKill(take ?? name, k);
+                    else if (name.StartsWith("window") && int.TryParse(name.Substring(6), out var wn)) r = ReelWindow(take ?? "window", wn, wn);
                     else return "unknown reel " + name;
                     break;
             }

@@ -92,8 +92,8 @@ namespace Waterline
             Vector3 feet;
             if (state.window > 0 && !WindowOpen)
             {
-                float flo = StateVisuals.I.WindowGap(state.window, out float raised);
-                if (flo < 0.14f)                       // shut tight: nothing shines through a gap in the boards
+                float gap = StateVisuals.I.WindowGap(state.window, out float raised);
+                if (gap < 0.14f)                       // shut tight: nothing shines through a gap in the boards
                 {
                     yield return pc.MoveTo(new Vector3(-1.75f, 0.05f, 3.20f), 0f, 0f, 0.5f, true);
                     Sfx.At("wood_creak", new Vector3(-1.75f, 1.6f, 3.75f), 0.8f, 1.1f, false, 18f);

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using bs = Waterline.GameDirector;
 
 namespace Waterline
 {
@@ -143,39 +142,39 @@ namespace Waterline
             public System.Func<bool> show;
         }
 
-        // The kill scenes' shared state: the sleeve kill (MonsterKill) hands its own on in a br; the maw kill
-        // (FinalScene) keeps it on the director, handed on as bs.
-        struct br { public Transform monster; public float top; public PlayerController pc; public Vector3 toDoor; }
+        // The kill scenes' shared state: the sleeve kill (MonsterKill) hands its own on in a KillState; the maw kill
+        // (FinalScene) keeps it on the director, handed on as the director itself.
+        struct KillState { public Transform monster; public float top; public PlayerController pc; public Vector3 toDoor; }
         Vector3 toDoor, right; Transform monster, sockL; float top; PlayerController pc; MawFx maw; Light faceLight; Sleeve sleeveL; Vector3[] aims;
 
-        static br B(Transform monster, float top, PlayerController pc, Vector3 toDoor) { return new br { monster = monster, top = top, pc = pc, toDoor = toDoor }; }
-        static Vector3 SleeveMouth(Sleeve sl, Transform s, float side, Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = B(monster, top, pc, toDoor); return ArmRoot(sl, s, side, ref a); }
-        static Vector3 LiftFrom(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = B(monster, top, pc, toDoor); return PlayerFeet(ref a); }
-        static Vector3 StabPoint(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = B(monster, top, pc, toDoor); return PlayerChest(ref a); }
-        static Vector3 GripPoint(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = B(monster, top, pc, toDoor); return PlayerHead(ref a); }
-        Vector3 P() { var a = this; return PlayerFeet(ref a); }
-        Vector3 PC() { var a = this; return PlayerChest(ref a); }
-        Vector3 AnchorL() { var a = this; return PlayerHead(ref a); }
-        Vector3 PB() { var a = this; return MonsterMouth(ref a); }
-        Vector3 Near() { var a = this; return MonsterThroat(ref a); }
-        Vector3 Ligament() { var a = this; return MonsterFace(ref a); }
-        Vector3 SockL() { var a = this; return LeftArmRoot(ref a); }
+        static KillState NewKillState(Transform monster, float top, PlayerController pc, Vector3 toDoor) { return new KillState { monster = monster, top = top, pc = pc, toDoor = toDoor }; }
+        static Vector3 SleeveMouth(Sleeve sl, Transform s, float side, Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = NewKillState(monster, top, pc, toDoor); return ArmRoot(sl, s, side, ref a); }
+        static Vector3 LiftFrom(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = NewKillState(monster, top, pc, toDoor); return PlayerFeet(ref a); }
+        static Vector3 StabPoint(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = NewKillState(monster, top, pc, toDoor); return PlayerChest(ref a); }
+        static Vector3 GripPoint(Transform monster, float top, PlayerController pc, Vector3 toDoor) { var a = NewKillState(monster, top, pc, toDoor); return PlayerHead(ref a); }
+        Vector3 FeetPoint() { var a = this; return PlayerFeet(ref a); }
+        Vector3 ChestPoint() { var a = this; return PlayerChest(ref a); }
+        Vector3 HeadPoint() { var a = this; return PlayerHead(ref a); }
+        Vector3 MouthPoint() { var a = this; return MonsterMouth(ref a); }
+        Vector3 ThroatPoint() { var a = this; return MonsterThroat(ref a); }
+        Vector3 FacePoint() { var a = this; return MonsterFace(ref a); }
+        Vector3 ArmRootL() { var a = this; return LeftArmRoot(ref a); }
         Vector3 MawRim(int i) { var a = this; return AimPoint(i, ref a); }
-        void BasisAt() { var a = this; PlaceFaceLight(ref a); }
+        void MoveFaceLight() { var a = this; PlaceFaceLight(ref a); }
 
-        static Vector3 ArmRoot(Sleeve sl, Transform s, float side, ref br a) { if (sl != null) return sl.Root; return s ? s.position + s.up * 0.035f : a.monster.position + Vector3.up * (a.top * 0.62f) + a.monster.right * side * 0.22f; }
-        static Vector3 PlayerFeet(ref br a) { return a.pc.transform.position; }
-        static Vector3 PlayerChest(ref br a) { return PlayerFeet(ref a) + Vector3.up * 0.98f - a.toDoor * 0.12f; }
-        static Vector3 PlayerHead(ref br a) { return PlayerFeet(ref a) + Vector3.up * 1.27f; }
-        static Vector3 PlayerFeet(ref bs a) { return a.pc.transform.position; }
-        static Vector3 PlayerChest(ref bs a) { return PlayerFeet(ref a) + Vector3.up * 0.98f - a.toDoor * 0.12f; }
-        static Vector3 PlayerHead(ref bs a) { return PlayerFeet(ref a) + Vector3.up * 1.27f; }
-        static Vector3 MonsterFace(ref bs a) { return a.maw ? a.maw.Face : a.monster.position + Vector3.up * (a.top - 0.12f); }
-        static Vector3 MonsterMouth(ref bs a) { return a.maw ? a.maw.Mouth : MonsterFace(ref a) + Vector3.down * 0.07f; }
-        static void PlaceFaceLight(ref bs a) { if (a.faceLight) a.faceLight.transform.position = Vector3.Lerp(a.pc.head.position, MonsterFace(ref a), 0.5f) + Vector3.down * 0.12f; }
-        static Vector3 LeftArmRoot(ref bs a) { return a.sleeveL != null ? a.sleeveL.Root : (a.sockL ? a.sockL.position + a.sockL.up * 0.035f : a.monster.position + Vector3.up * (a.top * 0.62f) - a.monster.right * 0.22f); }
-        static Vector3 AimPoint(int i, ref bs a) { return PlayerHead(ref a) + a.right * a.aims[i].x + Vector3.up * a.aims[i].y; }
-        static Vector3 MonsterThroat(ref bs a) { return a.maw ? a.maw.Throat : MonsterMouth(ref a) + a.toDoor * 0.1f + Vector3.down * 0.12f; }
+        static Vector3 ArmRoot(Sleeve sl, Transform s, float side, ref KillState a) { if (sl != null) return sl.Root; return s ? s.position + s.up * 0.035f : a.monster.position + Vector3.up * (a.top * 0.62f) + a.monster.right * side * 0.22f; }
+        static Vector3 PlayerFeet(ref KillState a) { return a.pc.transform.position; }
+        static Vector3 PlayerChest(ref KillState a) { return PlayerFeet(ref a) + Vector3.up * 0.98f - a.toDoor * 0.12f; }
+        static Vector3 PlayerHead(ref KillState a) { return PlayerFeet(ref a) + Vector3.up * 1.27f; }
+        static Vector3 PlayerFeet(ref GameDirector a) { return a.pc.transform.position; }
+        static Vector3 PlayerChest(ref GameDirector a) { return PlayerFeet(ref a) + Vector3.up * 0.98f - a.toDoor * 0.12f; }
+        static Vector3 PlayerHead(ref GameDirector a) { return PlayerFeet(ref a) + Vector3.up * 1.27f; }
+        static Vector3 MonsterFace(ref GameDirector a) { return a.maw ? a.maw.Face : a.monster.position + Vector3.up * (a.top - 0.12f); }
+        static Vector3 MonsterMouth(ref GameDirector a) { return a.maw ? a.maw.Mouth : MonsterFace(ref a) + Vector3.down * 0.07f; }
+        static void PlaceFaceLight(ref GameDirector a) { if (a.faceLight) a.faceLight.transform.position = Vector3.Lerp(a.pc.head.position, MonsterFace(ref a), 0.5f) + Vector3.down * 0.12f; }
+        static Vector3 LeftArmRoot(ref GameDirector a) { return a.sleeveL != null ? a.sleeveL.Root : (a.sockL ? a.sockL.position + a.sockL.up * 0.035f : a.monster.position + Vector3.up * (a.top * 0.62f) - a.monster.right * 0.22f); }
+        static Vector3 AimPoint(int i, ref GameDirector a) { return PlayerHead(ref a) + a.right * a.aims[i].x + Vector3.up * a.aims[i].y; }
+        static Vector3 MonsterThroat(ref GameDirector a) { return a.maw ? a.maw.Throat : MonsterMouth(ref a) + a.toDoor * 0.1f + Vector3.down * 0.12f; }
 
         // ================================================================ classes
 

@@ -525,7 +525,7 @@ namespace Waterline
             {
                 if (!f.StartsWith("fact:")) continue;
                 string key = f.Substring(5);
-                foreach (var ft in NoteTexts) if (ft.Item1 == key) { o.Add(ft.Item2); break; }
+                foreach (var ft in NoteTexts) if (ft.id == key) { o.Add(ft.text); break; }
             }
             if (o.Count > max) o.RemoveRange(0, o.Count - max);
             return o;
