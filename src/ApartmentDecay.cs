@@ -599,7 +599,7 @@ namespace Waterline
             if (!surface || !surface.sharedMesh || !surface.sharedMesh.isReadable) return;
             Mesh m = surface.sharedMesh;
             Vector3[] vertex = m.vertices;
-            Vector2[] astroUv = m.uv;
+            Vector2[] wallUv = m.uv;
             int[] windings = m.triangles;
             Vector3 desired = top + Vector3.down * 0.3f;
             for (int n = 0; n < windings.Length; n += 3)
@@ -616,9 +616,9 @@ namespace Waterline
                 Vector3 local = Barycentric(top, A, B, C);
                 Vector3 acrossWeight = Barycentric(top + across, A, B, C) - local;
                 Vector3 downWeight = Barycentric(top + Vector3.down, A, B, C) - local;
-                origin = astroUv[a] * local.x + astroUv[b] * local.y + astroUv[c] * local.z;
-                along = astroUv[a] * acrossWeight.x + astroUv[b] * acrossWeight.y + astroUv[c] * acrossWeight.z;
-                down = astroUv[a] * downWeight.x + astroUv[b] * downWeight.y + astroUv[c] * downWeight.z;
+                origin = wallUv[a] * local.x + wallUv[b] * local.y + wallUv[c] * local.z;
+                along = wallUv[a] * acrossWeight.x + wallUv[b] * acrossWeight.y + wallUv[c] * acrossWeight.z;
+                down = wallUv[a] * downWeight.x + wallUv[b] * downWeight.y + wallUv[c] * downWeight.z;
                 break;
             }
         }
@@ -637,12 +637,12 @@ namespace Waterline
 
         void OnDestroy()
         {
-            foreach (Mesh mesh in peelMeshes) ReleasePeel(mesh);
-            foreach (Mesh mesh in bagMeshes) ReleasePeel(mesh);
-            ReleasePeel(peelFace); ReleasePeel(peelBack); ReleasePeel(peelPlaster);
+            foreach (Mesh mesh in peelMeshes) Release(mesh);
+            foreach (Mesh mesh in bagMeshes) Release(mesh);
+            Release(peelFace); Release(peelBack); Release(peelPlaster);
         }
 
-        static void ReleasePeel(Object value)
+        static void Release(Object value)
         {
             if (!value) return;
             if (Application.isPlaying) Destroy(value); else DestroyImmediate(value);
@@ -652,13 +652,13 @@ namespace Waterline
         {
             if (s == null) return;
             Build();
-            int a = s.night;
+            int night = s.night;
             foreach (Item i in items)
             {
                 if (i.go == null) continue;
                 // shown from its night on; a furniture tag shows it only while that
                 // furniture is not used ("!" inverts: only while it is used).
-                bool on = a >= i.from;
+                bool on = night >= i.from;
                 if (!string.IsNullOrEmpty(i.onFurniture))
                 {
                     bool absent = i.onFurniture[0] == '!';

@@ -152,7 +152,7 @@ namespace Waterline
         readonly List<int> near = new List<int>();
         readonly Queue<Strike> strikes = new Queue<Strike>();
         readonly Queue<Renderer> unread = new Queue<Renderer>();
-        struct Strike { public Surface s; public Vector3 point, normal, travel; public float diameter; }
+        struct Strike { public Surface surface; public Vector3 point, normal, travel; public float diameter; }
         public System.Func<Vector3, Vector3, bool> other;
         public BloodSplatter(Transform owner, Material splat, Material drops) { this.owner = owner; this.splat = splat; this.drops = drops; }
         float areaRadius = 4.5f;
@@ -178,9 +178,9 @@ namespace Waterline
             for (int n = 0; strikes.Count > 0 && (n == 0 || clock.Elapsed.TotalMilliseconds < budgetMs); n++)
             {
                 var s = strikes.Dequeue();
-                if (!s.s.renderer || Count >= MaxStains) continue;
-                s.s.Update();
-                Stain(s.s, s.point, s.normal, s.travel, s.diameter);
+                if (!s.surface.renderer || Count >= MaxStains) continue;
+                s.surface.Update();
+                Stain(s.surface, s.point, s.normal, s.travel, s.diameter);
             }
             worstWorkMs = Mathf.Max(worstWorkMs, (float)clock.Elapsed.TotalMilliseconds);
         }
@@ -288,9 +288,9 @@ namespace Waterline
                 if (scale < 1e-6f) continue;
                 // A renderer's own scale stretches its mesh's local space. The hit therefore
                 // has to come back to world units before it is compared with world lengths.
-                var reaches = new Ray(w2l.MultiplyPoint3x4(from), local / scale);
+                var localRay = new Ray(w2l.MultiplyPoint3x4(from), local / scale);
                 float limit = reach * scale;
-                if (!s.tree.Hit(reaches, ref limit, out int t)) continue;
+                if (!s.tree.Hit(localRay, ref limit, out int t)) continue;
                 reach = limit / scale; hit = s;
                 var l2w = r.localToWorldMatrix;
                 var pts = s.points; int[] tris = s.triangles;
@@ -309,7 +309,7 @@ namespace Waterline
             // Requirement 18. Stains on skinned meshes are made smaller.
             if (hit.skinned) diameter *= .7f;
             // Requirement 18. Queued here and applied in Work.
-            strikes.Enqueue(new Strike { s = hit, point = at, normal = normal, diameter = diameter, travel = velocity.sqrMagnitude > 1e-6f ? velocity.normalized : ray.direction });
+            strikes.Enqueue(new Strike { surface = hit, point = at, normal = normal, diameter = diameter, travel = velocity.sqrMagnitude > 1e-6f ? velocity.normalized : ray.direction });
             return true;
         }
 
@@ -331,7 +331,7 @@ namespace Waterline
             var pts = s.points; int[] tris = s.triangles;
             Vector3 normal = Vector3.Cross(l2w.MultiplyVector(pts[tris[t + 1]] - pts[tris[t]]), l2w.MultiplyVector(pts[tris[t + 2]] - pts[tris[t]])).normalized;
             if (Vector3.Dot(normal, dir) > 0) normal = -normal;
-            strikes.Enqueue(new Strike { s = s, point = from + dir * (limit / scale), normal = normal, diameter = diameter, travel = travel.sqrMagnitude > 1e-6f ? travel.normalized : dir });
+            strikes.Enqueue(new Strike { surface = s, point = from + dir * (limit / scale), normal = normal, diameter = diameter, travel = travel.sqrMagnitude > 1e-6f ? travel.normalized : dir });
             return true;
         }
 
@@ -545,8 +545,8 @@ namespace Waterline
         struct Cut { public Vector3 point, bary; public Cut(Vector3 p, Vector3 b) { point = p; bary = b; } }
         static List<Cut> Clip(List<Cut> src, int axis, float sign, float extent)
         {
-            var outside = new List<Cut>(src.Count + 2);
-            if (src.Count == 0) return outside;
+            var kept = new List<Cut>(src.Count + 2);
+            if (src.Count == 0) return kept;
             var prev = src[src.Count - 1]; float pd = extent - prev.point[axis] * sign;
             foreach (var cur in src)
             {
@@ -554,14 +554,14 @@ namespace Waterline
                 if ((pd >= 0) != (cd >= 0))
                 {
                     float t = pd / (pd - cd);
-                    outside.Add(new Cut(
+                    kept.Add(new Cut(
                         Vector3.LerpUnclamped(prev.point, cur.point, t),
                         Vector3.LerpUnclamped(prev.bary, cur.bary, t)));
                 }
-                if (cd >= 0) outside.Add(cur);
+                if (cd >= 0) kept.Add(cur);
                 prev = cur; pd = cd;
             }
-            return outside;
+            return kept;
         }
 
         // Requirement 18. A straddling vertex carries its weights from each original

@@ -260,7 +260,7 @@ namespace Waterline
             var white = Surface("WL_White", new Color(0.53f, 0.53f, 0.36f));
             var damp = Stain("stain", 71);
             var mould = Stain("mould", 73);
-            var rust = Stain("damp", 75);
+            var waterMark = Stain("damp", 75);
             var saltRust = Surface("WL_Concrete", new Color(0.44f, 0.27f, 0.13f));
             var algae = Surface("WL_Concrete", new Color(0.27f, 0.29f, 0.19f));
             freshFootsteps = Surface("WL_Concrete", new Color(0.2f, 0.24f, 0.22f), 0.8f);
@@ -325,12 +325,12 @@ namespace Waterline
             Patch("TornCarpet", new Vector3(-0.9f, 0.005f, -5.75f), Vector3.up, new Vector2(1.05f, 0.69f), algae, 7);
             for (var i = 0; i < 4; i++) Add(Box("FallenPlaster" + i, new Vector3(-1.31f + i * 0.19f, 0.014f, -5.75f + (i % 2) * 0.11f), new Vector3(0.15f, 0.025f, 0.11f), concrete, i * 38), 7);
             Patch("EpilogueSilt", new Vector3(0, 0.013f, -5.67f), Vector3.up, new Vector2(3.6f, 0.78f), algae, 8);
-            Patch("LowWaterMarkL", new Vector3(-1.35f, 0.10f, -6.15f), Vector3.forward, new Vector2(1.25f, 0.17f), rust, 8);
-            Patch("LowWaterMarkR", new Vector3(1.36f, 0.10f, -6.15f), Vector3.forward, new Vector2(1.25f, 0.17f), rust, 8);
+            Patch("LowWaterMarkL", new Vector3(-1.35f, 0.10f, -6.15f), Vector3.forward, new Vector2(1.25f, 0.17f), waterMark, 8);
+            Patch("LowWaterMarkR", new Vector3(1.36f, 0.10f, -6.15f), Vector3.forward, new Vector2(1.25f, 0.17f), waterMark, 8);
             Patch("AlgaeAtLift", new Vector3(-0.38f, 0.22f, -6.105f), Vector3.forward, new Vector2(0.4f, 0.32f), mould, 8);
 
-            var pane = Surface("WL_WaterIndoor", new Color(0.36f, 0.43f, 0.36f), 0.8f);
-            water = Box("CorridorFlood", new Vector3(0, 0.03f, -5.2f), new Vector3(14, 0.012f, 1.86f), pane); water.SetActive(false);
+            var floodSurface = Surface("WL_WaterIndoor", new Color(0.36f, 0.43f, 0.36f), 0.8f);
+            water = Box("CorridorFlood", new Vector3(0, 0.03f, -5.2f), new Vector3(14, 0.012f, 1.86f), floodSurface); water.SetActive(false);
             var light = new GameObject("EdithDoorLight"); light.transform.SetParent(root, false);
             light.transform.localPosition = new Vector3(-2.95f, 0.12f, -6.02f); edithLight = light.AddComponent<Light>();
             edithLight.type = LightType.Point; edithLight.range = 3.3f; edithLight.intensity = 0.65f; edithLight.color = new Color(1f, 0.65f, 0.3f); edithLight.shadows = LightShadows.None; edithLight.enabled = false;

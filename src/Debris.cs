@@ -88,12 +88,12 @@ namespace Waterline
             var mf = original.GetComponentInChildren<MeshFilter>();
             // mesh length along its own local X
             float len = 1f;
-            Vector3 localCenter = original.transform.position;
+            Vector3 center = original.transform.position;
             if (mf && mf.sharedMesh)
             {
                 var b = mf.sharedMesh.bounds;
                 len = b.size.x * mf.transform.lossyScale.x;
-                localCenter = mf.transform.TransformPoint(b.center);
+                center = mf.transform.TransformPoint(b.center);
             }
             Vector3 along = original.transform.right;
             // random proportional cuts
@@ -106,7 +106,7 @@ namespace Waterline
                 float frac = Mathf.Max(0.08f, b - a);
                 float mid = (a + b) * 0.5f - 0.5f;
                 var piece = CopyOf(original, frac);
-                Vector3 wanted = localCenter + along * (mid * len);
+                Vector3 wanted = center + along * (mid * len);
                 Vector3 cur = mf ? piece.GetComponentInChildren<MeshFilter>().transform
                     .TransformPoint(mf.sharedMesh.bounds.center) : piece.transform.position;
                 piece.transform.position += wanted - cur;

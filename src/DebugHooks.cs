@@ -359,16 +359,16 @@ namespace Waterline
             foreach (var t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 if (t != null && t.parent == null && (t.name == "HeadShots" || t.name == "Lineup")) Kill(t.gameObject);
             string[] p = (arg ?? "").Split('|');
-            string String(int i, string dflt) => p.Length > i && p[i].Trim().Length > 0 ? p[i].Trim() : dflt;
+            string Arg(int i, string dflt) => p.Length > i && p[i].Trim().Length > 0 ? p[i].Trim() : dflt;
             // name | asset | mutation stage | view | stare | culls | keep
-            string outName = String(0, "head"), asset = String(1, "Walt");
-            int mstage = int.Parse(String(2, "0"));
-            string light = String(3, "lit");
-            float stareR = String(4, "0") == "1" ? 0.8f : 0f;
-            var culls = new HashSet<string>(String(5, "").Split(',', StringSplitOptions.RemoveEmptyEntries));
-            var keep = new HashSet<string>(String(6, "").Split(',', StringSplitOptions.RemoveEmptyEntries));
+            string outName = Arg(0, "head"), asset = Arg(1, "Walt");
+            int mstage = int.Parse(Arg(2, "0"));
+            string viewName = Arg(3, "lit");
+            float stareR = Arg(4, "0") == "1" ? 0.8f : 0f;
+            var culls = new HashSet<string>(Arg(5, "").Split(',', StringSplitOptions.RemoveEmptyEntries));
+            var keep = new HashSet<string>(Arg(6, "").Split(',', StringSplitOptions.RemoveEmptyEntries));
             // view: lit = normal lighting; albedo, normals, uv and clean select the shader debug views.
-            float view = light == "albedo" ? 1 : light == "normals" ? 2 : light == "uv" ? 3 : light == "clean" ? 4 : 0;
+            float view = viewName == "albedo" ? 1 : viewName == "normals" ? 2 : viewName == "uv" ? 3 : viewName == "clean" ? 4 : 0;
             string looseName = asset.Replace("Sit", "");
             var stage = new GameObject("HeadShots").transform;           // recreate each call
             var pos = new Vector3(0f, -300f, 0f);
@@ -432,7 +432,7 @@ namespace Waterline
             var sheet = new Texture2D(cw * 3, ch * 2, TextureFormat.RGB24, false);
             var rt = new RenderTexture(cw, ch, 24);
             cam.targetTexture = rt;
-            bool dbgFog = RenderSettings.fog; RenderSettings.fog = false;     // the head must not be fogged
+            bool fogWas = RenderSettings.fog; RenderSettings.fog = false;     // the head must not be fogged
             Shader.SetGlobalFloat("_WL_DebugView", view);
             var prevRT = RenderTexture.active;
             for (int i = 0; i < angles.Length; i++)
@@ -446,7 +446,7 @@ namespace Waterline
             sheet.Apply();
             RenderTexture.active = prevRT;
             Shader.SetGlobalFloat("_WL_DebugView", 0f);
-            RenderSettings.fog = dbgFog;
+            RenderSettings.fog = fogWas;
             cam.targetTexture = null; rt.Release();
             string path = Path.Combine(ShotDir(), outName + ".png");
             File.WriteAllBytes(path, sheet.EncodeToPNG());
@@ -528,9 +528,9 @@ namespace Waterline
             int w = turn ? 1400 : 1800, h = face ? 420 : 760;
             var rt = new RenderTexture(w, h, 24);
             cam.targetTexture = rt;
-            bool lufog = RenderSettings.fog; RenderSettings.fog = false;      // fog off while rendering the lineup
+            bool fogWas = RenderSettings.fog; RenderSettings.fog = false;      // fog off while rendering the lineup
             cam.Render();
-            RenderSettings.fog = lufog;
+            RenderSettings.fog = fogWas;
             var prevRT = RenderTexture.active;
             RenderTexture.active = rt;
             var tex = new Texture2D(w, h, TextureFormat.RGB24, false);

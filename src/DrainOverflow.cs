@@ -44,12 +44,12 @@ namespace Waterline
             foam.SetFloat("_Wet", 0.1f);
             waterMesh = MakeWaterMesh();
             foamMesh = MakeFoamMesh();
-            Renderer("BrokenWater", waterMesh, water);
-            Renderer("SurfaceFoam", foamMesh, foam);
+            MakeRenderer("BrokenWater", waterMesh, water);
+            MakeRenderer("SurfaceFoam", foamMesh, foam);
             root.SetActive(false);
         }
 
-        void Renderer(string name, Mesh mesh, Material material)
+        void MakeRenderer(string name, Mesh mesh, Material material)
         {
             var go = new GameObject(name);
             go.transform.SetParent(root.transform, false);

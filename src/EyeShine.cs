@@ -186,8 +186,8 @@ namespace Waterline
                 var c = Center();
                 Vector3 to = c - p.flash.transform.position; float dist = to.magnitude;
                 float off = Vector3.Angle(p.flash.transform.forward, to);
-                Vector3 ga = transform.forward; ga.y = 0;
-                bool faces = Vector3.Dot(ga.normalized, -new Vector3(to.x, 0, to.z).normalized) > .2f;
+                Vector3 ahead = transform.forward; ahead.y = 0;
+                bool faces = Vector3.Dot(ahead.normalized, -new Vector3(to.x, 0, to.z).normalized) > .2f;
                 if (dist < 8.5f && off < 12f && faces && !Blocked(p.flash.transform.position, c))
                     want = Mathf.Clamp01(1 - off / 12f) * Mathf.Clamp01(1.4f - dist / 8.5f);
                 // At a door with the peephole in use the shine is fully on.

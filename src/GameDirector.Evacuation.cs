@@ -79,8 +79,8 @@ namespace Waterline
                     StartCoroutine(Hud.I.Bark("THEO", "Footsteps. The whole building is full of {footsteps}."));
                     Visitor.I.Spawn("Char_Drowned", "Drowned", 2, 1, new Vector3(0.3f, 0, -5), 0);
                     Visitor.I.SpawnExtra("Char_Drowned", "Drowned", 2, new Vector3(-1.1f, 0, -5.6f), 30);
-                    var turned2 = TurnedCandidate();
-                    if (turned2 != "Drowned") Visitor.I.SpawnExtra("Char_" + turned2, turned2, 3, new Vector3(1.0f, 0, -5.4f), -30);
+                    var turned = TurnedCandidate();
+                    if (turned != "Drowned") Visitor.I.SpawnExtra("Char_" + turned, turned, 3, new Vector3(1.0f, 0, -5.4f), -30);
                     if (!state.IsGuest("Edith") && state.edith != Fate.Alive && state.edith != Fate.Drowned)
                         Visitor.I.SpawnExtra("Char_Edith", "Edith", 3, new Vector3(-2.2f, 0, -5.3f), 60);
                 }
@@ -297,7 +297,7 @@ namespace Waterline
             else for (int i = a; i >= b; i--) path.Add(FlatPath[i]);
             path.Add(to);
 
-            float acc = 0; int step2 = 0;
+            float acc = 0; int footstep = 0;
             for (int p = 1; p < path.Count; p++)
             {
                 Vector3 p0 = path[p - 1], p1 = path[p];
@@ -317,7 +317,7 @@ namespace Waterline
                     if (acc > 0.6f)
                     {
                         acc = 0;
-                        Sfx.At("step_dry_" + (step2++ % 4), pos + Vector3.up * 0.1f, 0.45f, UnityEngine.Random.Range(0.95f, 1.1f), false, 12);
+                        Sfx.At("step_dry_" + (footstep++ % 4), pos + Vector3.up * 0.1f, 0.45f, UnityEngine.Random.Range(0.95f, 1.1f), false, 12);
                     }
                     yield return null;
                 }
@@ -419,18 +419,18 @@ namespace Waterline
                 bool isHolder = id == doorHolder;
                 if (isHolder)
                 {
-                    string tag = id == "Walt" ? "Your turn after me, Theo. {Hold it!}"
+                    string line = id == "Walt" ? "Your turn after me, Theo. {Hold it!}"
                         : id == "Dez" ? "Take the door, man - I'm going!"
                         : "Your turn at the door, dear!";
-                    yield return Hud.I.Say(id.ToUpper(), tag, GuestVoice(id), 1, StateVisuals.I.GuestHead(id));
+                    yield return Hud.I.Say(id.ToUpper(), line, GuestVoice(id), 1, StateVisuals.I.GuestHead(id));
                     doorHolder = null;
                 }
                 else
                 {
-                    string tag = id == "Edith" ? "Oh, my knees. Don't you dare watch, Theo."
+                    string line = id == "Edith" ? "Oh, my knees. Don't you dare watch, Theo."
                         : id == "Walt" ? "Here goes nothing."
                         : "Okay. Okay. Don't look down, Dez.";
-                    StartCoroutine(Hud.I.Say(id.ToUpper(), tag, GuestVoice(id), 1, StateVisuals.I.GuestHead(id)));
+                    StartCoroutine(Hud.I.Say(id.ToUpper(), line, GuestVoice(id), 1, StateVisuals.I.GuestHead(id)));
                 }
                 if (id == exitHelper) exitHelper = null;
                 yield return GuestJump(id);

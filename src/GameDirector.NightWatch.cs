@@ -269,8 +269,8 @@ namespace Waterline
             if (phase != Phase.Night) yield break;
             phoneRinging = true;
             nightCall = true;
-            var snd = World.T("Phone");
-            var ringPos = snd ? snd.position : new Vector3(1.4f, 1.4f, -2.6f);
+            var phone = World.T("Phone");
+            var ringPos = phone ? phone.position : new Vector3(1.4f, 1.4f, -2.6f);
             // Rings until you've heard it enough or it stops on its own.
             float t = 0f;
             bool said = false;

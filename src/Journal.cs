@@ -35,16 +35,16 @@ namespace Waterline
                 GameObject o = Library.Spawn(id, root);
                 if (id != "VM_Hands") o.transform.localPosition = new Vector3(0f, -0.05f, 0.36f);
             }
-            Transform thumb = new GameObject("PageCenter").transform;
-            thumb.SetParent(root, false);
-            thumb.localPosition = new Vector3(0f, -0.05f, 0.36f);
+            Transform pageCenter = new GameObject("PageCenter").transform;
+            pageCenter.SetParent(root, false);
+            pageCenter.localPosition = new Vector3(0f, -0.05f, 0.36f);
             SetLayer(root.gameObject, 31);
 
             MakeReadable(root);
 
             GameObject tx = new GameObject("PageText");
             tx.layer = 31;
-            tx.transform.SetParent(thumb, false);
+            tx.transform.SetParent(pageCenter, false);
             tx.transform.localRotation = Quaternion.AngleAxis(18f, Vector3.right);
             tx.transform.localPosition = new Vector3(0f, 0f, -0.011f) + Quaternion.AngleAxis(18f, Vector3.right) * new Vector3(-0.098f, 0.138f, 0f);
             pageText = tx.AddComponent<TextMesh>();

@@ -11,7 +11,7 @@ namespace Waterline
         {
             public List<Vector3> pts = new List<Vector3>();    // control points: starts where the arm lets go, ends where the kill is
             public Mesh mesh;
-            public MeshRenderer r;
+            public MeshRenderer renderer;
             public float r0 = 0.06f;
             public float r1 = 0.012f;
             public bool skinUV = true;     // the skin tiled along its length. Off for the torso's cloth.
@@ -283,9 +283,9 @@ namespace Waterline
             t.mesh = new Mesh { name = "KillTentacle" };
             t.mesh.MarkDynamic();                 // rebuilt every frame
             go.AddComponent<MeshFilter>().sharedMesh = t.mesh;
-            t.r = go.AddComponent<MeshRenderer>();
-            t.r.sharedMaterial = tentacleMat;
-            t.r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            t.renderer = go.AddComponent<MeshRenderer>();
+            t.renderer.sharedMaterial = tentacleMat;
+            t.renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             t.blood = new float[48];
             t.coat = new Mesh { name = "KillTentacleBlood" };
             t.coat.MarkDynamic();

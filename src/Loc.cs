@@ -133,7 +133,7 @@ namespace Waterline
         {
             var p = new StringBuilder("^");
             var seen = new List<int>();
-            bool achievable = false;
+            bool hasHole = false;
             int letters = 0;
             for (int i = 0; i < key.Length; i++)
             {
@@ -145,7 +145,7 @@ namespace Waterline
                     int end = key.IndexOf('}', j);
                     if (j < key.Length && end > 0 && (key[j] == '}' || key[j] == '|'))
                     {
-                        achievable = true;
+                        hasHole = true;
                         if (key[j] == '}')
                         {
                             // The value has to agree with itself: only the first
@@ -176,7 +176,7 @@ namespace Waterline
             }
             // A template with no holes, or with almost no words in it, would
             // match too eagerly and rename things it was never meant to.
-            if (!achievable || letters < 3) return null;
+            if (!hasHole || letters < 3) return null;
             p.Append("$");
             return new Template
             {

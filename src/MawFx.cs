@@ -110,8 +110,8 @@ namespace Waterline
 
             var map = new Dictionary<int, int>();
             var front = new List<int>();
-            int up = -1, dn = -1;
-            float zUp = -9f, zDn = -9f;
+            int cornerL = -1, cornerR = -1;
+            float zL = -9f, zR = -9f;
             for (int i = 0; i < verts0; i++)
             {
                 if (!onHead[i]) continue;
@@ -123,10 +123,10 @@ namespace Waterline
                     if (p.z > -0.035f) { map[i] = -1; front.Add(i); }
                     continue;
                 }
-                if (p.x < 0) { if (p.z > zUp) { zUp = p.z; up = i; } }
-                if (p.x > 0) { if (p.z > zDn) { zDn = p.z; dn = i; } }
+                if (p.x < 0) { if (p.z > zL) { zL = p.z; cornerL = i; } }
+                if (p.x > 0) { if (p.z > zR) { zR = p.z; cornerR = i; } }
             }
-            if (front.Count < 3 || up < 0 || dn < 0) { Debug.LogWarning("[Maw] no mouth ring found (" + front.Count + ")"); return false; }
+            if (front.Count < 3 || cornerL < 0 || cornerR < 0) { Debug.LogWarning("[Maw] no mouth ring found (" + front.Count + ")"); return false; }
 
             // ---- duplicated vertices for the lower lip: the originals stay on the upper
             // lip, the copies become the hinged lower half. Every attribute is copied.
@@ -142,16 +142,16 @@ namespace Waterline
             {
                 if (colorIsByte) mesh0.GetColors(colors32); else mesh0.GetColors(colors);
             }
-            var extraPos = new List<List<Vector4>>();
+            var extraUVs = new List<List<Vector4>>();
             var extraDim = new int[8];
             for (int tc = 0; tc < 8; tc++)
             {
                 var ch = (VertexAttribute)((int)VertexAttribute.TexCoord0 + tc);
-                if (!mesh0.HasVertexAttribute(ch)) { extraPos.Add(null); continue; }
+                if (!mesh0.HasVertexAttribute(ch)) { extraUVs.Add(null); continue; }
                 extraDim[tc] = mesh0.GetVertexAttributeDimension(ch);
                 var u = new List<Vector4>();
                 mesh0.GetUVs(tc, u);
-                extraPos.Add(u);
+                extraUVs.Add(u);
             }
             var bw0 = mesh0.boneWeights;
             var weights = new List<BoneWeight>(bw0);
@@ -165,7 +165,7 @@ namespace Waterline
                 if (tangents.Count > 0) tangents.Add(tangents[i]);
                 if (colors.Count > 0) colors.Add(colors[i]);
                 if (colors32.Count > 0) colors32.Add(colors32[i]);
-                foreach (var l in extraPos) if (l != null) l.Add(l[i]);
+                foreach (var l in extraUVs) if (l != null) l.Add(l[i]);
                 weights.Add(bw0[i]);
             }
 
@@ -216,7 +216,7 @@ namespace Waterline
             if (colors32.Count > 0) mesh.SetColors(colors32);
             for (int tc = 0; tc < 8; tc++)
             {
-                var u = extraPos[tc]; if (u == null) continue;
+                var u = extraUVs[tc]; if (u == null) continue;
                 if (extraDim[tc] == 2) mesh.SetUVs(tc, u.ConvertAll(v => new Vector2(v.x, v.y)));
                 else if (extraDim[tc] == 3) mesh.SetUVs(tc, u.ConvertAll(v => new Vector3(v.x, v.y, v.z)));
                 else mesh.SetUVs(tc, u);
@@ -262,7 +262,7 @@ namespace Waterline
             skin = new Matrix4x4[bones.Length];
             // Order the centre ring vertices left to right.
             front.Sort((a, b) => LocalWithin(a).x.CompareTo(LocalWithin(b).x));
-            var loop = new List<int> { up };
+            var loop = new List<int> { cornerL };
             var prev = Vector3.one * 99f;
             foreach (var u in front)
             {
@@ -271,7 +271,7 @@ namespace Waterline
                 prev = LocalWithin(u);
             }
             int e1 = loop.Count;
-            loop.Add(dn);
+            loop.Add(cornerR);
             for (int i = e1 - 1; i >= 1; i--) loop.Add(map[loop[i]]);
             this.loop = loop.ToArray();
             upperEnd = e1;

@@ -152,9 +152,9 @@ namespace Waterline
                 if (r.name == "MUT_Mut_Gills" && skinMat) r.sharedMaterial = skinMat;         // gill slit on the skin patch
                 else if (r.name == "MUT_Mut_Tentacle" && skin)
                 {
-                    Material[] ms_ = r.sharedMaterials;
-                    for (int i = 0; i < ms_.Length; i++) if (ms_[i] && ms_[i].name.StartsWith("WL_Tentacle")) ms_[i] = skin;   // skinned tentacle body
-                    r.sharedMaterials = ms_;
+                    Material[] ms = r.sharedMaterials;
+                    for (int i = 0; i < ms.Length; i++) if (ms[i] && ms[i].name.StartsWith("WL_Tentacle")) ms[i] = skin;   // skinned tentacle body
+                    r.sharedMaterials = ms;
                 }
             }
         }

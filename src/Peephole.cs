@@ -83,7 +83,7 @@ namespace Waterline
         {
             var gd = GameDirector.I;
             var kb = Dev.Kb; var ms = Dev.Ms;
-            bool nearPlane = gd != null && !gd.InMenu
+            bool canPeep = gd != null && !gd.InMenu
                 && (gd.InDoorTalk || (NearDoor() && !gd.InputBlocked));
             bool keyPressed = (kb != null && kb.rKey.wasPressedThisFrame)
                 || (gd != null && gd.InDoorTalk && kb != null && kb.eKey.wasPressedThisFrame
@@ -95,14 +95,14 @@ namespace Waterline
                 open = false;
                 Recoil();
             }
-            if (v != null && v.Bashing && keyPressed && !open && nearPlane
+            if (v != null && v.Bashing && keyPressed && !open && canPeep
                 && Time.time > nextRefusal)
             {
                 nextRefusal = Time.time + 4f;
                 if (Hud.I) Hud.I.StartCoroutine(Hud.I.Bark("THEO", "Not with that thing hitting the door."));
             }
-            if (keyPressed && nearPlane && !(v != null && v.Bashing)) open = !open;
-            if (!nearPlane) open = false;
+            if (keyPressed && canPeep && !(v != null && v.Bashing)) open = !open;
+            if (!canPeep) open = false;
 
             bool want = forced || open;
             if (want != Active)

@@ -141,9 +141,9 @@ namespace Waterline
                 {
                     flicker -= Time.deltaTime;
                     float baseI = 5.5f;
-                    bool flash2 = gd != null && gd.state != null && gd.state.batteries == 0 && gd.state.charge < 0.25f;
-                    if (flash2) baseI = 3.6f;
-                    if (flicker < 0 && flash2 && Random.value < 0.015f) flicker = 0.25f;
+                    bool lowCell = gd != null && gd.state != null && gd.state.batteries == 0 && gd.state.charge < 0.25f;
+                    if (lowCell) baseI = 3.6f;
+                    if (flicker < 0 && lowCell && Random.value < 0.015f) flicker = 0.25f;
                     flash.intensity = flicker > 0 ? baseI * Random.Range(0.1f, 0.6f) : baseI;
                 }
             }
@@ -161,8 +161,8 @@ namespace Waterline
             float fwd = Mathf.Clamp(4.05f - pp.z, 0f, 0.95f) * lean;
             float hitX = pp.x < -1.75f ? -2.5f : -1f;
             float side = Mathf.Clamp(hitX - pp.x, -0.6f, 0.6f) * lean;
-            var wipeWorld = new Vector3(side, 0f, fwd);
-            head.localPosition = new Vector3(bobX, eyeHeight + bobY, 0) + transform.InverseTransformDirection(wipeWorld)
+            var leanOffset = new Vector3(side, 0f, fwd);
+            head.localPosition = new Vector3(bobX, eyeHeight + bobY, 0) + transform.InverseTransformDirection(leanOffset)
                 + Vector3.up * 0.03f * lean + sk * 0.05f + headOffset;
             head.localRotation = Quaternion.Euler(pitch + sk.x * 2f, 0, sk.z * 1.5f + headRoll);
             transform.rotation = Quaternion.Euler(0, yaw, 0);

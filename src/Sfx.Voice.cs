@@ -168,8 +168,8 @@ namespace Waterline
         {
             if (!I || duration <= 0) return null;
             StopVoice(I.activeVoice);
-            var male = key == "voice_wrong" || key == "voice_wrong_girl" || key == "voice_maren";
-            var mumblePitch = Mathf.Clamp(pitch, male ? .82f : .96f, 1.04f);
+            var wrongVoice = key == "voice_wrong" || key == "voice_wrong_girl" || key == "voice_maren";
+            var mumblePitch = Mathf.Clamp(pitch, wrongVoice ? .82f : .96f, 1.04f);
             var synthesized = BuildMumble(key, speaker, text, duration * mumblePitch, out var c);
             if (!synthesized)
             {

@@ -103,12 +103,12 @@ namespace Waterline
 
             // the supplies: two blocks of spots, every third one a bottle.
             List<Vector2> spots = new List<Vector2>();
-            foreach (float x in new float[] { 3.64f, 3.76f, 3.88f })
-                foreach (float z in new float[] { 4.8f, 4.66f, 4.52f })
-                    spots.Add(new Vector2(z, x));
-            foreach (float x in new float[] { 2.9f, 2.77f, 2.64f })
-                foreach (float z in new float[] { 4.62f, 4.48f })
-                    spots.Add(new Vector2(z, x));
+            foreach (float z in new float[] { 3.64f, 3.76f, 3.88f })
+                foreach (float x in new float[] { 4.8f, 4.66f, 4.52f })
+                    spots.Add(new Vector2(x, z));
+            foreach (float z in new float[] { 2.9f, 2.77f, 2.64f })
+                foreach (float x in new float[] { 4.62f, 4.48f })
+                    spots.Add(new Vector2(x, z));
             for (int i = 0; i < spots.Count; i++)
             {
                 float x = spots[i].x, z = spots[i].y;
@@ -492,8 +492,8 @@ namespace Waterline
         public static Material DripWater()
         {
             if (dripWater) return dripWater;
-            Material down = Library.Mat("WL_WaterIndoor");
-            dripWater = down ? new Material(down) { name = "WL_WaterIndoor_Drip" } : null;
+            Material src = Library.Mat("WL_WaterIndoor");
+            dripWater = src ? new Material(src) { name = "WL_WaterIndoor_Drip" } : null;
             if (dripWater)
             {
                 dripWater.SetFloat("_Drip", 1f);
@@ -505,8 +505,8 @@ namespace Waterline
         public static Material DropWater()
         {
             if (dropWater) return dropWater;
-            Material down = Library.Mat("WL_WaterIndoor");
-            dropWater = down ? new Material(down) { name = "WL_WaterIndoor_Drop" } : null;
+            Material src = Library.Mat("WL_WaterIndoor");
+            dropWater = src ? new Material(src) { name = "WL_WaterIndoor_Drop" } : null;
             if (dropWater)
             {
                 dropWater.SetColor("_BodyColor", new Color(0.55f, 0.62f, 0.64f, 0.85f));

@@ -428,9 +428,9 @@ namespace Waterline
             // Grows and fades in, then out.
             var go2 = go;
             go2.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
-            var col = ps.sizeOverLifetime;
-            col.enabled = true;
-            col.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0.6f), new Keyframe(1f, 1.6f)));
+            var grow = ps.sizeOverLifetime;
+            grow.enabled = true;
+            grow.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0.6f), new Keyframe(1f, 1.6f)));
             var fade = ps.colorOverLifetime;
             fade.enabled = true;
             var g = new Gradient();

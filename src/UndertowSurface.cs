@@ -67,16 +67,16 @@ namespace Waterline
             b.mesh.vertices = b.vertices; b.mesh.uv = uv; b.mesh.triangles = tri;
             b.fin = MakeRenderer("DorsalBlade" + index.ToString(), b.mesh, skin);
             b.wakeMesh = new Mesh { name = "Undertow_DisplacedWater" + index.ToString() }; b.wakeMesh.MarkDynamic();
-            var wuv = new Vector2[b.wakeVertices.Length]; var wide = new int[WakeSteps * 2 * 6]; n = 0;
+            var wuv = new Vector2[b.wakeVertices.Length]; var wakeTri = new int[WakeSteps * 2 * 6]; n = 0;
             for (int side = 0; side < 2; side++)
                 for (int step = 0; step <= WakeSteps; step++)
                 {
                     int i = side * (WakeSteps + 1) * 2 + step * 2;
                     wuv[i] = new Vector2(step / 5f, 0f); wuv[i + 1] = new Vector2(step / 5f, 1f);
                     if (step == WakeSteps) continue;
-                    wide[n++]=i; wide[n++]=i+1; wide[n++]=i+2; wide[n++]=i+1; wide[n++]=i+3; wide[n++]=i+2;
+                    wakeTri[n++]=i; wakeTri[n++]=i+1; wakeTri[n++]=i+2; wakeTri[n++]=i+1; wakeTri[n++]=i+3; wakeTri[n++]=i+2;
                 }
-            b.wakeMesh.vertices = b.wakeVertices; b.wakeMesh.uv = wuv; b.wakeMesh.triangles = wide;
+            b.wakeMesh.vertices = b.wakeVertices; b.wakeMesh.uv = wuv; b.wakeMesh.triangles = wakeTri;
             b.wake = MakeRenderer("DisplacedWater" + index.ToString(), b.wakeMesh, foam);
             return b;
         }

@@ -154,9 +154,9 @@ namespace Waterline
                 var walk = Walk(model.transform.position, target, wet, 0.42f, 1.5f);
                 while (walk.MoveNext())
                 {
-                    var dir = GameDirector.I;
+                    var gd = GameDirector.I;
                     // while watched through the peephole with a light on: rush the door
-                    if (Peephole.I && Peephole.I.Active && PlayerController.I && PlayerController.I.flashOn && dir && dir.state != null && dir.state.HasLight && Time.time - lastRush > 20f)
+                    if (Peephole.I && Peephole.I.Active && PlayerController.I && PlayerController.I.flashOn && gd && gd.state != null && gd.state.HasLight && Time.time - lastRush > 20f)
                     {
                         lastRush = Time.time;
                         yield return Walk(model.transform.position, StandPos, wet, 1.3f, 1.6f);

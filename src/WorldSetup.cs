@@ -126,8 +126,8 @@ namespace Waterline
             vig.intensity.Override(0.34f); vig.smoothness.Override(0.45f); vig.color.Override(Color.black);
             var grain = profile.Add<FilmGrain>(true);
             grain.type.Override(FilmGrainLookup.Medium3); grain.intensity.Override(0.16f); grain.response.Override(0.7f);
-            var cc2 = profile.Add<ColorAdjustments>(true);
-            cc2.contrast.Override(8f); cc2.saturation.Override(-6f); cc2.postExposure.Override(0f);
+            var colorAdjust = profile.Add<ColorAdjustments>(true);
+            colorAdjust.contrast.Override(8f); colorAdjust.saturation.Override(-6f); colorAdjust.postExposure.Override(0f);
             var bloom = profile.Add<Bloom>(true);
             bloom.intensity.Override(0.0f);
             var tone = profile.Add<Tonemapping>(true);
