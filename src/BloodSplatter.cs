@@ -242,7 +242,7 @@ namespace Waterline
             for (int i = 0; i < n; i++)
             {
                 var p = flight.particles[i];
-                var now = p.position; var v = (Vector3)p.totalVelocity;
+                var now = p.position; var v = p.totalVelocity;
                 if (!flight.previous.TryGetValue(p.randomSeed, out var before)) before = now - v * dt;
                 float speed = v.magnitude;
                 // The tested diameter grows with the particle's size and speed, clamped

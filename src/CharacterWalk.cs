@@ -83,14 +83,14 @@ namespace Waterline
             originalBody = mf.sharedMesh;
             originalMaterials = mr.sharedMaterials;
             originalBodyToRoot = bodyToRoot;
-            originalElbowL = armLT ? (Vector3)transform.InverseTransformPoint(armLT.position) : new Vector3(-0.22f, 1.1f, 0f);
-            originalElbowR = armRT ? (Vector3)transform.InverseTransformPoint(armRT.position) : new Vector3(0.22f, 1.1f, 0f);
+            originalElbowL = armLT ? transform.InverseTransformPoint(armLT.position) : new Vector3(-0.22f, 1.1f, 0f);
+            originalElbowR = armRT ? transform.InverseTransformPoint(armRT.position) : new Vector3(0.22f, 1.1f, 0f);
 
             if (!rigs.TryGetValue(mf.sharedMesh, out rig))
             {
                 rig = MakeRig(mf.sharedMesh, bodyToRoot,
-                    armLT ? (Vector3)transform.InverseTransformPoint(armLT.position) : new Vector3(-0.22f, 1.1f, 0f),
-                    armRT ? (Vector3)transform.InverseTransformPoint(armRT.position) : new Vector3(0.22f, 1.1f, 0f));
+                    armLT ? transform.InverseTransformPoint(armLT.position) : new Vector3(-0.22f, 1.1f, 0f),
+                    armRT ? transform.InverseTransformPoint(armRT.position) : new Vector3(0.22f, 1.1f, 0f));
                 rigs[mf.sharedMesh] = rig;
             }
 

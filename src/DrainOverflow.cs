@@ -62,11 +62,10 @@ namespace Waterline
 
         Mesh MakeWaterMesh()
         {
-            var cutDrops = Drops;
             var mesh = new Mesh { name = "DrainOverflow_Water" };
             mesh.MarkDynamic();
             var uv = new Vector2[waterVertices.Length];
-            var triangles = new int[Strands * (Rings - 1) * Sides * 6 + cutDrops * 24];
+            var triangles = new int[Strands * (Rings - 1) * Sides * 6 + Drops * 24];
             int t = 0;
             for (int s = 0; s < Strands; s++)
             for (int ring = 0; ring < Rings; ring++)
@@ -80,7 +79,7 @@ namespace Waterline
                 triangles[t++] = right; triangles[t++] = right + Sides; triangles[t++] = v + Sides;
             }
             int[] edges = { 0, 2, 4, 0, 4, 3, 0, 3, 5, 0, 5, 2, 1, 4, 2, 1, 3, 4, 1, 5, 3, 1, 2, 5 };
-            for (int drop = 0; drop < cutDrops; drop++)
+            for (int drop = 0; drop < Drops; drop++)
             {
                 int v = Strands * Rings * Sides + drop * Sides;
                 for (int i = 0; i < Sides; i++) uv[v + i] = new Vector2((i % 3) * 0.5f, (i / 3) * 0.5f);

@@ -222,7 +222,6 @@ namespace Waterline
         IEnumerator ReelCat(string take)
         {
             var rc = ReelCapture.I;
-            _ = PlayerController.I;
             PoseCat();
 
             var cat = NightLife.I ? NightLife.I.Cat : null;

@@ -194,8 +194,7 @@ public class NightLife : MonoBehaviour {
     public IEnumerator CatHiss() {
         if (cat == null) yield break;
         if (catWatch != null) { StopCoroutine(catWatch); catWatch = null; }
-        List<Vector3> path = CatPath(cat.transform.position, CatDoor);
-        yield return CatWalk(path, 1.7f);
+        yield return CatWalk(CatPath(cat.transform.position, CatDoor), 1.7f);
         if (cat == null) yield break;
         CatTo(CatDoor, 180);
         Sfx.At("cat_hiss", cat.transform.position + Vector3.up * 0.3f, 0.9f, 1, false, 16);

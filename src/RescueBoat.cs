@@ -221,8 +221,8 @@ namespace Waterline {
                 tris[i * 6]     = i;       tris[i * 6 + 1] = j;       tris[i * 6 + 2] = i + seg;
                 tris[i * 6 + 3] = j;       tris[i * 6 + 4] = j + seg; tris[i * 6 + 5] = i + seg;
             }
-            var m = new Mesh { name = "RescueBeam", vertices = vs, uv = uvs, triangles = tris };
-            coneMesh = m; coneMesh.RecalculateBounds(); return coneMesh;
+            coneMesh = new Mesh { name = "RescueBeam", vertices = vs, uv = uvs, triangles = tris };
+            coneMesh.RecalculateBounds(); return coneMesh;
         }
 
         // bright at the bulb, thinning out along the beam, with a little breakup

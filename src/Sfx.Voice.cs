@@ -211,7 +211,6 @@ namespace Waterline
             // Starts muted; the envelope below fades it in and out.
             src.volume = 0f;
             Route(src, "voice_line");
-            var gain = volume;
             CorridorSound cs = null;
             if (pos.HasValue)
             {
@@ -220,7 +219,7 @@ namespace Waterline
                 if (corridor)
                 {
                     cs = go.AddComponent<CorridorSound>();
-                    cs.baseVolume = gain;
+                    cs.baseVolume = volume;
                     cs.envelope = 0f;
                 }
             }
@@ -228,7 +227,7 @@ namespace Waterline
             I.transient.Add(src);
             src.Play();
             var length = Mathf.Min(duration, c.length / src.pitch);
-            I.StartCoroutine(I.VoiceEnvelope(src, cs, gain, length));
+            I.StartCoroutine(I.VoiceEnvelope(src, cs, volume, length));
             return src;
         }
 

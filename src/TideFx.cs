@@ -426,8 +426,7 @@ namespace Waterline
             shape.scale = new Vector3(2.9f, 0.18f, 0.02f);
 
             // Grows and fades in, then out.
-            var go2 = go;
-            go2.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
+            go.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
             var grow = ps.sizeOverLifetime;
             grow.enabled = true;
             grow.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f, 0.6f), new Keyframe(1f, 1.6f)));

@@ -98,8 +98,7 @@ namespace Waterline
             }
             if (Hud.I && Hud.I.Choosing)
             {
-                int n = Hud.I.CurrentOptions?.Count ?? 1;
-                return string.Format("[1] - [{0}]  CHOOSE", n);
+                return string.Format("[1] - [{0}]  CHOOSE", Hud.I.CurrentOptions?.Count ?? 1);
             }
             if (gd.InputBlocked)
                 return null;

@@ -42,7 +42,7 @@ namespace Waterline
         {
             if (model) Destroy(model);
             baseName = baseNm; arrivalStage = stage;
-            model = Library.Spawn(charName)!;
+            model = Library.Spawn(charName);
             model.name = "Visitor_" + baseNm;
             model.transform.position = at; model.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             Mutation.Apply(model, baseNm, stage, wet);
@@ -53,7 +53,7 @@ namespace Waterline
 
         public GameObject SpawnExtra(string charName, string baseNm, int stage, Vector3 at, float yaw)
         {
-            var g = Library.Spawn(charName)!; g.transform.position = at; g.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            var g = Library.Spawn(charName); g.transform.position = at; g.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
             Mutation.Apply(g, baseNm, stage, 0.8f); EyeShine.Attach(g, baseNm, stage);
             extras.Add(g);
             return g;

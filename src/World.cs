@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UI = UnityEngine.UI;
 
 namespace Waterline
 {
