@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace Waterline
 {
-    /// Requirement 18. Blood physically judges the scene it flies through.
+    /// Blood physically judges the scene it flies through.
     public sealed class BloodSplatter
     {
         const int MaxStains = 900; const float Depth = 0.02f;
@@ -124,7 +124,7 @@ namespace Waterline
         public int Count { get; private set; }
         public int OnFloor { get; private set; }
         float worstTrackMs, worstWorkMs;
-        // Requirement 18. Record where every particle was at the previous frame and test
+        // Record where every particle was at the previous frame and test
         // the segment it swept.
         sealed class Flight
         {
@@ -156,7 +156,7 @@ namespace Waterline
         public System.Func<Vector3, Vector3, bool> other;
         public BloodSplatter(Transform owner, Material splat, Material drops) { this.owner = owner; this.splat = splat; this.drops = drops; }
         float areaRadius = 4.5f;
-        /// Requirement 18. Scans the candidates within radius of centre and queues
+        /// Scans the candidates within radius of centre and queues
         /// their surfaces to be read.
         public void Prepare(Vector3 centre, float radius)
         {
@@ -166,7 +166,7 @@ namespace Waterline
             rescan = true;
         }
 
-        /// Requirement 18. Surface baking and stain artwork, drained with a clock every frame.
+        /// Surface baking and stain artwork, drained with a clock every frame.
         public void Work(float budgetMs)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
@@ -196,7 +196,7 @@ namespace Waterline
                 if (self && r.transform.IsChildOf(self)) continue;
                 if (r.gameObject.layer == 31 || r.name.StartsWith("BloodStain")) continue;
                 if (hasArea && r.bounds.SqrDistance(area) > areaRadius * areaRadius) continue;
-                // Requirement 18. Glass and anything drawn after opaque has no stable
+                // Glass and anything drawn after opaque has no stable
                 // surface to sit on.
                 bool opaque = false;
                 foreach (var m in r.sharedMaterials)
@@ -227,7 +227,7 @@ namespace Waterline
             return s;
         }
 
-        /// Requirement 18. Reads the system's own live particles after its own
+        /// Reads the system's own live particles after its own
         /// simulation, so the travel direction in strike is what was flown.
         public void Track(ParticleSystem system)
         {
@@ -258,7 +258,7 @@ namespace Waterline
             worstTrackMs = Mathf.Max(worstTrackMs, (float)watch.Elapsed.TotalMilliseconds);
         }
 
-        /// Requirement 18. Whether the segment from..to meets anything that should be
+        /// Whether the segment from..to meets anything that should be
         /// stained or should absorb the impact. The candidate scan runs first if it is
         /// missing or stale.
         public bool Contact(Vector3 from, Vector3 to, Vector3 velocity, float diameter, bool others = true)
@@ -306,9 +306,9 @@ namespace Waterline
             if (normal.y > .65f && at.y < .12f)
             { OnFloor++; return true; }
             if (Count + strikes.Count >= MaxStains) return true;
-            // Requirement 18. Stains on skinned meshes are made smaller.
+            // Stains on skinned meshes are made smaller.
             if (hit.skinned) diameter *= .7f;
-            // Requirement 18. Queued here and applied in Work.
+            // Queued here and applied in Work.
             strikes.Enqueue(new Strike { surface = hit, point = at, normal = normal, diameter = diameter, travel = velocity.sqrMagnitude > 1e-6f ? velocity.normalized : ray.direction });
             return true;
         }
@@ -340,7 +340,7 @@ namespace Waterline
             var frame = new Frame { centre = centre, normal = normal };
             var right = travel - normal * Vector3.Dot(travel, normal);
             float lead = Mathf.Abs(Vector3.Dot(travel, normal));
-            // Requirement 18. Only a hit that glances along its surface is elongated along
+            // Only a hit that glances along its surface is elongated along
             // its travel; a square-on hit gets a random roll.
             bool slid = right.sqrMagnitude > .04f && lead < .62f;
             if (right.sqrMagnitude > 1e-4f) right = right.normalized;
@@ -521,7 +521,7 @@ namespace Waterline
             Count = 0; OnFloor = 0;
         }
 
-        // Requirement 18. Ray against a single triangle (Möller–Trumbore).
+        // Ray against a single triangle (Möller–Trumbore).
         static bool RayTriangle(Ray ray, Vector3 a, Vector3 b, Vector3 c, out float distance)
         {
             distance = 0;
@@ -540,7 +540,7 @@ namespace Waterline
             return distance >= 0;
         }
 
-        // Requirement 18. Clips a polygon against one side of the tile's box; every vertex
+        // Clips a polygon against one side of the tile's box; every vertex
         // carries barycentric weights so bone influences follow the cut.
         struct Cut { public Vector3 point, bary; public Cut(Vector3 p, Vector3 b) { point = p; bary = b; } }
         static List<Cut> Clip(List<Cut> src, int axis, float sign, float extent)
@@ -564,7 +564,7 @@ namespace Waterline
             return kept;
         }
 
-        // Requirement 18. A straddling vertex carries its weights from each original
+        // A straddling vertex carries its weights from each original
         // corner; re-normalise and keep the four strongest bones (the skin's own cap).
         static BoneWeight Blend(BoneWeight p, BoneWeight q, BoneWeight r, Vector3 b)
         {

@@ -348,8 +348,8 @@ namespace Waterline
         void Notice()
         {
             var value = Loc.T("OUT OF\nORDER");
-            // The label is an immutable phrase, so publish one subjective scale per language rather
-            // than reassigning the same literal every official frame.
+            // The label is an immutable phrase, so set one character scale per language rather
+            // than reassigning the same literal every frame.
             if (noticeText.text == value) return;
             var width = 0;
             foreach (var line in value.Split('\n')) width = Mathf.Max(width, line.Length);

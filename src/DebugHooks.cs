@@ -237,7 +237,7 @@ namespace Waterline
             return sb.ToString();
         }
 
-        /// set <transform>;pos;euler - overrides position and rotation of a found transform,
+        /// sett <transform>;pos;euler - overrides position and rotation of a found transform,
         /// while the game is running, to test item placements without rebuilding.
         public static string SetT(string a)
         {

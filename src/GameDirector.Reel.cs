@@ -8,7 +8,7 @@ namespace Waterline
     public partial class GameDirector
     {
         // -------------------------------------------------------------------
-        // 1. the boat: Theo signals from the window, then the ride away in
+        // the boat: Theo signals from the window, then the ride away in
         // the boat's seat, looking back at the window.
         // -------------------------------------------------------------------
         IEnumerator ReelBoat(string take)
@@ -127,7 +127,7 @@ namespace Waterline
         }
 
         // -------------------------------------------------------------------
-        // 4. the lift: floor nine, doors closed, then the black
+        // the lift: floor nine, doors closed, then the black
         // -------------------------------------------------------------------
         IEnumerator ReelLift(string take)
         {
@@ -186,7 +186,7 @@ namespace Waterline
         }
 
         // -------------------------------------------------------------------
-        // 5. the cat: sofa, daylight
+        // the cat: sofa, daylight
         // -------------------------------------------------------------------
         void PoseCat()
         {
