@@ -284,14 +284,14 @@ namespace Waterline
             if (mesh == null || !mesh.isReadable) return null;
 
             Material[] mats = r.sharedMaterials;
-            var collar = new List<int>();
+            var cloth = new List<int>();
             for (int i = 0; i < mesh.subMeshCount && i < mats.Length; i++)
-                if (mats[i] && mats[i].name.Contains("Cloth")) collar.Add(i);
-            if (collar.Count == 0 || collar.Count == mesh.subMeshCount) return null;
+                if (mats[i] && mats[i].name.Contains("Cloth")) cloth.Add(i);
+            if (cloth.Count == 0 || cloth.Count == mesh.subMeshCount) return null;
 
                         Vector3[] verts = mesh.vertices;
             var used = new HashSet<int>();
-            foreach (int i in collar)
+            foreach (int i in cloth)
                 foreach (int v in mesh.GetTriangles(i)) used.Add(v);
 
             // The opening: the biggest gap in height between the cloth's vertices.
@@ -328,10 +328,10 @@ namespace Waterline
 
             Mesh wear = Object.Instantiate(mesh);
             wear.name = mesh.name + "_Cuff";
-            wear.subMeshCount = collar.Count;
-            var mt = new Material[collar.Count];
-            for (int i = 0; i < collar.Count; i++)
-            { wear.SetTriangles(mesh.GetTriangles(collar[i]), i); mt[i] = mats[collar[i]]; }
+            wear.subMeshCount = cloth.Count;
+            var mt = new Material[cloth.Count];
+            for (int i = 0; i < cloth.Count; i++)
+            { wear.SetTriangles(mesh.GetTriangles(cloth[i]), i); mt[i] = mats[cloth[i]]; }
             mf.sharedMesh = wear;
             r.sharedMaterials = mt;
             r.enabled = true;
@@ -446,13 +446,13 @@ namespace Waterline
         }
 
         // What the door is left at for a death: opened to it, or boarded shut until it gives way.
-        static class DoorDirection { public const int Open = 0, Closed = GameState.DoorMax; }
+        static class DoorBoards { public const int Open = 0, Closed = GameState.DoorMax; }
 
         IEnumerator KillRun(int k)
         {
             int ni = k == 1 ? 5 : k == 2 ? 6 : k == 3 ? 4 : 7;
             GameState g = DebugHooks.StateForNight(ni);
-            g.door = k >= 3 ? DoorDirection.Closed : DoorDirection.Open;
+            g.door = k >= 3 ? DoorBoards.Closed : DoorBoards.Open;
 
             state = g;
             snapshot = g.Clone();

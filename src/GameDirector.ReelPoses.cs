@@ -454,7 +454,7 @@ namespace Waterline
       rc.Begin(take);
       rc.Mark("door0");
       yield return Quiet(0.45f);
-      for (int n = 2; n <= 6; n += 2)
+      for (int n = 2; n <= GameState.DoorMax; n += 2)
       {
         Sfx.Play("hammer_nail", 0.9f, Random.Range(0.95f, 1.05f));
         state.door = n; StateVisuals.I.Apply(state);
@@ -466,7 +466,7 @@ namespace Waterline
       yield return Cut(PoseWindowBoards);
       rc.Mark("window0");
       yield return Quiet(0.4f);
-      for (int n = 2; n <= 4; n += 2)
+      for (int n = 2; n <= GameState.WindowMax; n += 2)
       {
         Sfx.Play("hammer_nail", 0.9f, Random.Range(0.95f, 1.05f));
         state.window = n; StateVisuals.I.Apply(state);
@@ -482,7 +482,7 @@ namespace Waterline
       var rc = ReelCapture.I; var pc = PlayerController.I;
       var s = DebugHooks.StateForNight(7);
       s.guests.Clear();
-      s.door = 6;
+      s.door = GameState.DoorMax;
       ReelSetup(s, Phase.Night);
       Atmos.I.SetPower(false);
       Atmos.I.storm = false;

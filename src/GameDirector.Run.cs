@@ -32,8 +32,8 @@ namespace Waterline
             var leaf = World.T("Door_10A_Leaf");
             if (leaf) leaf.localRotation = Quaternion.identity;
             // The front door's number plate comes back.
-            var donel = World.T("FrontDoor");
-            var num = donel ? donel.Find("DoorNumber") : null;
+            var frontDoor = World.T("FrontDoor");
+            var num = frontDoor ? frontDoor.Find("DoorNumber") : null;
             if (num) num.gameObject.SetActive(true);
             if (wasBusy && liftDoorShut != null)
             {
@@ -78,8 +78,7 @@ namespace Waterline
             get
             {
                 if (!state.Has("bathBodyDay" + state.night)) return null;
-                var w = FlagValue("bathBodyWho:");
-                return w == null ? null : w;
+                return FlagValue("bathBodyWho:");
             }
         }
 
@@ -145,13 +144,13 @@ namespace Waterline
         {
             bool strangerKnown = who == "Stranger" && Library.Has("Char_Stranger");
             bool disguised = who == "Stranger" && !strangerKnown;
-            string people = disguised ? "Hollis" : (strangerKnown ? "Stranger" : who);
-            var go = Library.Spawn("Char_" + people);
+            string baseName = disguised ? "Hollis" : (strangerKnown ? "Stranger" : who);
+            var go = Library.Spawn("Char_" + baseName);
             if (go == null) return null;
             go.name = "BathBody";
             // A stranger always shows at the first stage
             int age = who == "Stranger" ? 1 : (who == "Edith" || who == "Walt" ? stage : Mathf.Min(stage, 1));
-            Mutation.Apply(go, people, age, 1f);
+            Mutation.Apply(go, baseName, age, 1f);
             if (disguised) Disguise(go, seed);
             // The body takes no collisions.
             foreach (var c in go.GetComponentsInChildren<Collider>(true)) c.enabled = false;
@@ -553,7 +552,7 @@ namespace Waterline
             }
             string rain = state.night >= 8
                 ? Loc.T("IT STOPPED RAINING")
-                : Loc.F("IT HAS BEEN RAINING: {0}", new object[] { GameState.RainLabel(state.night) });
+                : Loc.F("IT HAS BEEN RAINING: {0}", GameState.RainLabel(state.night));
             string power = state.night >= 8 ? "" : "   " + Loc.T(state.power ? "POWER: ON" : "POWER: OUT");
             Hud.I.SetStatus(rain + power + "   " + Loc.T("FLOOR 10"));
         }

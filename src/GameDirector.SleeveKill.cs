@@ -44,7 +44,7 @@ namespace Waterline
 
             if (breach)
             {
-                for (int i = 0; i < Mathf.Min(state.door, 6); i++)
+                for (int i = 0; i < Mathf.Min(state.door, GameState.DoorMax); i++)
                 {
                     StateVisuals.I.DropPlank(false, i,
                         new Vector3(Random.Range(-1.2f, 1.2f), Random.Range(0.8f, 2f), Random.Range(2.2f, 4f)),

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Object = UnityEngine.Object;
 
 namespace Waterline
 {
@@ -38,7 +37,7 @@ namespace Waterline
             }
             if (boards)
             {
-                for (int i = 0; i < Mathf.Min(state.window, 4); i++)
+                for (int i = 0; i < Mathf.Min(state.window, GameState.WindowMax); i++)
                 {
                     var plank = StateVisuals.I.Plank(true, i);
                     if (plank == null || !plank.activeSelf) continue;
@@ -482,13 +481,13 @@ namespace Waterline
                         k0.aKey.wasPressedThisFrame || k0.dKey.wasPressedThisFrame)) break;
                 if (TV.I == null || !TV.I.IsOn || visitorWaiting || InDoorTalk || evacActive
                     || phase == Phase.Epilogue) break;
-                if ((((Component)pc).transform.position - WatchSpot).sqrMagnitude > 0.09f) break;
+                if ((pc.transform.position - WatchSpot).sqrMagnitude > 0.09f) break;
                 yield return null;
             }
             Tutorial.Mark("watchtv");
 
             watchingTV = false;
-            bool walking = (((Component)pc).transform.position - WatchSpot).sqrMagnitude > 0.09f;
+            bool walking = (pc.transform.position - WatchSpot).sqrMagnitude > 0.09f;
             pc.frozen = false;
             StartCoroutine(EyeTo(pc.EyeHeight, 1.58f, 0.45f));
             if (!walking && !InputBlocked)

@@ -293,9 +293,9 @@ namespace Waterline
             }
 
             List<string> lines = TalkLines(g.id, g.stage, state.night);
-            string bathBody = BathBodyToday;
-            if (bathBody != null && bathBody != g.id && g.stage < 3)
-                lines.Insert(0, BathTalk(g.id, bathBody));
+            string dead = BathBodyToday;
+            if (dead != null && dead != g.id && g.stage < 3)
+                lines.Insert(0, BathTalk(g.id, dead));
 
             // Each guest goes through the night's lines in order, one per talk.
             string key = g.id + ":" + state.night + ":" + Mood(g.stage);
@@ -415,7 +415,7 @@ namespace Waterline
 
             // Theo pries the boards off the door himself, last one first.
             var boards = new List<Debris>();
-            for (int i = Mathf.Min(state.door, 6) - 1; i >= 0; i--)
+            for (int i = Mathf.Min(state.door, GameState.DoorMax) - 1; i >= 0; i--)
             {
                 GameObject plank = StateVisuals.I.Plank(false, i);
                 if (plank == null || !plank.activeSelf) continue;

@@ -15,7 +15,7 @@ namespace Waterline
             if (state == null || !InGame) return null;
             if (onRope) return null;
             var id = s.id;
-            bool day = phase == Phase.Day, nightish = state.night >= 8;
+            bool day = phase == Phase.Day, epilogue = state.night >= 8;
             if (evacActive && id.StartsWith("guest:")) return null;
             if (id.StartsWith("guest:"))
             {
@@ -32,16 +32,16 @@ namespace Waterline
                 case "FrontDoor":
                     if (arrivalStep == 2) return edithPeeking ? null : "Unlock the door";
                     if (arrivalStep != 0) return null;
-                    if (nightish) return "Open the door";
+                    if (epilogue) return "Open the door";
                     if (finaleActive) return bracing ? "Holding the door" : "Brace the door (hold E)";
                     if (visitorWaiting) return "Answer the door";
                     if (Visitor.I != null && Visitor.I.Bashing) return null;
-                    if (day && state.night >= 3 && state.planks > 0 && state.door < 6 && state.actionsLeft > 0)
-                        return "Board up the door (" + state.door + "/" + 6 + ")";
+                    if (day && state.night >= 3 && state.planks > 0 && state.door < GameState.DoorMax && state.actionsLeft > 0)
+                        return "Board up the door (" + state.door + "/" + GameState.DoorMax + ")";
                     if (!day) return (Peephole.I != null && Peephole.I.Active) ? "Close the peephole" : "Look through the peephole";
                     return "Check the locks";
                 case "WindowGlass":
-                    if (nightish) return "Look outside";
+                    if (epilogue) return "Look outside";
                     if (CanSignal) return state.HasLight ? "Signal the boat (flashlight)" : "Signal the boat";
                     if (evacActive) return EvacWindowPrompt();
                     if (day && state.night == 1 && !state.Has("window1")) return null;
@@ -51,17 +51,17 @@ namespace Waterline
                 case "Phone":
                     if (phoneRinging) return "Answer the phone";
                     if (state.night == 1 && !state.Has("call1")) return null;
-                    if (!nightish) return "Use the phone";
+                    if (!epilogue) return "Use the phone";
                     return null;
                 case "Radio":
                     if (day && state.night == 1 && !state.Has("call1")) return null;
                     if (radioOn) return "Turn off the radio";
-                    if (!nightish || !state.Has("radio8")) return "Turn on the radio";
+                    if (!epilogue || !state.Has("radio8")) return "Turn on the radio";
                     return null;
                 case "PhotoFrame": return "Look at the photo";
-                case "WallClock": if (!day || nightish) return null; return "Check the clock";
+                case "WallClock": if (!day || epilogue) return null; return "Check the clock";
                 case "Bathtub":
-                    if (nightish) return null;
+                    if (epilogue) return null;
                     if (BathBodyThere) return BathBodyPrompt();
                     return CanPlugDrain ? "Plug the bath drain (takes time)" : "Look at the bathtub";
                 case "Bed":
@@ -71,24 +71,24 @@ namespace Waterline
                     if (id == "Mattress") return null;
                     break;
                 case "TV":
-                    if (nightish) return null;
+                    if (epilogue) return null;
                     if (TV.I != null && TV.I.IsOn) return watchingTV ? "Turn off the TV" : "Watch the TV";
                     return state.power ? "Turn on the TV" : "Look at the TV";
                 case "Biscuit":
-                    return nightish ? null : (CanEatBiscuit ? "Interact with Biscuit" : "Pet Biscuit");
+                    return epilogue ? null : (CanEatBiscuit ? "Interact with Biscuit" : "Pet Biscuit");
                 case "BiscuitKitchen":
-                    return (nightish || !state.Has("biscuitEaten")) ? null : "Look at the cutting board";
+                    return (epilogue || !state.Has("biscuitEaten")) ? null : "Look at the cutting board";
                 case "Bucket":
                     return (state.night <= 1 && state.Has("leak") && !state.Has("bucketTaken")) ? "Pick up the bucket" : null;
                 case "Leak":
                     if (state.night > 1 || !state.Has("leak") || state.Has("bucket")) return null;
                     return state.Has("bucketTaken") ? "Put the bucket under the leak" : "Look at the leak";
             }
-            if (!day || nightish || state.night < 2) return null;
+            if (!day || epilogue || state.night < 2) return null;
             if (state.actionsLeft <= 0) return null;
             if (SearchSpots.TryGetValue(id, out var sd) && !state.IsUsed("search:" + id)) return sd.label;
             if (state.night >= 3 && DismantleSpots.TryGetValue(id, out var dd) && !state.IsUsed("dis:" + id))
-                return Loc.T(dd.Item1) + " (+" + dd.Item2 + ")";
+                return Loc.T(dd.label) + " (+" + dd.wood + ")";
             return null;
         }
 
@@ -126,7 +126,7 @@ namespace Waterline
         IEnumerator UseRoutineBody(Spot s)
         {
             var id = s.id;
-            bool day = phase == Phase.Day, nightish = state.night >= 8;
+            bool day = phase == Phase.Day, epilogue = state.night >= 8;
             if (id.StartsWith("guest:"))
             {
                 yield return GuestTalk(id.Substring(6));
@@ -141,9 +141,9 @@ namespace Waterline
                         yield break;
                     }
                     if (arrivalStep != 0) yield break;
-                    if (nightish) { epilogueDoor = true; yield break; }
+                    if (epilogue) { epilogueDoor = true; yield break; }
                     if (finaleActive) { finaleDoorUsed = true; yield break; }
-                    if (day && state.night >= 3 && state.planks > 0 && state.door < 6 && state.actionsLeft > 0)
+                    if (day && state.night >= 3 && state.planks > 0 && state.door < GameState.DoorMax && state.actionsLeft > 0)
                     { yield return Barricade(true); yield break; }
                     if (!day)
                     {   // night: locked up, and the peephole
@@ -181,7 +181,7 @@ namespace Waterline
                     break;
 
                 case "WindowGlass":
-                    if (nightish) { yield return Hud.I.Say("THEO", "The water's gone. Everything is green. Like the bottom of a fish tank."); yield break; }
+                    if (epilogue) { yield return Hud.I.Say("THEO", "The water's gone. Everything is green. Like the bottom of a fish tank."); yield break; }
                     if (day && state.night == 1 && !state.Has("window1"))
                     {   // the story's bound up in the phone and the leak first
                         if (!state.Has("call1") && phoneRinging)
@@ -245,7 +245,7 @@ namespace Waterline
                         : "The tub is full of rainwater. It smells like the sea.");
                     break;
             }
-            if (!day || nightish) yield break;
+            if (!day || epilogue) yield break;
 
             if (SearchSpots.TryGetValue(id, out var search) && !state.IsUsed("search:" + id))
             {
@@ -257,9 +257,9 @@ namespace Waterline
             {
                 if (state.actionsLeft <= 0) { yield return Hud.I.Say("THEO", "Too dark to work. The window, then bed."); yield break; }
                 int sel = 0;
-                yield return Hud.I.Choose(new[] { diss.Item1 + " (+" + diss.Item2 + " planks, takes time)", "Leave it" }, r => sel = r);
+                yield return Hud.I.Choose(new[] { diss.label + " (+" + diss.wood + " planks, takes time)", "Leave it" }, r => sel = r);
                 if (sel != 0) yield break;
-                yield return DoDismantle(id, diss.Item2);
+                yield return DoDismantle(id, diss.wood);
             }
         }
 
@@ -341,7 +341,7 @@ namespace Waterline
 
         IEnumerator Barricade(bool door)
         {
-            int cap = door ? 6 : 4;
+            int cap = door ? GameState.DoorMax : GameState.WindowMax;
             int cur = door ? state.door : state.window;
             int use = Mathf.Min(2, state.planks, cap - cur);
             if (use <= 0) yield break;

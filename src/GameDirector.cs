@@ -380,14 +380,14 @@ namespace Waterline
             b.AppendLine(Loc.T("WHAT WE HAVE"));
             b.AppendLine(Loc.F("SUPPLIES {0}   PLANKS {1}", s.supplies, s.planks));
             b.AppendLine(Loc.F("BATTERIES {0} + {1}%", s.batteries, s.ChargePercent));
-            b.AppendLine(s.windowBroken ? Loc.F("DOOR {0}/{1}   WINDOW GONE", s.door, 6) : Loc.F("DOOR {0}/{1}   WINDOW {2}/{3}", s.door, 6, s.window, 4));
+            b.AppendLine(s.windowBroken ? Loc.F("DOOR {0}/{1}   WINDOW GONE", s.door, GameState.DoorMax) : Loc.F("DOOR {0}/{1}   WINDOW {2}/{3}", s.door, GameState.DoorMax, s.window, GameState.WindowMax));
             b.AppendLine();
             if (s.theoTaint > 0) b.AppendLine(Loc.T(s.theoTaint == 1 ? "ME - THIRSTY" : "ME - SALT IN MY MOUTH"));
             if (s.guests.Count == 0) b.AppendLine(Loc.T("JUST ME."));
             foreach (var g in s.guests)
             {
-                string state2 = g.stage == 0 ? Loc.T("OK") : g.stage == 1 ? Loc.T("PALE") : g.stage == 2 ? Loc.T("GILLS") : "<color=#9a1d14>" + Loc.T("TURNED") + "</color>";
-                b.AppendLine(Loc.T(g.id.ToUpper()) + " - " + state2);
+                string condition = g.stage == 0 ? Loc.T("OK") : g.stage == 1 ? Loc.T("PALE") : g.stage == 2 ? Loc.T("GILLS") : "<color=#9a1d14>" + Loc.T("TURNED") + "</color>";
+                b.AppendLine(Loc.T(g.id.ToUpper()) + " - " + condition);
             }
             string bodyWho = FlagValue("bathBodyWho:");
             if (bodyWho != null && bodyWho != "Stranger")
