@@ -198,12 +198,12 @@ namespace Waterline
             arrivalStep = 1;
             arrivalUnlock = edithPeeking = edithSpoke = liftOpen = false;
             PlayerController.I.Teleport(LiftCar, 0f, 4f);
-            Transform lTop = World.T("LiftDoorL"), rTop = World.T("LiftDoorR");
-            if (lTop && rTop)
+            Transform l = World.T("LiftDoorL"), r = World.T("LiftDoorR");
+            if (l && r)
             {
-                if (liftDoorShut == null) liftDoorShut = new[] { lTop.position, rTop.position };
-                lTop.position = liftDoorShut[0];
-                rTop.position = liftDoorShut[1];
+                if (liftDoorShut == null) liftDoorShut = new[] { l.position, r.position };
+                l.position = liftDoorShut[0];
+                r.position = liftDoorShut[1];
             }
             SetLiftCollider(true);
             if (liftLight == null)

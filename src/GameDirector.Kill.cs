@@ -49,7 +49,7 @@ namespace Waterline
                     lastGuestRemark = Time.time;
                     var lines = talk.Count >= 2 && beat % 2 == 1 ? Exchange(talk, beat)
                                                                  : Aside(talk[beat % talk.Count], beat);
-                    int b = beat++;
+                    beat++;
 
                     foreach (var (who, text) in lines)
                     {
@@ -324,7 +324,7 @@ namespace Waterline
                 float dist = (rel - outward * Vector3.Dot(rel, outward)).magnitude;
                 if (verts[v].y > cut) ph += dist; else pl += dist;
             }
-            float lossy = Mathf.Min(ph / nh, pl / nl) * Mathf.Abs(r.transform.lossyScale.x);
+            float cuffRadius = Mathf.Min(ph / nh, pl / nl) * Mathf.Abs(r.transform.lossyScale.x);
 
             Mesh wear = Object.Instantiate(mesh);
             wear.name = mesh.name + "_Cuff";
@@ -335,7 +335,7 @@ namespace Waterline
             mf.sharedMesh = wear;
             r.sharedMaterials = mt;
             r.enabled = true;
-            return new Sleeve { arm = r.transform, inLocal = hi - outward * 0.03f, endLocal = lo + outward * 0.015f, radius = lossy };
+            return new Sleeve { arm = r.transform, inLocal = hi - outward * 0.03f, endLocal = lo + outward * 0.015f, radius = cuffRadius };
         }
 
         /// <summary>One arm's share: root -> open end -> the point she is

@@ -112,9 +112,9 @@ namespace Waterline
 			}
 			// ---------------------------------------------------------------- the kill: chest-up
 			float rr = Mathf.Clamp(top * 0.018f, 0.024f, 0.03f);
-			var tang = new List<KillFx.Tentacle>();
+			var tentacles = new List<KillFx.Tentacle>();
 			aims = new[] { new Vector3(0f, 0.02f, 0f), new Vector3(-0.07f, -0.06f, 0f), new Vector3(0.075f, -0.1f, 0f) };
-			for (int a = 0; a < 3; a++) tang.Add(fx.NewTentacle(rr * (a == 0 ? 1f : 0.82f), 0.006f));
+			for (int a = 0; a < 3; a++) tentacles.Add(fx.NewTentacle(rr * (a == 0 ? 1f : 0.82f), 0.006f));
 			right = Vector3.Cross(Vector3.up, -toDoor).normalized;
 			bool[] onRim = new bool[3];
 			Sfx.At("flesh_squelch", MouthPoint(), 1f, 1.2f);
@@ -124,7 +124,7 @@ namespace Waterline
 				{
 					float fp = Mathf.Clamp01((t - i * 0.07f) / 0.16f);
 					var ip = MouthPoint();
-					MawPath(tang[i], ThroatPoint(), ip, Vector3.Lerp(ip, MawRim(i), fp), MawRim(i), -toDoor, 0f, i);
+					MawPath(tentacles[i], ThroatPoint(), ip, Vector3.Lerp(ip, MawRim(i), fp), MawRim(i), -toDoor, 0f, i);
 					if (fp >= 1f && !onRim[i])
 					{
 						onRim[i] = true;
@@ -155,12 +155,12 @@ namespace Waterline
 				yield return null;
 			}
 			if (fx.arms) fx.arms.twitch = 1f;
-			float wAmt = 0f, wNext = 0f;
+			float pierce = 0f, nextSpurt = 0f;
 			var downStart = FeetPoint();
 			var downEnd = downStart + Vector3.down * 0.3f + toDoor * 0.08f;
 			for (float t = 0f; t < 4.2f; t += Time.deltaTime)
 			{
-				wAmt = Mathf.Min(0.35f, wAmt + Time.deltaTime * 2.5f);
+				pierce = Mathf.Min(0.35f, pierce + Time.deltaTime * 2.5f);
 				float w = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 2.4f) / 1.6f));
 				pc.transform.position = Vector3.Lerp(downStart, downEnd, w)
 					+ (w > 0f && w < 1f ? Random.insideUnitSphere * 0.008f : Vector3.zero);
@@ -169,9 +169,9 @@ namespace Waterline
 				// Each entry shortens into the drown at slightly different times, so the three don't lock into one arc.
 				for (int i = 0; i < 3; i++)
 				{
-					MawPath(tang[i], ThroatPoint(), MouthPoint(), MawRim(i), MawRim(i), -toDoor,
-						wAmt * (1f - 0.12f * i), i);
-					fx.Soak(tang[i], MawRim(i), 0.12f + t * 0.08f, 3f);
+					MawPath(tentacles[i], ThroatPoint(), MouthPoint(), MawRim(i), MawRim(i), -toDoor,
+						pierce * (1f - 0.12f * i), i);
+					fx.Soak(tentacles[i], MawRim(i), 0.12f + t * 0.08f, 3f);
 				}
 				if (maw)
 				{
@@ -181,9 +181,9 @@ namespace Waterline
 				FaceUp(monster, walk, pc.head.position, top);
 				MoveFaceLight();
 				if (faceLight) faceLight.intensity = Mathf.Lerp(0.8f, 0.6f, t / 4.2f);
-				var spine = tang[0].pts; float pal = 0.6f + 0.4f * Mathf.Max(0f, Mathf.Sin(t * 7.5f));
+				var spine = tentacles[0].pts; float pulse = 0.6f + 0.4f * Mathf.Max(0f, Mathf.Sin(t * 7.5f));
 				fx.Bleed(ChestPoint() + toDoor * 0.08f, toDoor * 0.6f + Vector3.down,
-					Mathf.Lerp(260f, 90f, t / 4.2f) * pal, spine[Mathf.Max(0, spine.Count - 9)] + Vector3.down * 0.05f, 45f);
+					Mathf.Lerp(260f, 90f, t / 4.2f) * pulse, spine[Mathf.Max(0, spine.Count - 9)] + Vector3.down * 0.05f, 45f);
 				fx.RedHold(Mathf.Lerp(0.3f, 0.55f, t / 4.2f));
 				// The glance down his own body, then away from it through the mouth.
 				if (t > 0.35f && t < 2.3f) { tEase = 2.4f; tPitch = 74f; tRoll = 8f; }
@@ -193,8 +193,8 @@ namespace Waterline
 					fx.arms.raise = Mathf.Lerp(0.3f, 0f, Mathf.Clamp01((t - 0.6f) / 1.6f));
 					fx.arms.twitch = Mathf.Lerp(1f, 0.2f, t / 2f);
 				}
-				wNext -= Time.deltaTime;
-				if (wNext <= 0f) { wNext = 0.65f + t * 0.25f; fx.Spurt(ChestPoint() + toDoor * 0.1f, toDoor + Vector3.up * 0.2f, 60, 2f, 45f); }
+				nextSpurt -= Time.deltaTime;
+				if (nextSpurt <= 0f) { nextSpurt = 0.65f + t * 0.25f; fx.Spurt(ChestPoint() + toDoor * 0.1f, toDoor + Vector3.up * 0.2f, 60, 2f, 45f); }
 				if (t > 0.8f && t - Time.deltaTime <= 0.8f) Sfx.Play("heartbeat", 0.8f, 0.9f);
 				if (t > 2.4f && t - Time.deltaTime <= 2.4f) { Sfx.At("flesh_squelch", MouthPoint(), 0.9f, 0.6f, false, 8f); Sfx.Play("theo_gasp", 0.7f, 0.9f); }
 				if (t > 3.3f && t - Time.deltaTime <= 3.3f) Sfx.Play("heartbeat", 0.6f, 0.75f);

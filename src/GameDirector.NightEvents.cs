@@ -467,9 +467,9 @@ namespace Waterline
                     return string.Join(" | ", Notes(12));
                 case "shine":
                 {
-                    var sb2 = new System.Text.StringBuilder();
-                    foreach (EyeShine e in EyeShine.All) sb2.Append(e.name + ":" + e.Lit.ToString("0.00") + " ");
-                    return sb2.ToString();
+                    var sb = new System.Text.StringBuilder();
+                    foreach (EyeShine e in EyeShine.All) sb.Append(e.name + ":" + e.Lit.ToString("0.00") + " ");
+                    return sb.ToString();
                 }
                 default:
                 {

@@ -27,10 +27,10 @@ namespace Waterline
             {
                 var pc = PlayerController.I;
                 var pos = pc.transform.position;
-                bool aimed = pc.flashOn && state.HasLight;
+                bool lit = pc.flashOn && state.HasLight;
 
                 // From N4 something is out there. It hates people's windows when they're lit up.
-                if (n >= 4 && n <= 6 && !sawLight && aimed && !CanSignal && !evacActive && !InNightMirror
+                if (n >= 4 && n <= 6 && !sawLight && lit && !CanSignal && !evacActive && !InNightMirror
                     && !evacTask && state.window < GameState.WindowMax
                     && pos.z > 2.2f && pos.x > -3.8f && pos.x < 0.3f
                     && Mathf.Abs(Mathf.DeltaAngle(pc.Yaw, 0f)) < 60f && pc.Pitch < 45f)
@@ -38,7 +38,7 @@ namespace Waterline
                 else exposed = Mathf.Max(0f, exposed - Time.deltaTime * 0.5f);
                 if (exposed > 5f && !sawLight) { sawLight = true; StartCoroutine(SomethingSawTheLight()); }
 
-                if (n >= 4 && drainOpen && !handDone && aimed && pos.x > 1.5f && pos.z < 0.5f
+                if (n >= 4 && drainOpen && !handDone && lit && pos.x > 1.5f && pos.z < 0.5f
                     && (!bathNight || bathEmptySaid))
                 {
                     var to = NightLife.BathWater - pc.flash.transform.position;

@@ -412,7 +412,7 @@ namespace Waterline
             yield return DoorTest(2, null);
         }
 
-        IEnumerator DoorTest(int requiredBase, string attackerBase)
+        IEnumerator DoorTest(int requiredBoards, string attackerBase)
         {
             if (Visitor.I.model == null)
             {
@@ -426,10 +426,10 @@ namespace Waterline
                 Visitor.I.Knock(i % 2 == 0 ? "door_slam" : "door_slam_2", 1f, UnityEngine.Random.Range(.85f, 1.05f));
                 PlayerController.I.Shake(.5f, .4f);
                 if (i % 3 == 2) Sfx.At("wood_creak", Visitor.DoorPoint, .9f, 1f, false, 18f);
-                if (i == 4 && state.door < requiredBase) break;
+                if (i == 4 && state.door < requiredBoards) break;
                 yield return Quiet(UnityEngine.Random.Range(.9f, 1.5f));
             }
-            if (state.door < requiredBase)
+            if (state.door < requiredBoards)
             {
                 yield return MonsterKill(Visitor.I.baseName ?? attackerBase, true, "THE DOOR GAVE WAY.", "THE BARRICADE BROKE. THERE IS STILL WOOD IN THE FURNITURE.");
                 yield break;

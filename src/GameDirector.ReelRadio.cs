@@ -329,11 +329,11 @@ namespace Waterline
 
             // Something is standing in the room, facing her.
             Vector3 spot = LightsThing;
-            Vector3 mirrorHead = standAt + Vector3.up * 1.6f;
-            GameObject thing = Apparition(spot, YawTo(spot, mirrorHead), "Drowned", 2);
+            Vector3 eye = standAt + Vector3.up * 1.6f;
+            GameObject thing = Apparition(spot, YawTo(spot, eye), "Drowned", 2);
             Light glow = FaintLight(spot + new Vector3(0.35f, 1.65f, 0.45f), new Color(0.55f, 0.75f, 0.7f), 2.0f, 0.75f);
 
-            Aim(mirrorHead, spot + Vector3.up * 1.35f, out float tyaw, out float tpit);
+            Aim(eye, spot + Vector3.up * 1.35f, out float tyaw, out float tpit);
             cap.Mark("turn");
             yield return Turn(tyaw, tpit, 1.1f);
             Sfx.Play("scare_stab", 0.8f);

@@ -99,17 +99,17 @@ namespace Waterline
 
         void BathBodyArrives(List<string> lines, int day)
         {
-            var edith = state.GetGuest("Edith");
-            if (edith == null && state.guests.Count > 0)
-                edith = state.guests[UnityEngine.Random.Range(0, state.guests.Count)];
-            string dead = edith != null ? edith.id : "Stranger";
-            int stage = edith != null ? Mathf.Max(1, edith.stage) : 1;
+            var victim = state.GetGuest("Edith");
+            if (victim == null && state.guests.Count > 0)
+                victim = state.guests[UnityEngine.Random.Range(0, state.guests.Count)];
+            string dead = victim != null ? victim.id : "Stranger";
+            int stage = victim != null ? Mathf.Max(1, victim.stage) : 1;
             state.Set("bathBody");
             state.Set("bathBodyDay" + day);
             state.Set("bathBodyWho:" + dead);
             state.Set("bathBodyStage:" + stage);
             state.Set("bathBodySeed:" + UnityEngine.Random.Range(1, 100000));
-            if (edith != null)
+            if (victim != null)
             {
                 state.RemoveGuest(dead, Fate.Drowned);
                 state.flags.Remove("quarantine:" + dead);

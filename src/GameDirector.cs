@@ -270,8 +270,8 @@ namespace Waterline
             PlayerController.I.EyeHeight = look;
             float standZ = doBoard ? 3.6f : 4.05f;   // squeezed to the side so the desk chair doesn't block
             float standX = doBoard ? -1.3f : -2.45f;
-            float peak = doBoard ? 14f : 18f;
-            yield return PlayerController.I.MoveTo(new Vector3(standX, 0.05f, standZ), 0f, peak, 1.4f, true);
+            float pitch = doBoard ? 14f : 18f;
+            yield return PlayerController.I.MoveTo(new Vector3(standX, 0.05f, standZ), 0f, pitch, 1.4f, true);
             yield return WindowView.I.PlayEvent(state, this);
             yield return new WaitForSeconds(1f);
             yield return Hud.I.Fade(1f, 1.6f);
