@@ -156,11 +156,11 @@ namespace Waterline
       rc.Mark("bath");
       push = Dolly(pc.transform.position + new Vector3(0, 0, -0.2f), pc.Yaw, pc.Pitch + 4f, 1.42f, 6f);
       rc.StartCoroutine(push);
-      Sfx.At("water_drip", new Vector3(4.8f, 0.8f, -3.585f), 0.6f, 1f, false, 6f, null);
+      Sfx.At("water_drip", BathTap, 0.6f, 1f, false, 6f, null);
       yield return Quiet(0.9f);
       yield return Say("THEO", "Cold. Lying back in the water like she's just having a bath. {Her eyes are open.}", null, 1f, null, false);
       yield return Quiet(2.2f);
-      Sfx.At("water_drip", new Vector3(4.8f, 0.8f, -3.585f), 0.6f, 0.95f, false, 6f, null);
+      Sfx.At("water_drip", BathTap, 0.6f, 0.95f, false, 6f, null);
       yield return Quiet(3f);
       rc.StopCoroutine(push);
       rc.view = ReelCapture.View.Black; rc.Mark("black");
@@ -522,7 +522,7 @@ namespace Waterline
       s.window = 0; s.windowBroken = false; s.Set("mirror4");
       ReelSetup(s, Phase.Night);
       Atmos.I.storm = false;
-      Frame(RadiatorFeet, 1.5f, new Vector3(-1.75f, 0.55f, 3.86f));
+      Frame(RadiatorFeet, 1.5f, RescueBoat.Radiator);
       PlayerController.I.SetFlash(true);
     }
 

@@ -188,7 +188,7 @@ namespace Waterline
         static readonly string[] BusNames = { "Voices", "Outdoor", "Indoor", "Effects", "Threats", "UI" };
         static readonly float[] BusLevels = { 0, -5f, -5f, -3f, -7f, -8f };
         float exteriorCutoff = 1600f;
-        readonly float[] lastBusLevels = new float[6];
+        readonly float[] lastBusLevels = new float[BusNames.Length];
 
         // Keeps an outdoor one-shot on the current exterior cutoff.
         public class ExteriorSound : MonoBehaviour

@@ -167,12 +167,12 @@ namespace Waterline
             for (int i = 1; i <= SEG; i++)
             {
                 float f = i / (float)SEG;
-                float bend = (base_ + curlB) / 14f + curlV / 14f * Mathf.Sin(f * 5.5f - time * 2.4f + sd) * f;
-                float wav = curlW / 14f * Mathf.Sin(f * 4.1f - time * 1.9f + sd * 1.7f) * f;
+                float bend = (base_ + curlB) / SEG + curlV / SEG * Mathf.Sin(f * 5.5f - time * 2.4f + sd) * f;
+                float wav = curlW / SEG * Mathf.Sin(f * 4.1f - time * 1.9f + sd * 1.7f) * f;
 
                 Vector3 bendAxis = Vector3.Cross(dir, n);
                 if (bendAxis.sqrMagnitude > 1e-6f)
-                    dir = Quaternion.AngleAxis(bend - fan / 14f, bendAxis.normalized) * dir;
+                    dir = Quaternion.AngleAxis(bend - fan / SEG, bendAxis.normalized) * dir;
                 dir = Quaternion.AngleAxis(wav * sx, n) * dir;
                 dir.Normalize();
                 p += dir * segLen;
