@@ -662,9 +662,9 @@ namespace Waterline
                 if (!string.IsNullOrEmpty(i.onFurniture))
                 {
                     bool absent = i.onFurniture[0] == '!';
-                    string fit = absent ? i.onFurniture.Substring(1) : i.onFurniture;
-                    bool occupied = s.IsUsed("dis:" + fit);
-                    on &= absent ? occupied : !occupied;
+                    string furniture = absent ? i.onFurniture.Substring(1) : i.onFurniture;
+                    bool dismantled = s.IsUsed("dis:" + furniture);
+                    on &= absent ? dismantled : !dismantled;
                 }
                 if (i.go.activeSelf != on) i.go.SetActive(on);
             }

@@ -142,13 +142,13 @@ namespace Waterline
             Shader.SetGlobalFloat(idLightning, lightning);
             if (windowLight) windowLight.intensity = windowBase + lightning * 9;
             // Corridor lamps: steady, flickering or dark.
-            float targetMode = 0;
-            if (corridorMode == 1) targetMode = 1;
+            float corridorLevel = 0;
+            if (corridorMode == 1) corridorLevel = 1;
             else if (corridorMode == 2)
             {
                 corridorNoise += Time.deltaTime;
-                targetMode = Mathf.PerlinNoise(corridorNoise * 2.2f, .3f) > .6f ? .42f : .03f;
-                if (Random.value < .01f) targetMode = 0;
+                corridorLevel = Mathf.PerlinNoise(corridorNoise * 2.2f, .3f) > .6f ? .42f : .03f;
+                if (Random.value < .01f) corridorLevel = 0;
             }
             if (corridorLights != null)
             {
@@ -157,15 +157,15 @@ namespace Waterline
                     var l = corridorLights[i];
                     if (l)
                     {
-                        float weight = targetMode * corridorLampWeights[Mathf.Min(i, 2)];
+                        float weight = corridorLevel * corridorLampWeights[Mathf.Min(i, 2)];
                         l.enabled = weight > .01f;
                         l.intensity = 1.6f * weight;
                     }
                 }
             }
-            corridorNow = targetMode;
+            corridorNow = corridorLevel;
             // Per emission group (power, other floors, your eyes, corridors)
-            Shader.SetGlobalVector(idGroups, new Vector4(power ? 1 : 0, cityLights, eyeGlow, targetMode));
+            Shader.SetGlobalVector(idGroups, new Vector4(power ? 1 : 0, cityLights, eyeGlow, corridorLevel));
         }
 
         public bool CorridorLitNow => corridorNow > .3f;

@@ -358,8 +358,8 @@ namespace Waterline
                 frame.tileMin = Vector2.zero; frame.tileSize = .5f;
                 roll = 205f; frame.fit = .7f;
                 // The more glancing the hit, the longer the stain.
-                float dry = Mathf.Clamp(1f / Mathf.Max(lead, .3f), 1.6f, 3.2f);
-                frame.w = frame.h = diameter * dry * 1.25f;
+                float stretch = Mathf.Clamp(1f / Mathf.Max(lead, .3f), 1.6f, 3.2f);
+                frame.w = frame.h = diameter * stretch * 1.25f;
                 // Blood throws forward: the stain's centre sits ahead of the landing point.
                 centre = centre + right * (frame.w * .18f);
                 frame.centre = centre;

@@ -67,7 +67,7 @@ namespace Waterline
             var uv = new Vector2[waterVertices.Length];
             var tris = new int[Patches * (Sheets * 6 + Drops * 24)];
             int t = 0;
-            int[] edge = { 0,2,4, 0,4,3, 0,3,5, 0,5,2, 1,4,2, 1,3,4, 1,5,3, 1,2,5 };
+            int[] faces = { 0,2,4, 0,4,3, 0,3,5, 0,5,2, 1,4,2, 1,3,4, 1,5,3, 1,2,5 };
             for (int patch = 0; patch < Patches; patch++)
             {
                 int b = patch * WaterStride;
@@ -84,7 +84,7 @@ namespace Waterline
                     int v = b + Sheets * 4 + d * 6;
                     for (int c = 0; c < 6; c++)
                         uv[v + c] = new Vector2((c % 3) * .5f, (c / 3) * .5f);
-                    foreach (int i in edge) tris[t++] = v + i;
+                    foreach (int i in faces) tris[t++] = v + i;
                 }
             }
             mesh.vertices = waterVertices; mesh.uv = uv; mesh.triangles = tris;

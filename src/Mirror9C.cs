@@ -463,11 +463,11 @@ namespace Waterline
                     r.sharedMaterials = ms;
                 }
                 bucketT = b.transform;
-                var r2 = GameObject.CreatePrimitive(PrimitiveType.Cube);   // the rope, stretched
-                Destroy(r2.GetComponent<Collider>());
-                r2.transform.SetParent(dayRoot, false);
-                r2.GetComponent<Renderer>().sharedMaterial = Library.Mat("WL_Paper");
-                ropeT = r2.transform;
+                var rope = GameObject.CreatePrimitive(PrimitiveType.Cube);   // the rope, stretched
+                Destroy(rope.GetComponent<Collider>());
+                rope.transform.SetParent(dayRoot, false);
+                rope.GetComponent<Renderer>().sharedMaterial = Library.Mat("WL_Paper");
+                ropeT = rope.transform;
                 SetLayer(dayRoot.gameObject);
             }
             Sfx.Play("rope_bucket", 0.55f, 1f, true);

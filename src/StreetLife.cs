@@ -255,8 +255,8 @@ namespace Waterline
             {
                 var p = Library.Spawn(peds[i % peds.Length], root);
                 // a third of the crowd walks the near sidewalk
-                bool crossing = i % 3 == 0;
-                float z = crossing ? R(4.9f, 6.6f) : R(22f, 25f);
+                bool nearSide = i % 3 == 0;
+                float z = nearSide ? R(4.9f, 6.6f) : R(22f, 25f);
                 bool dir = rng.NextDouble() < .5;
                 p.transform.position = new Vector3(i < walkers / 2 ? R(-35f, 30f) : R(-110f, 110f), -27.25f, z);
                 p.transform.rotation = Quaternion.Euler(0, dir ? 0 : 180, 0);
