@@ -224,8 +224,9 @@ namespace UnityEngine
         internal override void Kill()
         {
             if (destroyed) return;
-            foreach (Transform child in transform) child.gameObject.Kill();
+            // As in Unity, a parent's OnDestroy still finds its children.
             foreach (var c in comps.ToArray()) if (!(c is Transform)) c.Kill();
+            foreach (Transform child in transform) child.gameObject.Kill();
             transform.SetParentQuiet(null, true);
             base.Kill();
             transform.destroyed = true;
