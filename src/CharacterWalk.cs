@@ -150,7 +150,7 @@ namespace Waterline
             Rig r;
             if (!rigs.TryGetValue(source, out r))
             {
-                r = MakeRig(source, originalBodyToRoot, originalElbowL, originalElbowR);
+                r = MakeRig(source, originalBodyToRoot, originalElbowL, originalElbowR, rigs[originalBody]);
                 rigs[source] = r;
             }
             rig = r;
@@ -189,8 +189,8 @@ namespace Waterline
         }
 
         /// <summary>Bone weights and bind poses for a source mesh, with the rig's
-        /// proportions taken from the mesh's height.</summary>
-        static Rig MakeRig(Mesh src, Matrix4x4 bodyToRoot, Vector3 elbowL, Vector3 elbowR)
+        /// proportions taken from the mesh's height, or from the rig whose bones it rides.</summary>
+        static Rig MakeRig(Mesh src, Matrix4x4 bodyToRoot, Vector3 elbowL, Vector3 elbowR, Rig bones = null)
         {
             Matrix4x4 B(Vector3 pos) { return Matrix4x4.TRS(pos, Quaternion.identity, Vector3.one).inverse * bodyToRoot; }
 
@@ -203,7 +203,7 @@ namespace Waterline
                 rootV[i] = bodyToRoot.MultiplyPoint3x4(vs[i]);
                 top = Mathf.Max(top, rootV[i].y);
             }
-            r.height = Mathf.Max(0.8f, top);
+            r.height = bones != null ? bones.height : Mathf.Max(0.8f, top);
             float h = r.height;
             r.hip = 0.50f * h;
             r.knee = 0.27f * h;
@@ -214,7 +214,7 @@ namespace Waterline
             {
                 if (rootV[i].y > 0.09f * h && rootV[i].y < 0.17f * h) { legX += Mathf.Abs(rootV[i].x); nLeg++; }
             }
-            r.legX = nLeg > 0 ? Mathf.Clamp(legX / nLeg, 0.05f, 0.20f) : 0.09f;
+            r.legX = bones != null ? bones.legX : nLeg > 0 ? Mathf.Clamp(legX / nLeg, 0.05f, 0.20f) : 0.09f;
             float shoulderH = 0.19f * h; // above the elbow
             r.shoulderL = new Vector3(elbowL.x * 0.88f, elbowL.y + shoulderH, elbowL.z);
             r.shoulderR = new Vector3(elbowR.x * 0.88f, elbowR.y + shoulderH, elbowR.z);

@@ -410,6 +410,7 @@ namespace Waterline
             radioOn = true;
             Sfx.At("radio_tune", RadioPos, 0.6f, 1f, false, 10f);
             yield return new WaitForSeconds(0.6f);
+            if (!radioOn) yield break;
             yield return RadioStation(true);
         }
 

@@ -101,7 +101,7 @@ namespace Waterline
             {
                 if (SearchSpots.ContainsKey(id) && !state.IsUsed("search:" + id)) return "search";
                 if (state.night >= 3 && DismantleSpots.ContainsKey(id) && !state.IsUsed("dis:" + id)) return "dismantle";
-                if (state.night >= 3 && id == "FrontDoor" && state.planks > 0 && state.actionsLeft > 0 && !visitorWaiting) return "barricade";
+                if (state.night >= 3 && id == "FrontDoor" && state.planks > 0 && state.door < GameState.DoorMax && state.actionsLeft > 0 && !visitorWaiting) return "barricade";
             }
             return "use";
         }

@@ -167,7 +167,6 @@ namespace Waterline
             Vector3? pos = null, bool corridor = false, float volume = 0.7f, string text = null, string speaker = null)
         {
             if (!I || duration <= 0) return null;
-            StopVoice(I.activeVoice);
             var wrongVoice = key == "voice_wrong" || key == "voice_wrong_girl" || key == "voice_maren";
             var mumblePitch = Mathf.Clamp(pitch, wrongVoice ? .82f : .96f, 1.04f);
             var synthesized = BuildMumble(key, speaker, text, duration * mumblePitch, out var c);
@@ -200,6 +199,7 @@ namespace Waterline
                 if (!c) return null;
                 lastTake[bankKey] = take;
             }
+            StopVoice(I.activeVoice);
             var go = new GameObject("voice_line_" + key);
             go.transform.SetParent(I.transform, false);
             var src = go.AddComponent<AudioSource>();

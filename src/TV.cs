@@ -61,7 +61,8 @@ public class TV : MonoBehaviour
             var cab = Library.Mat("WL_Plastic") ?? Library.Mat("WL_WoodDark");
             set.GetComponent<Renderer>().sharedMaterial = cab;
         }
-        var sp = set.GetComponent<Spot>() ?? set.AddComponent<Spot>();
+        var sp = set.GetComponent<Spot>();
+        if (!sp) sp = set.AddComponent<Spot>();
         sp.id = "TV";
         if (!set.GetComponent<Collider>()) set.AddComponent<BoxCollider>();
 

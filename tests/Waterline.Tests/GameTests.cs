@@ -60,6 +60,26 @@ public class GameTests
     }
 
     [Fact]
+    public void TheRadioPlaysItsStationUnlessSwitchedOffWhileWarmingUp()
+    {
+        Game.Start();
+        Player.Do("choose 1");
+        Player.Do("wait 5");
+        Player.Do("night 2");
+        Player.Do("wait 20");
+        new UnityEngine.GameObject("Radio").AddComponent<Spot>().id = "Radio";
+        Assert.Equal("used Radio", Player.Do("use Radio"));
+        Player.Do("use Radio");
+        Player.Do("wait 2");
+        Assert.False(GameDirector.I.state.Has("radio2"));
+        Assert.DoesNotContain("RADIO: ", Player.Do("screen"));
+        Player.Do("use Radio");
+        Player.Do("wait 2");
+        Assert.True(GameDirector.I.state.Has("radio2"));
+        Assert.Contains("RADIO: ...City Hall asks residents to stay home.", Player.Do("screen"));
+    }
+
+    [Fact]
     public void ADeathPlaysToItsEndCard()
     {
         Game.Start();
