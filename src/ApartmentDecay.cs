@@ -640,6 +640,8 @@ namespace Waterline
             foreach (Mesh mesh in peelMeshes) Release(mesh);
             foreach (Mesh mesh in bagMeshes) Release(mesh);
             Release(peelFace); Release(peelBack); Release(peelPlaster);
+            foreach (Material m in decalMats.Values) { if (m) Release(m.GetTexture("_BaseMap")); Release(m); }
+            foreach (Material m in tinted.Values) Release(m);
         }
 
         static void Release(Object value)

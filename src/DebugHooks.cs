@@ -447,7 +447,7 @@ namespace Waterline
             RenderTexture.active = prevRT;
             Shader.SetGlobalFloat("_WL_DebugView", 0f);
             RenderSettings.fog = fogWas;
-            cam.targetTexture = null; rt.Release();
+            cam.targetTexture = null; rt.Release(); Kill(rt);
             string path = Path.Combine(ShotDir(), outName + ".png");
             File.WriteAllBytes(path, sheet.EncodeToPNG());
             Kill(sheet);
@@ -537,7 +537,7 @@ namespace Waterline
             tex.ReadPixels(new Rect(0, 0, w, h), 0, 0);
             tex.Apply();
             RenderTexture.active = prevRT;
-            cam.targetTexture = null; rt.Release();
+            cam.targetTexture = null; rt.Release(); Kill(rt);
             string path = Path.Combine(ShotDir(), outName + ".png");
             File.WriteAllBytes(path, tex.EncodeToPNG());
             Kill(tex);

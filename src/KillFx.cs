@@ -151,7 +151,7 @@ namespace Waterline
             red = redGo.AddComponent<RawImage>();
             red.raycastTarget = false;
             var edge = Resources.Load<Texture2D>("UI/KillEdgeRed");
-            red.texture = edge != null ? edge : EdgeRed();
+            red.texture = edge != null ? edge : (edgeTex = EdgeRed());
             red.color = new Color(1f, 1f, 1f, 0f);
             var rt = red.rectTransform;
             rt.anchorMin = Vector2.zero;
@@ -240,6 +240,7 @@ namespace Waterline
             foreach (var m in new[] { tentacleMat, bloodMat, plaidMat, splatMat, dropStainMat })
                 if (m) Object.Destroy(m);
             if (torsoMesh) Object.Destroy(torsoMesh);
+            if (edgeTex) Object.Destroy(edgeTex);
         }
 
         Material tentacleMat, plaidMat, bloodMat, splatMat, dropStainMat;
@@ -249,7 +250,7 @@ namespace Waterline
         Light coldLight;
 
         // The red edge is a static image, and a breath of it as they catch. Only the colour is driven per frame.
-        Canvas canvas; RawImage red; float flashT = 99f, flashPeak, hold;
+        Canvas canvas; RawImage red; Texture2D edgeTex; float flashT = 99f, flashPeak, hold;
 
         // the arms reaching up and the takedown state they move on. Owned per kill, destroyed with it
         public TideArms arms;

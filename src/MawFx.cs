@@ -40,7 +40,7 @@ namespace Waterline
         const float Neck2Y = -0.137f;
         const float Tol = 0.005f;
 
-        SkinnedMeshRenderer smr;
+        SkinnedMeshRenderer smr, original;
         Transform root, jaw;
         Vector3 jawRest;
         Transform[] bones;
@@ -52,7 +52,7 @@ namespace Waterline
         Vector3 sockRoot;
         Vector3 pelvisRoot;
         Matrix4x4[] skin;
-        Mesh throatMesh, teethMesh;
+        Mesh throatMesh, teethMesh, mawMesh;
         Material throatMat, teethMat;
         GameObject throatGo, teethGo;
         const int Rings = 10;
@@ -208,7 +208,7 @@ namespace Waterline
                 if (wt > 1e-3f) weights[i] = Add(weights[i], nb, wt);
             }
 
-            var mesh = UnityEngine.Object.Instantiate(mesh0);
+            var mesh = mawMesh = UnityEngine.Object.Instantiate(mesh0);
             mesh.name = mesh0.name + "_Maw";
             mesh.SetVertices(verts); mesh.SetNormals(normals);
             if (tangents.Count > 0) mesh.SetTangents(tangents);
@@ -256,6 +256,7 @@ namespace Waterline
             r.GetPropertyBlock(mpbCopy);
             smrm.SetPropertyBlock(mpbCopy);
             r.enabled = false;
+            original = r;
             smr = smrm;
 
             meshV = verts.ToArray();
@@ -334,8 +335,10 @@ namespace Waterline
         {
             if (throatGo) UnityEngine.Object.Destroy(throatGo);
             if (teethGo) UnityEngine.Object.Destroy(teethGo);
-            foreach (var o in new UnityEngine.Object[] { throatMesh, teethMesh, throatMat, teethMat })
+            foreach (var o in new UnityEngine.Object[] { throatMesh, teethMesh, throatMat, teethMat, mawMesh })
                 if (o) Destroy(o);
+            // The body goes back to its own renderer.
+            if (original) { Destroy(smr.gameObject); Destroy(jaw.gameObject); original.enabled = true; }
         }
 
         Vector3 Skinned(int i)

@@ -262,6 +262,8 @@ namespace Waterline
             Shader.SetGlobalColor(idGround, ground0);
             if (arms) Destroy(arms.gameObject);
             if (prof) Destroy(prof);
+            foreach (var m in new[] { glowMat, glow2Mat, frontMat, sheetGlowMat, poolMat, outGlowMat, pourMat, foamMat })
+                if (m) Destroy(m.GetTexture("_BaseMap"));
             foreach (var m in new[] { floodMat, glowMat, glow2Mat, frontMat, sheetMat, sheetGlowMat, poolMat, dropGlowMat, outGlowMat, pourMat, foamMat, rippleMat })
                 if (m) Destroy(m);
             foreach (var t in ripples)
@@ -269,7 +271,10 @@ namespace Waterline
                 {
                     var r = t.GetComponent<Renderer>();
                     if (r && r.sharedMaterial) Destroy(r.sharedMaterial);
+                    Destroy(t.GetComponent<MeshFilter>().sharedMesh);
                 }
+            foreach (var t in new[] { sheetT, poolT, outGlowT, sillFilmT, frameFilmT, foamT })
+                if (t) Destroy(t.GetComponent<MeshFilter>().sharedMesh);
             foreach (var m in new[] { floodMesh, frontMesh, dropMesh })
                 if (m) Destroy(m);
             if (WindowView.I && fromWindow) { WindowView.I.SetWater(Mathf.Min(outside, -0.15f)); WindowView.I.SetNearEdge(5f); }

@@ -196,6 +196,7 @@ namespace Waterline
             var windowRainCenter = new Vector3(-1.75f, 0f, 3.72f);
             windowRain.Clear();
             outdoorRain.Clear();
+            rainMats.Clear();
             windowRain.Add(RainArc(rainMat, "Rain1", windowRainCenter, 8.3f, -15f, 15f, 3.2f, 9f, new Color(0.60f, 0.66f, 0.76f, 0.15f)));
             windowRain.Add(RainArc(rainMat, "Rain2", windowRainCenter, 31.3f, -42f, 40f, 1.2f, 11f, new Color(0.58f, 0.64f, 0.74f, 0.15f)));
             // Outdoor arcs span the full circle and follow the player's head; hidden until outdoors.

@@ -21,6 +21,14 @@ public class GameTests
     }
 
     [Fact]
+    public void ARestartedGameDrivesOnlyItsOwnRain()
+    {
+        Game.Start();
+        Game.Start();
+        Assert.Equal(4, WorldSetup.rainMats.Count);
+    }
+
+    [Fact]
     public void EscapePausesTheGameAndEnterResumesIt()
     {
         Game.Start();
@@ -84,8 +92,12 @@ public class GameTests
     {
         Game.Start();
         Assert.Equal("death 1", Player.Do("kill 1"));
+        Player.Do("wait 5");
+        var edge = KillFx.I.GetComponentInChildren<UnityEngine.UI.RawImage>().texture;
         Assert.True(Game.Shows("IT WASN'T HER.", 40));
         Assert.Contains("NIGHT 5 BEGINS AGAIN.", Player.Do("screen"));
+        // The red edge made for the kill goes with it.
+        Assert.True(edge == null);
     }
 
     [Fact]
@@ -112,10 +124,15 @@ public class GameTests
         Player.Do("teleport 10,0.05,0");
         Player.Do("wait 1");
         Assert.Equal(fog, UnityEngine.RenderSettings.fogColor);
-        // A tide begun over the glowing one still leaves the room's ambient as it was.
+        // A tide begun over the glowing one still leaves the room's ambient as it was,
+        // and the glowing one's pool and its texture go.
+        var pool = TideFx.I.transform.Find("TidePool");
+        var poolMesh = pool.GetComponent<UnityEngine.MeshFilter>().sharedMesh;
+        var poolTex = pool.GetComponent<UnityEngine.MeshRenderer>().sharedMaterial.GetTexture("_BaseMap");
         TideFx.Begin(false);
         Assert.True(Game.Shows("Thank you for playing.", 120));
         Assert.Equal(sky, UnityEngine.Shader.GetGlobalColor(skyId));
+        Assert.True(poolMesh == null && poolTex == null);
     }
 
     [Fact]
